@@ -231,7 +231,7 @@ namespace Pokeheim
         }
 
         // one eased pass. each() runs every frame; returning true ends the pass early (contact)
-        public static IEnumerator Move(PokeCreature pc, Vector3 to, float seconds, float arc, Func<Vector3, bool> each, Action<Vector3> done, bool land = false)
+        public static IEnumerator Move(PokeCreature pc, Vector3 to, float seconds, float arc, Func<Vector3, bool> each = null, Action<Vector3> done = null, bool land = false)
         {
             Character c = pc.Character;
             Vector3 from = pc.transform.position;

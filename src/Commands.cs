@@ -206,7 +206,7 @@ internal static class Commands
             var r = Regions.At(Player.m_localPlayer.transform.position);
             _.Context.AddString(!Regions.Ready ? "Regions are still being built, try again in a few seconds." : r == null ? "No region here (ocean?)." :
                 $"{r.name} ({r.biome}, {Regions.All.Count} regions in this world): " +
-                string.Join(", ", r.cohort.Select(x => $"{x.sp.name} {Regions.Pct(x.share)}" + (Regions.IsWaterSpecies(x.sp) ? " (water)" : ""))));
+                string.Join(", ", r.cohort.Select(x => $"{x.def.name} {Regions.Pct(x.weight)}" + (Regions.IsWaterSpecies(x.def) ? " (water)" : ""))));
         });
 
         new Terminal.ConsoleCommand("ph_kit", "Runemons: get the belt, runes, Spirits and Warden Runes for testing", _ =>

@@ -14,7 +14,7 @@ public class GroundIcon : MonoBehaviour
     private static readonly Dictionary<string, (Sprite sprite, float height)> Icons = new();
 
     /// <summary>Shows a sprite over this prefab's placed copies, sized to its height.</summary>
-    public static void Add(GameObject prefab, Sprite sprite, float size)
+    public static void Add(GameObject prefab, Sprite sprite, float size = 0.4f)
     {
         // A second Add for the same prefab replaces the sprite and size.
         Icons[prefab.name] = (sprite, size);

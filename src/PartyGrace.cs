@@ -29,7 +29,7 @@ namespace Pokeheim
         /// scaling, totals before and after resistance, hit count and damage types seen.
         /// </summary>
         private class Acc { public float Total, TakenBefore, TakenAfter, ResBefore, ResAfter; public int Hits; public HashSet<string> Types = new HashSet<string>(); }
-        private static readonly Dictionary<(Character, string), Acc> Window = new Dictionary<(Character, string), Acc>();
+        private static readonly Dictionary<(Character t, string a), Acc> Window = new Dictionary<(Character t, string a), Acc>();
         private static (Character t, string a) _key;
         private static Acc _cur;
         private static float _before;

@@ -837,8 +837,8 @@ namespace Pokeheim
 
         private static string MoveTip(Mon m, MoveDef mv)
         {
-            if (mv.IsSpecial) return Special.Tip(mv, extended: true);
-            if (mv.kind == "stance") return Stance.Tip(mv, extended: true);
+            if (mv.IsSpecial) return Special.Tip(mv, withKey: true);
+            if (mv.kind == "stance") return Stance.Tip(mv, withKey: true);
             return Support.Tip(mv, m != null ? Support.Strength(m) : Support.Best, m == null);
         }
 

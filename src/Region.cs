@@ -21,6 +21,6 @@ namespace Pokeheim
         /// <summary>
         /// Each native species is paired with a float weight.
         /// </summary>
-        public List<(SpeciesDef sp, float w)> cohort = new List<(SpeciesDef, float)>();
+        public List<(SpeciesDef def, float weight)> cohort = new List<(SpeciesDef, float)>();
     }
 }
