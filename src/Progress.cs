@@ -182,7 +182,7 @@ namespace Pokeheim
         public const int MaxEvTotal = 510;
         public const float BossSpecialShare = 0.3f;  // boss special ability caps at this fraction of player max HP
         public const float BossMoveShare = 0.4f;     // any other move from a boss caps at this fraction of player max HP
-        public const float BossSlamShare = 1.1f;     // a slam never hits for more than this fraction of player max HP
+        public const float BossSlamShare = 0.95f;    // a slam never hits for more than this fraction of player max HP
 
         /// <summary>
         /// Stat 0 is HP. Integer division truncates at each step, as in the games. Bulbasaur at
