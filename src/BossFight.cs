@@ -111,7 +111,10 @@ internal class BossFight
     /// <summary>Marks a species as spawned; false when it already was.</summary>
     internal bool Call(string species) => _called.Add(species);
 
-    internal bool Standing(PokeCreature m) => m && !_dead.ContainsKey(m) && !m.Character.IsDead();
+    /// <summary>A body whose fall is not counted yet (it may be dying this frame).</summary>
+    internal bool Left(PokeCreature m) => m && !_dead.ContainsKey(m);
+
+    internal bool Standing(PokeCreature m) => Left(m) && !m.Character.IsDead();
 
     /// <summary>The first standing member in group order, awake ones first; null once none stands.</summary>
     public PokeCreature Lead => _members.Where(Standing)

@@ -42,11 +42,11 @@ namespace Pokeheim
                 if (!box) box = Build(gui.transform, name);
                 box.gameObject.SetActive(true);
                 float pct = pc.CatchChance(rune);
-                TextMeshProUGUI txt = box.GetComponentInChildren<TextMeshProUGUI>();
+                TextMeshProUGUI txt = box.GetComponentInChildren<TextMeshProUGUI>(true);
                 txt.text = Regions.Pct(pct) ?? "";
                 // Grey at 0, red under 20%, yellow under 50%, and green from 50% up.
                 txt.color = pct <= 0f ? new Color(0.7f, 0.7f, 0.7f) : pct < 0.2f ? new Color(1f, 0.4f, 0.35f) : pct < 0.5f ? new Color(1f, 0.85f, 0.3f) : new Color(0.45f, 1f, 0.45f);
-                box.GetComponentInChildren<Image>().sprite = icon;
+                box.GetComponentInChildren<Image>(true).sprite = icon;
                 RectTransform nr = name.rectTransform;                         // right of the name
                 ((RectTransform)box).anchoredPosition = nr.anchoredPosition + new Vector2(name.preferredWidth * 0.5f + 6f, 0f);
             }

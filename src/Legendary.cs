@@ -129,7 +129,7 @@ internal static class Legendary
                 || !fight.Call(m.species)) continue;
             coming |= Spawn(def, group, fight.Spot + Vector3.up, fight.Pick, fight.Who);
         }
-        if (fight.Fallen < group.members.Count && (coming || fight.Members.Any(fight.Standing))) return;
+        if (fight.Fallen < group.members.Count && (coming || fight.Members.Any(fight.Left))) return;
         fight.End();
         bool won = fight.Fallen >= group.members.Count;
         Player local = Player.m_localPlayer;

@@ -24,7 +24,6 @@ namespace Pokeheim
         private readonly Slot[] _slots = new Slot[Box.PartySize];
         private readonly List<(Text text, float born)> _floats = new List<(Text, float)>();
         private RectTransform _root;
-        private float _nextRefresh;
 
         private void Awake() => _instance = this;
 
@@ -38,12 +37,8 @@ namespace Pokeheim
                     if (Input.GetKeyDown(Keys[i].Value.MainKey) && Keys[i].Value.Modifiers.All(Input.GetKey)
                         && Box.InSocket(i) is Mon mon)
                         PokeHud.Say(Party.Toggle(mon));
-            // Cheap enough to redraw four times a second, so health and countdowns follow the fight.
-            if (Time.time >= _nextRefresh)
-            {
-                _nextRefresh = Time.time + 0.25f;
-                Refresh();
-            }
+            // Three slots are cheap to redraw every frame, so health and countdowns follow the fight.
+            Refresh();
             Drift();
         }
 

@@ -18,7 +18,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
     }
 
@@ -52,7 +51,7 @@ namespace BepInEx.Bootstrap
             Type type = Assembly.LoadFrom(dllPath).GetTypes().First(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && !t.IsAbstract
                 && t.GetCustomAttribute<BepInPlugin>() != null);
             Paths.PluginPath = Path.GetDirectoryName(dllPath);
-            BaseUnityPlugin.Pending = new PluginInfo { Metadata = type.GetCustomAttribute<BepInPlugin>(), Location = dllPath };
+            BaseUnityPlugin.Pending = new PluginInfo { Location = dllPath };
             try { return (BaseUnityPlugin)new GameObject("BepInEx_Manager").AddComponent(type); }
             finally { BaseUnityPlugin.Pending = null; }
         }

@@ -25,10 +25,9 @@ namespace BepInEx.Configuration
     {
         internal ConfigEntry(T defaultValue, ConfigDescription description)
         {
-            DefaultValue = Value = defaultValue;
+            Value = defaultValue;
             Description = description;
         }
-        public T DefaultValue { get; }
         public ConfigDescription Description { get; }
         public T Value { get; set; }
     }

@@ -13,7 +13,7 @@ public class Character : MonoBehaviour, Hoverable
 
     public string m_name = "";
     public Faction m_faction = Faction.ForestMonsters;
-    public bool m_boss, m_aiSkipTarget, m_hideHud, m_canSwim = true, m_flying, m_tolerateWater = true;
+    public bool m_boss, m_aiSkipTarget, m_hideHud, m_canSwim = true, m_flying;
     public string m_defeatSetGlobalKey = "";
     public float m_health = 10f, m_walkSpeed = 2f, m_runSpeed = 5f, m_swimDepth = 1f, m_staggerDamageFactor;
     public HitData.DamageModifiers m_damageModifiers;
@@ -29,7 +29,7 @@ public class Character : MonoBehaviour, Hoverable
     protected BaseAI m_baseAI;
     protected Vector3 m_moveDir, m_lookDir = Vector3.forward, m_velocity;
     protected bool m_run, m_dead;
-    protected float m_maxHealth = -1f, m_curHealth, m_staggerDamage, m_staggerTimer;
+    protected float m_maxHealth = -1f, m_curHealth, m_staggerDamage, m_staggerTimer, m_fallSpeed;
 
     protected virtual void Awake()
     {
@@ -55,25 +55,37 @@ public class Character : MonoBehaviour, Hoverable
 
     private void FixedUpdate() => CustomFixedUpdate(Time.deltaTime);
 
-    // One physics step: status effects, stagger, walking along the move direction, and the death check.
+    // The lowest a character stands here: the ground, or the swim depth under the water surface.
+    protected float FloorHeight(Vector3 p)
+    {
+        float ground = GroundHeight(p);
+        float water = ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel - m_swimDepth : float.MinValue;
+        return m_canSwim && water > ground ? water : ground;
+    }
+
+    // One physics step: status effects, stagger, walking along the move direction, falling, and the death check.
     public void CustomFixedUpdate(float dt)
     {
         if (m_nview && !m_nview.IsValid()) return;
         m_seman.Update(dt);
         if (m_staggerTimer > 0f) m_staggerTimer -= dt;
         var before = transform.position;
+        var pos = before;
         var dir = m_moveDir;
         dir.y = 0f;
         if (!IsDead() && !IsStaggering() && dir.sqrMagnitude > 0.0001f)
         {
             float speed = m_run ? m_runSpeed : m_walkSpeed;
             m_seman.ApplyStatusEffectSpeedMods(ref speed, dir);
-            var pos = before + dir.normalized * (Mathf.Min(1f, dir.magnitude) * speed * dt);
-            if (!m_flying) pos.y = GroundHeight(pos);
-            transform.position = pos;
+            pos += dir.normalized * (Mathf.Min(1f, dir.magnitude) * speed * dt);
             transform.rotation = Quaternion.LookRotation(dir.normalized);
             m_lookDir = dir.normalized;
         }
+        float floor = FloorHeight(pos);
+        if (!m_flying && (!m_body || m_body.useGravity) && pos.y > floor + 0.01f) { m_fallSpeed += 9.81f * dt; pos.y = Mathf.Max(floor, pos.y - m_fallSpeed * dt); }
+        else if (!m_flying && pos.y < floor) { m_fallSpeed = 0f; pos.y = floor; }
+        else m_fallSpeed = 0f;
+        if (pos != before) transform.position = pos;
         m_velocity = dt > 0f ? (transform.position - before) / dt : Vector3.zero;
         if (!m_dead && GetHealth() <= 0f) OnDeath();
     }
@@ -87,8 +99,8 @@ public class Character : MonoBehaviour, Hoverable
     public void SetTamed(bool tamed) { if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set("tamed", tamed); }
     public bool IsDead() => m_dead || GetHealth() <= 0f;
     public bool IsStaggering() => m_staggerTimer > 0f;
-    public bool IsOnGround() => m_flying ? false : transform.position.y <= GroundHeight(transform.position) + 0.2f;
-    public bool IsSwimming() => false;
+    public bool IsOnGround() => !m_flying && transform.position.y <= GroundHeight(transform.position) + 0.2f;
+    public bool IsSwimming() => m_canSwim && FloorHeight(transform.position) > GroundHeight(transform.position) && transform.position.y <= FloorHeight(transform.position) + 0.2f;
     public bool InInterior() => false;
     public virtual bool IsAttached() => false;
     public virtual bool InAttack() => false;
@@ -163,7 +175,7 @@ public class Character : MonoBehaviour, Hoverable
         }
         ApplyDamage(hit, true, true, significant);
         AddStaggerDamage(damage * hit.m_staggerMultiplier, hit.m_dir);
-        if (hit.m_statusEffectHash != 0) m_seman.AddStatusEffect(hit.m_statusEffectHash, true, hit.m_itemLevel, hit.m_skillLevel);
+        if (hit.m_statusEffectHash != 0) m_seman.AddStatusEffect(hit.m_statusEffectHash, true);
         if (attacker && m_baseAI) m_baseAI.SetAlerted(true);
     }
 
@@ -339,9 +351,10 @@ public class Humanoid : Character
     public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
     {
         var drop = go ? go.GetComponent<ItemDrop>() : null;
+        int stack = drop ? drop.m_itemData.m_stack : 0;
         if (!drop || !m_inventory.AddItem(drop.m_itemData)) return false;
         m_pickupEffects.Create(transform.position, Quaternion.identity);
-        if (this is Player p) p.ShowPickupMessage(drop.m_itemData, drop.m_itemData.m_stack);
+        if (this is Player p) p.ShowPickupMessage(drop.m_itemData, stack);
         var nview = go.GetComponent<ZNetView>();
         if (nview && nview.IsValid() && ZNetScene.instance) ZNetScene.instance.Destroy(go);
         else Destroy(go);
@@ -559,10 +572,7 @@ public class Player : Humanoid
 
     public void Interact(GameObject go, bool hold, bool alt)
     {
-        if (!go || !TakeInput()) return;
-        for (var t = go.transform; t; t = t.parent)
-            foreach (var mb in t.GetComponentsInChildren<MonoBehaviour>(true))
-                if (mb.transform == t && mb is Interactable i) { i.Interact(this, hold, alt); return; }
+        if (go && TakeInput()) go.GetComponentInParent<Interactable>()?.Interact(this, hold, alt);
     }
 
     private void AutoPickup()

@@ -67,10 +67,9 @@ public class HitData
     public DamageTypes m_damage;
     public bool m_dodgeable = true, m_blockable = true, m_ranged;
     public short m_toolTier;
-    public float m_pushForce, m_backstabBonus = 1f, m_staggerMultiplier = 1f, m_healthReturn;
+    public float m_pushForce, m_backstabBonus = 1f, m_staggerMultiplier = 1f;
     public Vector3 m_point, m_dir;
-    public int m_statusEffectHash, m_itemLevel;
-    public float m_skillLevel;
+    public int m_statusEffectHash;
     public HitType m_hitType;
     public Skills.SkillType m_skill;
     public Collider m_hitCollider;
@@ -125,8 +124,6 @@ public class Skills : MonoBehaviour
         m_levels.TryGetValue(skill, out var l);
         m_levels[skill] = Mathf.Min(100f, l + 0.1f * factor);
     }
-
-    public float GetSkillLevel(SkillType skill) => m_levels.TryGetValue(skill, out var l) ? l : 0f;
 }
 
 [Serializable]
@@ -252,7 +249,7 @@ public class Attack
 public class Projectile : MonoBehaviour
 {
     public HitData.DamageTypes m_damage;
-    public float m_aoe, m_attackForce, m_backstabBonus = 1f, m_gravity, m_rayRadius, m_ttl = 4f, m_hitNoise;
+    public float m_aoe, m_attackForce, m_backstabBonus = 1f, m_gravity, m_rayRadius, m_ttl = 4f;
     public bool m_dodgeable, m_blockable, m_canHitWater, m_respawnItemOnHit;
     public string m_statusEffect = "";
     public Skills.SkillType m_skill;
@@ -269,7 +266,6 @@ public class Projectile : MonoBehaviour
     {
         m_owner = owner;
         m_vel = velocity;
-        if (hitNoise >= 0f) m_hitNoise = hitNoise;
         if (hitData != null)
         {
             m_damage = hitData.m_damage;
@@ -291,37 +287,33 @@ public class Projectile : MonoBehaviour
         return c ? c.gameObject : collider.gameObject;
     }
 
-    // Straight flight (with optional gravity): the first character the path passes, else the ground or water.
+    private static int s_rayMask;
+
+    // Straight flight (with optional gravity): the first collider on the path (not its own or its owner's), or water.
     private void FixedUpdate()
     {
         if (m_didHit) return;
         float dt = Time.deltaTime;
         m_ttl -= dt;
         if (m_ttl <= 0f) { Remove(); return; }
+        if (s_rayMask == 0) s_rayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "character", "character_net", "vehicle", "hitbox");
         m_vel += Vector3.down * (m_gravity * dt);
-        Vector3 from = transform.position, to = from + m_vel * dt;
-        foreach (var c in Character.GetAllCharacters())
-        {
-            if (!c || c == m_owner || c.IsDead()) continue;
-            var centre = c.GetCenterPoint();
-            var seg = to - from;
-            float t = seg.sqrMagnitude > 0f ? Mathf.Clamp01(Vector3.Dot(centre - from, seg) / seg.sqrMagnitude) : 0f;
-            var p = from + seg * t;
-            float reach = c.GetRadius() + m_rayRadius;
-            if (Mathf.Abs(p.x - centre.x) > reach || Mathf.Abs(p.z - centre.z) > reach) continue;
-            float half = Mathf.Max(c.GetHeight() * 0.5f, reach);
-            if (Mathf.Abs(p.y - centre.y) > half + m_rayRadius || new Vector2(p.x - centre.x, p.z - centre.z).magnitude > reach) continue;
-            transform.position = p;
-            OnHit(c.GetComponent<Collider>() ?? c.GetComponentInChildren<Collider>(), p, false, -seg.normalized);
-            return;
-        }
-        float ground = Character.GroundHeight(to);
-        float water = ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : -1000f;
+        Vector3 from = transform.position, to = from + m_vel * dt, seg = to - from;
+        if (seg.sqrMagnitude > 0f)
+            foreach (var h in Physics.RaycastAll(from, seg, seg.magnitude, s_rayMask, QueryTriggerInteraction.Ignore).OrderBy(h => h.distance))
+                if (!Own(h.collider)) { transform.position = h.point; OnHit(h.collider, h.point, false, h.normal); return; }
+        // The ray's radius: anything else within it at the step's end counts too.
+        if (m_rayRadius > 0f)
+            foreach (var c in Physics.OverlapSphere(to, m_rayRadius, s_rayMask, QueryTriggerInteraction.Ignore))
+                if (!Own(c)) { transform.position = to; OnHit(c, to, false, -seg.normalized); return; }
         transform.position = to;
         if (m_vel.sqrMagnitude > 0f) transform.rotation = Quaternion.LookRotation(m_vel);
-        if (m_canHitWater && to.y <= water && water > ground) OnHit(null, new Vector3(to.x, water, to.z), true, Vector3.up);
-        else if (to.y <= ground) OnHit(null, new Vector3(to.x, ground, to.z), false, Vector3.up);
+        float water = ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : float.MinValue;
+        if (m_canHitWater && to.y <= water) OnHit(null, new Vector3(to.x, water, to.z), true, Vector3.up);
+        else if (to.y < Character.GroundHeight(to) - 0.5f) OnHit(null, to, false, Vector3.up);
     }
+
+    private bool Own(Collider c) => c.transform.IsChildOf(transform) || m_owner && c.transform.IsChildOf(m_owner.transform);
 
     private void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)
     {
@@ -336,7 +328,8 @@ public class Projectile : MonoBehaviour
         (water ? m_hitWaterEffects : m_hitEffects).Create(hitPoint, Quaternion.LookRotation(normal));
         if (m_spawnOnHit) Instantiate(m_spawnOnHit, hitPoint, Quaternion.LookRotation(normal));
         if (m_randomSpawnOnHit.Count > 0) Instantiate(m_randomSpawnOnHit[UnityEngine.Random.Range(0, m_randomSpawnOnHit.Count)], hitPoint, Quaternion.identity);
-        if (m_respawnItemOnHit && m_spawnItem != null) ItemDrop.DropItem(m_spawnItem, 0, hitPoint + normal * 0.2f, transform.rotation);
+        if (m_respawnItemOnHit && m_spawnItem != null)
+            ItemDrop.DropItem(m_spawnItem, 0, new Vector3(hitPoint.x, Mathf.Max(Character.GroundHeight(hitPoint), water ? hitPoint.y : float.MinValue) + 0.1f, hitPoint.z), transform.rotation);
         Remove();
     }
 

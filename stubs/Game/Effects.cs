@@ -1,4 +1,4 @@
-// Stand-in for the game: effect lists (instantiating effect prefabs), effect areas, sound emitters (volume only),
+// Stand-in for the game: effect lists (instantiating effect prefabs), effect areas, sound emitters (nothing plays),
 // footsteps, timed destruction and the other effect components creature and effect prefabs carry.
 using System;
 using System.Collections.Generic;
@@ -30,8 +30,6 @@ public class EffectList
         }
         return made.ToArray();
     }
-
-    public bool HasEffects() => Array.Exists(m_effectPrefabs, e => e != null && e.m_enabled && e.m_prefab);
 }
 
 public class EffectArea : MonoBehaviour
@@ -87,7 +85,7 @@ public class EffectArea : MonoBehaviour
     }
 }
 
-// Plays nothing: it only sets its source's volume, so the plug-in can find, scale and mute sounds.
+// Only sets its source's volume (nothing plays), so the plug-in can find, scale and mute sounds.
 public class ZSFX : MonoBehaviour
 {
     public AudioClip[] m_audioClips = new AudioClip[0];

@@ -158,7 +158,6 @@ public class Terminal : MonoBehaviour
             commands[Command] = this;
         }
 
-        public List<string> GetTabOptions() => m_tabOptionsFetcher?.Invoke();
         public void RunAction(ConsoleEventArgs args) => m_action(args);
     }
 
@@ -171,11 +170,6 @@ public class Terminal : MonoBehaviour
         {
             m_cheat = !m_cheat;
             args.Context.AddString("Dev commands: " + m_cheat);
-        });
-        new ConsoleCommand("help", "list the commands", args =>
-        {
-            foreach (var c in commands.Values.Where(c => !c.IsSecret && (!c.IsCheat || m_cheat)).OrderBy(c => c.Command))
-                args.Context.AddString(c.Command + " - " + c.Description);
         });
     }
 
@@ -376,8 +370,6 @@ public class GuiBar : MonoBehaviour
     public float m_value = 1f;
     public float m_maxValue = 1f;
     public void SetValue(float value) => m_value = Mathf.Clamp(value, 0f, m_maxValue);
-    public void SetMaxValue(float value) => m_maxValue = value;
-    public float GetValue() => m_value;
 }
 
 public class EnemyHud : MonoBehaviour
@@ -495,7 +487,7 @@ public class UITooltip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandle
 }
 
 public enum WorldModifiers { Default, Combat, DeathPenalty, Resources, Raids, Portals }
-public enum WorldModifierOption { Default, None, Less, More, Hard, Hardcore, Easy, VeryEasy, VeryHard, Casual, Most, MuchMore, Muchless }
+public enum WorldModifierOption { Default, None, Less, More, Easy, Hard }
 
 public static class WorldModifiersExtensions
 {

@@ -74,6 +74,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     {
         s_instances.Add(this);
         m_spawnTime = Time.time;
+        m_itemData.m_customData = new Dictionary<string, string>(m_itemData.m_customData);
         var prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
         if (prefab) m_itemData.m_dropPrefab = prefab;
     }

@@ -40,7 +40,6 @@ public class ZDO
 
     public bool IsValid() => ZDOMan.instance != null && ZDOMan.instance.GetZDO(m_uid) == this;
     public bool IsOwner() => m_owner == ZNet.LocalPeerID;
-    public long GetOwner() => m_owner;
     public void SetOwner(long uid) { m_owner = uid; DataRevision++; }
     public int GetPrefab() => m_prefab;
     public void SetPrefab(int prefab) { m_prefab = prefab; DataRevision++; }
@@ -60,7 +59,6 @@ public class ZDO
     public void Set(string name, string value) => Put(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Put(name.GetStableHashCode(), value);
     public void Set(string name, Quaternion value) => Put(name.GetStableHashCode(), value);
-    public void Set(string name, byte[] value) => Put(name.GetStableHashCode(), value);
     public void Set(int hash, int value) => Put(hash, value);
     public void Set(int hash, float value) => Put(hash, value);
     public void Set(int hash, long value) => Put(hash, value);
@@ -68,7 +66,6 @@ public class ZDO
     public void Set(int hash, string value) => Put(hash, value);
     public void Set(int hash, Vector3 value) => Put(hash, value);
     public void Set(int hash, Quaternion value) => Put(hash, value);
-    public void Set(int hash, byte[] value) => Put(hash, value);
     public int GetInt(string name, int defaultValue = 0) => Get(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => Get(name.GetStableHashCode(), defaultValue);
@@ -91,8 +88,6 @@ public class ZDO
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
     public Quaternion GetQuaternion(string name, Quaternion defaultValue) => Get(name.GetStableHashCode(), defaultValue);
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(hash, defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => Get(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
 }
 
 public static class ZDOVars
@@ -143,9 +138,7 @@ public class ZNet : MonoBehaviour
     public static ZNet instance;
     private void Awake() { instance = this; }
     public bool IsServer() => true;
-    public static bool IsSinglePlayer => true;
-    public long GetUID() => LocalPeerID;
-    public double GetTimeSeconds() => Time.timeAsDouble;
+    public double GetTimeSeconds() => Time.time;
 }
 
 public class ZNetView : MonoBehaviour
@@ -188,7 +181,6 @@ public class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     // Every target is this process: the handler runs at once with the local peer as sender.
     public void InvokeRPC(long targetID, string method, params object[] parameters)
@@ -248,37 +240,22 @@ public class ZPackage
 
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
     public string GetBase64() => Convert.ToBase64String(GetArray());
-    public int Size() => (int)m_stream.Length;
-    public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int pos) => m_stream.Position = pos;
 
     public void Write(int v) => m_writer.Write(v);
-    public void Write(uint v) => m_writer.Write(v);
     public void Write(long v) => m_writer.Write(v);
     public void Write(float v) => m_writer.Write(v);
-    public void Write(double v) => m_writer.Write(v);
     public void Write(bool v) => m_writer.Write(v);
     public void Write(string v) => m_writer.Write(v ?? "");
-    public void Write(byte[] v) { m_writer.Write(v.Length); m_writer.Write(v); }
-    public void Write(ZPackage p) => Write(p.GetArray());
     public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
     public void Write(Quaternion v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); m_writer.Write(v.w); }
-    public void Write(Vector2i v) { m_writer.Write(v.x); m_writer.Write(v.y); }
-    public void Write(ZDOID v) { m_writer.Write(v.UserID); m_writer.Write(v.ID); }
 
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public double ReadDouble() => m_reader.ReadDouble();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
     public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
     public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-    public Vector2i ReadVector2i() => new Vector2i(ReadInt(), ReadInt());
-    public ZDOID ReadZDOID() => new ZDOID(ReadLong(), ReadUInt());
 }
 
 public class ZSyncTransform : MonoBehaviour { }
@@ -290,9 +267,6 @@ public class ZSyncAnimation : MonoBehaviour
     private void Awake() => m_animator = GetComponentInChildren<Animator>();
     private void FixedUpdate() => CustomFixedUpdate(Time.fixedDeltaTime);
     public void CustomFixedUpdate(float fixedDeltaTime) { }
-    public void SetFloat(int hash, float value) { if (m_animator) m_animator.SetFloat(hash, value); }
-    public void SetBool(int hash, bool value) { if (m_animator) m_animator.SetBool(hash, value); }
-    public void SetTrigger(string name) { }
 }
 
 public class ZNetScene : MonoBehaviour
@@ -318,7 +292,6 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var go) ? go : null;
-    public bool IsPrefabZDOValid(ZDO zdo) => GetPrefab(zdo.GetPrefab());
 
     internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
 
@@ -374,7 +347,8 @@ public class ZNetScene : MonoBehaviour
         foreach (var kv in gone)
         {
             m_instances.Remove(kv.Key);
-            if (!kv.Value) continue;
+            // A view destroyed on its own leaves its ZDO; a persistent one is built again, like a reloaded zone.
+            if (!kv.Value) { if (!kv.Key.Persistent) ZDOMan.instance.DestroyZDO(kv.Key); continue; }
             kv.Value.ResetZDO();
             Object.Destroy(kv.Value.gameObject);
         }

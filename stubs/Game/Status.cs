@@ -67,7 +67,6 @@ public class SEMan
         foreach (var se in m_statusEffects) se.ModifySpeed(baseSpeed, ref speed, m_character, dir);
     }
     public void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { foreach (var se in m_statusEffects) se.ModifyAttack(skill, ref hitData); }
-    public void ModifyHealthRegen(ref float regen) { foreach (var se in m_statusEffects) se.ModifyHealthRegen(ref regen); }
     public void ModifyStaminaRegen(ref float regen) { foreach (var se in m_statusEffects) se.ModifyStaminaRegen(ref regen); }
     public void ModifyEitrRegen(ref float regen) { foreach (var se in m_statusEffects) se.ModifyEitrRegen(ref regen); }
     public void ModifyAttackStaminaUsage(float baseUse, ref float use) { foreach (var se in m_statusEffects) se.ModifyAttackStaminaUsage(baseUse, ref use); }
@@ -114,7 +113,6 @@ public class StatusEffect : ScriptableObject
 
     public virtual void ModifyAttack(Skills.SkillType skill, ref HitData hit) { }
     public virtual void ModifyDamageMods(ref HitData.DamageModifiers modifiers) { }
-    public virtual void ModifyHealthRegen(ref float regenMultiplier) { }
     public virtual void ModifyStaminaRegen(ref float staminaRegen) { }
     public virtual void ModifyEitrRegen(ref float eitrRegen) { }
     public virtual void ModifyStealth(float baseStealth, ref float stealth) { }
@@ -141,7 +139,6 @@ public class SE_Stats : StatusEffect
             hit.m_damage.Modify(m_damageModifier);
     }
     public override void ModifyDamageMods(ref HitData.DamageModifiers modifiers) => modifiers.Apply(m_mods);
-    public override void ModifyHealthRegen(ref float regenMultiplier) => regenMultiplier *= m_healthRegenMultiplier;
     public override void ModifyStaminaRegen(ref float staminaRegen) => staminaRegen *= m_staminaRegenMultiplier;
     public override void ModifyEitrRegen(ref float eitrRegen) => eitrRegen *= m_eitrRegenMultiplier;
     public override void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) => speed += baseSpeed * m_speedModifier;

@@ -80,9 +80,9 @@ internal static class VanillaPrefabs
     private static GameObject Get(string name) => s_built.TryGetValue(name, out var go) ? go : null;
 
     // A prefab root under the inactive holder (so nothing on it wakes), optionally networked; registered later by kind.
-    private static GameObject New(string name, bool net, bool named = true)
+    private static GameObject New(string name, bool net, bool named = true, string layer = "Default")
     {
-        var go = new GameObject(name);
+        var go = new GameObject(name) { layer = LayerMask.NameToLayer(layer) };
         go.transform.SetParent(s_root, false);
         if (net) go.AddComponent<ZNetView>();
         if (named) s_built[name] = go;
@@ -129,7 +129,7 @@ internal static class VanillaPrefabs
         if (kind != "vfx")
         {
             go.AddComponent<AudioSource>();
-            go.AddComponent<ZSFX>().m_audioClips = new[] { AudioClip.Create(string.IsNullOrEmpty(clip) ? name : clip, 4410, 1, 44100, false) };
+            go.AddComponent<ZSFX>().m_audioClips = new[] { AudioClip.Create(string.IsNullOrEmpty(clip) ? name : clip, 4410, 1, 44100, false, null) };
         }
         go.AddComponent<TimedDestruction>().m_timeout = 2f;
         Register(go);
@@ -166,14 +166,14 @@ internal static class VanillaPrefabs
     // An item on the ground: a body, a mesh under "attach", and its shared data; n is the stack, damage or food value.
     private static void Item(string name, string kind, float n, string projectile)
     {
-        var go = New(name, true);
+        var go = New(name, true, true, "item");
         go.AddComponent<Rigidbody>();
         go.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
         Mesh(Child(go, "attach"), new Vector3(0.3f, 0.3f, 0.3f));
         var drop = go.AddComponent<ItemDrop>();
         var item = drop.m_itemData;
         var s = item.m_shared;
-        var icon = new Texture2D(4, 4) { name = name };
+        var icon = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name };
         s.m_name = name;
         s.m_description = name;
         s.m_icons = new[] { Sprite.Create(icon, new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f)) };
@@ -202,8 +202,8 @@ internal static class VanillaPrefabs
     // with an animator and a skinned mesh. Bosses set their defeat key; the player prefab is a Player.
     private static void Creature(string name, string kind, float health, string extra)
     {
-        var go = New(name, true);
-        float height = Mathf.Clamp(Mathf.Log10(health + 10f), 1f, 4f) * (kind == "boss" ? 2f : 1f) * 0.8f;
+        var go = New(name, true, true, "character");
+        float height = Mathf.Clamp(MathF.Log10(health + 10f), 1f, 4f) * (kind == "boss" ? 2f : 1f) * 0.8f;
         var capsule = go.AddComponent<CapsuleCollider>();
         capsule.height = height;
         capsule.radius = height * 0.3f;
@@ -218,7 +218,7 @@ internal static class VanillaPrefabs
         Mesh(Child(visual, "body"), new Vector3(capsule.radius * 2f, height, capsule.radius * 2f), true);
         var hit = New("sfx_" + name + "_hit", false);
         hit.AddComponent<AudioSource>();
-        hit.AddComponent<ZSFX>().m_audioClips = new[] { AudioClip.Create(name + "_hit", 4410, 1, 44100, false) };
+        hit.AddComponent<ZSFX>().m_audioClips = new[] { AudioClip.Create(name + "_hit", 4410, 1, 44100, false, null) };
         hit.AddComponent<TimedDestruction>().m_timeout = 2f;
         Register(hit);
         var ragdoll = New(name + "_ragdoll", false);
@@ -270,7 +270,7 @@ internal static class VanillaPrefabs
     // Build pieces, crafting stations, breakable walls, a rock and a buried chest.
     private static void Piece(string name, string kind, string loot)
     {
-        var go = New(name, true);
+        var go = New(name, true, true, kind == "rock" ? "static_solid" : "piece");
         go.AddComponent<BoxCollider>().size = Vector3.one * 2f;
         Mesh(Child(go, "model"), Vector3.one * 2f);
         switch (kind)

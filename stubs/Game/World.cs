@@ -73,9 +73,9 @@ public class WorldGenerator
     // Outer edge of each ring, from the centre out; past the last ring lie the far north and far south.
     private static readonly (float r, Heightmap.Biome b)[] Rings =
     {
-        (1000f, Heightmap.Biome.Meadows), (2000f, Heightmap.Biome.BlackForest), (3000f, Heightmap.Biome.Swamp),
-        (4000f, Heightmap.Biome.Mountain), (5000f, Heightmap.Biome.Plains), (5500f, Heightmap.Biome.Ocean),
-        (7000f, Heightmap.Biome.Mistlands),
+        (1500f, Heightmap.Biome.Meadows), (2500f, Heightmap.Biome.BlackForest), (3500f, Heightmap.Biome.Swamp),
+        (4500f, Heightmap.Biome.Mountain), (5500f, Heightmap.Biome.Plains), (6000f, Heightmap.Biome.Ocean),
+        (7500f, Heightmap.Biome.Mistlands),
     };
     public const float WorldRadius = 10000f;
     // Land lies a little above the water, the sea a little below it.
@@ -111,10 +111,7 @@ public class WorldGenerator
 
 public enum GlobalKeys
 {
-    PlayerDamage, EnemyDamage, WorldLevel, EventRate, ResourceRate, StaminaRate, MoveStaminaRate, StaminaRegenRate,
-    SkillGainRate, SkillReductionRate, EnemySpeedSize, EnemyLevelUpRate, PlayerEvents, Fire, DeathKeepEquip,
-    DeathDeleteItems, DeathDeleteUnequipped, DeathSkillsReset, NoBuildCost, NoCraftCost, NoPortals, NoBossPortals,
-    TeleportAll, Preset, NonServerOption,
+    PlayerDamage, EnemyDamage, WorldLevel, ResourceRate, DeathKeepEquip, DeathDeleteItems, NoBuildCost, NoCraftCost,
 }
 
 public class Location : MonoBehaviour
@@ -189,7 +186,6 @@ public class ZoneSystem : MonoBehaviour
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = GetSolidHeight(p); return true; }
 
     public bool ZoneHasLocation(Vector2s zone) => m_locationInstances.ContainsKey(zone);
-    public bool IsZoneGenerated(Vector2s zone) => m_generatedZones.Contains(zone);
 
     public bool FindClosestLocation(string name, Vector3 point, out LocationInstance closest)
     {
@@ -296,7 +292,6 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(GlobalKeys key, out string value) => GetGlobalKey(key.ToString(), out value);
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.Split(' ')[0].ToLowerInvariant());
     public void RemoveGlobalKey(GlobalKeys key) => RemoveGlobalKey(key.ToString());
-    public List<string> GetGlobalKeys() => m_globalKeys.Select(kv => kv.Value == "" ? kv.Key : kv.Key + " " + kv.Value).ToList();
     // The world's rates are Game's statics at their defaults; no key changes them here.
     public void UpdateWorldRates() { }
 }
@@ -304,14 +299,12 @@ public class ZoneSystem : MonoBehaviour
 public class EnvSetup
 {
     public string m_name = "";
-    public bool m_isWet, m_isFreezing, m_isCold;
 }
 
 public class EnvEntry
 {
     public string m_environment = "";
     public EnvSetup m_env;
-    public float m_weight = 1f;
 }
 
 public class BiomeEnvSetup
@@ -351,7 +344,7 @@ public class EnvMan : MonoBehaviour
     {
         instance = this;
         foreach (var name in Table.SelectMany(t => t.envs).Concat(Bosses).Distinct())
-            m_environments.Add(new EnvSetup { m_name = name, m_isWet = name.Contains("Rain") || name.Contains("Storm") || name.Contains("thunder") });
+            m_environments.Add(new EnvSetup { m_name = name });
         foreach (var (b, envs) in Table)
             m_biomes.Add(new BiomeEnvSetup { m_name = b.ToString(), m_biome = b,
                 m_environments = envs.Select(e => new EnvEntry { m_environment = e, m_env = GetEnv(e) }).ToList() });
@@ -390,12 +383,9 @@ public class SpawnSystem : MonoBehaviour
     [Serializable]
     public class SpawnData
     {
-        public string m_name = "";
         public bool m_enabled = true;
         public GameObject m_prefab;
         public Heightmap.Biome m_biome;
-        public int m_maxSpawned = 1;
-        public float m_spawnInterval = 4f, m_spawnChance = 100f;
     }
 
     public List<SpawnSystemList> m_spawnLists = new();

@@ -10,12 +10,12 @@ namespace Jotunn.Entities
     {
         public GameObject ItemPrefab { get; }
         public ItemDrop ItemDrop { get; }
-        public ItemConfig Config { get; }
         public Recipe Recipe { get; private set; }
+        private readonly ItemConfig _config;
 
         public CustomItem(string name, string basePrefabName, ItemConfig itemConfig)
         {
-            Config = itemConfig;
+            _config = itemConfig;
             GameObject basePrefab = PrefabManager.Instance.GetPrefab(basePrefabName);
             if (!basePrefab)
             {
@@ -33,15 +33,15 @@ namespace Jotunn.Entities
         // Built when the item goes into ObjectDB, so ingredients added after this item resolve too.
         internal Recipe MakeRecipe()
         {
-            if (string.IsNullOrEmpty(Config.CraftingStation)) return null;
+            if (string.IsNullOrEmpty(_config.CraftingStation)) return null;
             Recipe = ScriptableObject.CreateInstance<Recipe>();
             Recipe.name = "Recipe_" + ItemPrefab.name;
             Recipe.m_item = ItemDrop;
-            Recipe.m_amount = Config.Amount;
-            Recipe.m_enabled = Config.Enabled;
-            Recipe.m_craftingStation = PrefabManager.Instance.GetPrefab(Config.CraftingStation)?.GetComponent<CraftingStation>();
-            if (!Recipe.m_craftingStation) Logger.LogWarning($"{Recipe.name}: no crafting station '{Config.CraftingStation}'");
-            Recipe.m_resources = Config.Requirements.Select(q => new Piece.Requirement
+            Recipe.m_amount = _config.Amount;
+            Recipe.m_enabled = _config.Enabled;
+            Recipe.m_craftingStation = PrefabManager.Instance.GetPrefab(_config.CraftingStation)?.GetComponent<CraftingStation>();
+            if (!Recipe.m_craftingStation) Logger.LogWarning($"{Recipe.name}: no crafting station '{_config.CraftingStation}'");
+            Recipe.m_resources = _config.Requirements.Select(q => new Piece.Requirement
             {
                 m_resItem = PrefabManager.Instance.GetPrefab(q.Item)?.GetComponent<ItemDrop>(),
                 m_amount = q.Amount, m_amountPerLevel = q.AmountPerLevel, m_recover = q.Recover,
@@ -75,12 +75,10 @@ namespace Jotunn.Entities
 
     public class CustomLocation
     {
-        public GameObject Prefab { get; }
         public ZoneSystem.ZoneLocation ZoneLocation { get; }
 
         public CustomLocation(GameObject exteriorPrefab, bool fixReference, LocationConfig locationConfig)
         {
-            Prefab = exteriorPrefab;
             LocationConfig c = locationConfig;
             ZoneLocation = new ZoneSystem.ZoneLocation
             {

@@ -24,9 +24,9 @@ namespace Jotunn.Utils
     public enum VersionStrictness { Minor }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public class NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) : Attribute
+    public class NetworkCompatibilityAttribute : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; } = enforceModOnClients;
-        public VersionStrictness EnforceSameVersion { get; } = enforceSameVersion;
+        // One process is server and client, so there is nothing to enforce.
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) { }
     }
 }

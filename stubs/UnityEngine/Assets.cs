@@ -8,14 +8,6 @@ using UnityEngine.Playables;
 
 namespace UnityEngine
 {
-    public class TextAsset : Object
-    {
-        public TextAsset() { }
-        public TextAsset(string text) { this.text = text; }
-        public string text { get; } = "";
-        public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(text);
-    }
-
     public class AssetBundle : Object
     {
         private static readonly Dictionary<string, AssetBundle> Loaded = new(StringComparer.OrdinalIgnoreCase);
@@ -37,16 +29,8 @@ namespace UnityEngine
             var lines = File.ReadAllLines(full).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")).ToArray();
             return Loaded[full] = new AssetBundle { _file = full, _paths = lines, name = Path.GetFileName(full) };
         }
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => Loaded.Values.Where(b => b).ToList();
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            Loaded.Remove(_file);
-            if (unloadAllLoadedObjects) foreach (var o in _assets.Values.SelectMany(a => a)) DestroyImmediate(o);
-            DestroyImmediate(this);
-        }
 
         public string[] GetAllAssetNames() => _paths.Select(p => p.ToLowerInvariant()).ToArray();
-        public bool isStreamedSceneAssetBundle => false;
         // A full path, a file name, or a file name without its extension, in any case.
         private string Resolve(string name)
         {
@@ -85,8 +69,6 @@ namespace UnityEngine
                 case ".ogg": case ".wav": case ".mp3":
                     a = new Object[] { AudioClip.Create(n, 44100, 1, 44100, false) };
                     break;
-                case ".controller": a = new Object[] { new RuntimeAnimatorController { name = n } }; break;
-                case ".txt": case ".json": case ".bytes": a = new Object[] { new TextAsset("") { name = n } }; break;
                 default: a = new Object[0]; break;
             }
             return _assets[path] = a;
@@ -95,40 +77,27 @@ namespace UnityEngine
         public T LoadAsset<T>(string name) where T : Object => Load(Resolve(name)).OfType<T>().FirstOrDefault();
         public Object LoadAsset(string name, Type type) => Load(Resolve(name)).FirstOrDefault(type.IsInstanceOfType);
         public Object[] LoadAssetWithSubAssets(string name) => Load(Resolve(name)).ToArray();
-        public T[] LoadAssetWithSubAssets<T>(string name) where T : Object => Load(Resolve(name)).OfType<T>().ToArray();
-        public Object[] LoadAllAssets() => _paths.Select(p => Load(p).FirstOrDefault()).Where(o => o).ToArray();
         public T[] LoadAllAssets<T>() where T : Object => _paths.SelectMany(Load).OfType<T>().ToArray();
-        public Object[] LoadAllAssets(Type type) => _paths.SelectMany(Load).Where(type.IsInstanceOfType).ToArray();
     }
 
     public static class Resources
     {
         private static readonly Dictionary<string, Object> Builtin = new();
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Scene.Find<T>(true);
-        public static Object[] FindObjectsOfTypeAll(Type type) => Scene.Find<Object>(true).Where(type.IsInstanceOfType).ToArray();
         public static T GetBuiltinResource<T>(string path) where T : Object
         {
             if (!Builtin.TryGetValue(path, out var o))
                 o = Builtin[path] = typeof(T) == typeof(Font) ? new Font(Path.GetFileNameWithoutExtension(path)) : typeof(T) == typeof(Mesh) ? new Mesh { name = path } : null;
             return o as T;
         }
-        public static T Load<T>(string path) where T : Object => null;
-        public static Object Load(string path) => null;
-        public static AsyncOperation UnloadUnusedAssets() => new();
     }
 
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone => true;
-        public float progress => 1f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-        public event Action<AsyncOperation> completed;
     }
 
     public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23, AUDIOQUEUE = 24 }
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
 
     public class AudioClip : Object
     {
@@ -139,9 +108,6 @@ namespace UnityEngine
         public int channels { get; private set; } = 1;
         public int frequency { get; private set; } = 44100;
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => Create(name, lengthSamples, channels, frequency, stream, null, null);
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback) => Create(name, lengthSamples, channels, frequency, stream, pcmreadercallback, null);
         // The reader fills the samples at once, as for a clip that is not streamed.
@@ -152,50 +118,18 @@ namespace UnityEngine
             pcmreadercallback?.Invoke(c._data);
             return c;
         }
-        public bool GetData(float[] data, int offsetSamples) { Array.Copy(_data, Math.Min(offsetSamples, _data.Length), data, 0, Math.Min(data.Length, Math.Max(0, _data.Length - offsetSamples))); return true; }
-        public bool SetData(float[] data, int offsetSamples) { Array.Copy(data, 0, _data, offsetSamples, Math.Min(data.Length, Math.Max(0, _data.Length - offsetSamples))); return true; }
     }
 
     public class AudioSource : Behaviour
     {
         private bool _playing;
         public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
-        public bool loop { get; set; }
-        public bool mute { get; set; }
-        public bool playOnAwake { get; set; } = true;
-        public float spatialBlend { get; set; }
-        public float minDistance { get; set; } = 1f;
-        public float maxDistance { get; set; } = 500f;
-        public float dopplerLevel { get; set; } = 1f;
-        public float spread { get; set; }
-        public int priority { get; set; } = 128;
-        public float time { get; set; }
-        public AudioRolloffMode rolloffMode { get; set; }
-        public bool isPlaying => _playing && clip;
+        public float volume { get; set; } = 1f;        public bool isPlaying => _playing && clip;
         public void Play() => _playing = true;
-        public void Play(ulong delay) => _playing = true;
-        public void PlayDelayed(float delay) => _playing = true;
-        public void PlayOneShot(AudioClip clip) { }
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
         public void Stop() => _playing = false;
-        public void Pause() => _playing = false;
-        public void UnPause() => _playing = true;
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f) { }
     }
 
-    public class AudioListener : Behaviour
-    {
-        public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
-    }
-
-    public class Avatar : Object
-    {
-        public bool isValid => true;
-        public bool isHuman { get; set; }
-    }
+    public class Avatar : Object { }
 
     public class AnimationEvent
     {
@@ -205,23 +139,15 @@ namespace UnityEngine
         public Object objectReferenceParameter;
     }
 
-    public class Motion : Object { }
-    public class AnimationClip : Motion
+    public class AnimationClip : Object
     {
         private AnimationEvent[] _events = new AnimationEvent[0];
         public float length { get; set; }
-        public float frameRate { get; set; } = 60f;
         public bool isLooping { get; set; }
-        public bool legacy { get; set; }
-        public bool empty => true;
-        public WrapMode wrapMode { get; set; }
-        public Bounds localBounds { get; set; }
         // Like Unity: the events are copies each way.
         public AnimationEvent[] events { get => _events.Select(Copy).ToArray(); set => _events = (value ?? new AnimationEvent[0]).Select(Copy).ToArray(); }
         private static AnimationEvent Copy(AnimationEvent e) => new()
         { functionName = e.functionName, stringParameter = e.stringParameter, time = e.time, floatParameter = e.floatParameter, intParameter = e.intParameter, objectReferenceParameter = e.objectReferenceParameter };
-        public void AddEvent(AnimationEvent evt) => _events = _events.Append(Copy(evt)).ToArray();
-        public void SampleAnimation(GameObject go, float time) { }
     }
 
     public class RuntimeAnimatorController : Object
@@ -239,53 +165,20 @@ namespace UnityEngine
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         private AnimationClip[] Originals => runtimeAnimatorController ? runtimeAnimatorController.animationClips : new AnimationClip[0];
         public override AnimationClip[] animationClips { get => Originals.Select(c => _over.TryGetValue(c, out var o) && o ? o : c).ToArray(); set { } }
-        public int overridesCount => Originals.Length;
-        public AnimationClip this[AnimationClip clip] { get => _over.TryGetValue(clip, out var o) ? o : null; set => _over[clip] = value; }
-        public AnimationClip this[string name]
-        {
-            get { var c = Originals.FirstOrDefault(x => x.name == name); return c ? this[c] : null; }
-            set { var c = Originals.FirstOrDefault(x => x.name == name); if (c) _over[c] = value; }
-        }
         public void GetOverrides(List<KeyValuePair<AnimationClip, AnimationClip>> overrides)
         {
             overrides.Clear();
-            foreach (var c in Originals) overrides.Add(new KeyValuePair<AnimationClip, AnimationClip>(c, this[c]));
+            foreach (var c in Originals) overrides.Add(new KeyValuePair<AnimationClip, AnimationClip>(c, (_over.TryGetValue(c, out var o) ? o : null)));
         }
         public void ApplyOverrides(IList<KeyValuePair<AnimationClip, AnimationClip>> overrides) { foreach (var kv in overrides) if (kv.Key) _over[kv.Key] = kv.Value; }
-    }
-
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
-    public struct AnimatorStateInfo
-    {
-        internal int _hash; internal float _time, _length;
-        public int fullPathHash => _hash;
-        public int shortNameHash => _hash;
-        public int tagHash => 0;
-        public float normalizedTime => _time;
-        public float length => _length;
-        public float speed => 1f;
-        public bool loop => false;
-        public bool IsName(string name) => Animator.StringToHash(name) == _hash;
-        public bool IsTag(string tag) => false;
     }
 
     public class Animator : Behaviour
     {
         private readonly Dictionary<int, object> _params = new();
-        private int _state;
         public Avatar avatar { get; set; }
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public float speed { get; set; } = 1f;
-        public bool applyRootMotion { get; set; }
-        public bool fireEvents { get; set; } = true;
-        public bool logWarnings { get; set; } = true;
-        public bool keepAnimatorStateOnDisable { get; set; }
-        public AnimatorCullingMode cullingMode { get; set; }
-        public AnimatorUpdateMode updateMode { get; set; }
-        public bool isHuman => avatar && avatar.isHuman;
-        public bool isInitialized => true;
-        public int layerCount => 1;
         public static int StringToHash(string name) { unchecked { int h = 23; foreach (char c in name ?? "") h = h * 31 + c; return h; } }
         private T Get<T>(int id, T def) => _params.TryGetValue(id, out var v) && v is T t ? t : def;
         public void SetBool(string name, bool value) => _params[StringToHash(name)] = value;
@@ -294,35 +187,9 @@ namespace UnityEngine
         public bool GetBool(int id) => Get(id, false);
         public void SetFloat(string name, float value) => _params[StringToHash(name)] = value;
         public void SetFloat(int id, float value) => _params[id] = value;
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(name, value);
-        public void SetFloat(int id, float value, float dampTime, float deltaTime) => SetFloat(id, value);
         public float GetFloat(string name) => Get(StringToHash(name), 0f);
         public float GetFloat(int id) => Get(id, 0f);
-        public void SetInteger(string name, int value) => _params[StringToHash(name)] = value;
-        public void SetInteger(int id, int value) => _params[id] = value;
-        public int GetInteger(string name) => Get(StringToHash(name), 0);
-        public int GetInteger(int id) => Get(id, 0);
-        public void SetTrigger(string name) => _params[StringToHash(name)] = true;
-        public void SetTrigger(int id) => _params[id] = true;
-        public void ResetTrigger(string name) => _params.Remove(StringToHash(name));
-        public void ResetTrigger(int id) => _params.Remove(id);
-        public void Play(string stateName, int layer = -1, float normalizedTime = 0f) => _state = StringToHash(stateName);
-        public void Play(int stateNameHash, int layer = -1, float normalizedTime = 0f) => _state = stateNameHash;
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0f) => Play(stateName);
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0f) => Play(stateHashName);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) => Play(stateName);
-        public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) => Play(stateHashName);
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new() { _hash = _state };
-        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
-        public bool IsInTransition(int layerIndex) => false;
-        public float GetLayerWeight(int layerIndex) => layerIndex == 0 ? 1f : 0f;
-        public void SetLayerWeight(int layerIndex, float weight) { }
-        public int GetLayerIndex(string layerName) => -1;
-        public void Rebind() { }
-        public void Update(float deltaTime) { }
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
     }
-    public enum HumanBodyBones { Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head, LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand }
 }
 
 namespace UnityEngine.Playables
@@ -332,23 +199,16 @@ namespace UnityEngine.Playables
     public struct Playable
     {
         internal GraphState _g;
-        public static Playable Null => default;
         public bool IsValid() => _g != null && _g.Valid;
         public void SetSpeed(double value) { if (_g != null) _g.Speed = value; }
-        public double GetSpeed() => _g?.Speed ?? 0d;
     }
 
     public struct PlayableGraph
     {
         internal GraphState _g;
         public static PlayableGraph Create() => new() { _g = new GraphState() };
-        public static PlayableGraph Create(string name) => Create();
         public bool IsValid() => _g != null && _g.Valid;
         public void Destroy() { if (_g != null) _g.Valid = false; }
-        public void Play() { }
-        public void Stop() { }
-        public bool IsPlaying() => IsValid();
-        public int GetRootPlayableCount() => IsValid() ? 1 : 0;
         public Playable GetRootPlayable(int index) => new() { _g = _g };
     }
 
@@ -367,54 +227,30 @@ namespace UnityEngine.Networking
 {
     public class DownloadHandler : IDisposable
     {
-        internal byte[] _data;
-        public byte[] data => _data;
-        public string text => _data == null ? null : System.Text.Encoding.UTF8.GetString(_data);
-        public bool isDone => true;
-        public void Dispose() { }
-    }
-    public class DownloadHandlerBuffer : DownloadHandler
-    {
-        public static string GetContent(UnityWebRequest www) => www.downloadHandler?.text;
+        internal byte[] _data;        public void Dispose() { }
     }
     public class DownloadHandlerAudioClip : DownloadHandler
     {
         private readonly string _uri;
         private AudioClip _clip;
         public DownloadHandlerAudioClip(string url, AudioType audioType) { _uri = url; }
-        public DownloadHandlerAudioClip(Uri uri, AudioType audioType) { _uri = uri.AbsoluteUri; }
-        public bool streamAudio { get; set; }
-        public bool compressed { get; set; }
         // A blank clip named after the file.
         public AudioClip audioClip => _data == null ? null : _clip ??= AudioClip.Create(Path.GetFileNameWithoutExtension(new Uri(_uri).LocalPath), 44100, 1, 44100, false);
         public static AudioClip GetContent(UnityWebRequest www) => (www.downloadHandler as DownloadHandlerAudioClip)?.audioClip;
     }
 
-    public class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        public UnityWebRequest webRequest { get; internal set; }
-    }
+    public class UnityWebRequestAsyncOperation : AsyncOperation { }
 
     // Only file URLs are served: the request completes as soon as it is sent.
     public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
-        public const string kHttpVerbGET = "GET";
         public string url { get; set; }
-        public string method { get; set; } = kHttpVerbGET;
         public Result result { get; private set; }
         public string error { get; private set; }
         public bool isDone { get; private set; }
-        public long responseCode { get; private set; }
-        public float downloadProgress => isDone ? 1f : 0f;
-        public int timeout { get; set; }
         public DownloadHandler downloadHandler { get; set; }
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public UnityWebRequest() { }
         public UnityWebRequest(string url) { this.url = url; }
-        public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
-        public static UnityWebRequest Get(string uri) => new(uri) { downloadHandler = new DownloadHandlerBuffer() };
-        public void SetRequestHeader(string name, string value) { }
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             isDone = true;
@@ -422,13 +258,12 @@ namespace UnityEngine.Networking
             try { var u = new Uri(url); if (u.IsFile) path = u.LocalPath; } catch (UriFormatException) { path = url; }
             if (path != null && File.Exists(path))
             {
-                result = Result.Success; responseCode = 200;
+                result = Result.Success;
                 if (downloadHandler != null) downloadHandler._data = File.ReadAllBytes(path);
             }
             else { result = Result.ConnectionError; error = "Cannot connect to destination host"; }
-            return new UnityWebRequestAsyncOperation { webRequest = this };
+            return new UnityWebRequestAsyncOperation();
         }
-        public void Abort() { }
         public void Dispose() { }
     }
 

@@ -10,16 +10,9 @@ namespace UnityEngine
 {
     public enum FindObjectsInactive { Exclude, Include }
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum Space { World, Self }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
     [AttributeUsage(AttributeTargets.Field)] public class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
-    [AttributeUsage(AttributeTargets.Field)] public class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
-    [AttributeUsage(AttributeTargets.Field)] public class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
-    [AttributeUsage(AttributeTargets.Class)] public class DisallowMultipleComponent : Attribute { }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class RequireComponent : Attribute
     {
@@ -36,7 +29,6 @@ namespace UnityEngine
         internal bool _destroyed;
         private string _name;
         public virtual string name { get => _name ?? ""; set => _name = value; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => _id;
 
         public static implicit operator bool(Object o) => o is not null && !o._destroyed;
@@ -64,11 +56,6 @@ namespace UnityEngine
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Scene.Find<T>(false);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object => Scene.Find<T>(findObjectsInactive == FindObjectsInactive.Include);
-        public static T FindFirstObjectByType<T>() where T : Object => Scene.Find<T>(false).FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => Scene.Find<T>(false).FirstOrDefault();
-        public static T FindObjectOfType<T>() where T : Object => Scene.Find<T>(false).FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object => Scene.Find<T>(false);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Scene.Find<T>(includeInactive);
 
         internal Object Copy() { var o = (Object)MemberwiseClone(); o._id = ++_nextId; o._destroyed = false; return o; }
     }
@@ -101,7 +88,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && !_destroyed && (_t._parent is null || _t._parent._go.activeInHierarchy);
-        public bool isStatic { get; set; }
         public bool CompareTag(string t) => tag == t;
         public void SetActive(bool value)
         {
@@ -142,7 +128,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => Scene.InParents<T>(this, includeInactive).FirstOrDefault();
         public Component GetComponentInParent(Type type, bool includeInactive = false) => Scene.InParents<Component>(this, includeInactive).FirstOrDefault(type.IsInstanceOfType);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => Scene.InParents<T>(this, includeInactive).ToArray();
 
         public static GameObject Find(string name) => Scene.Objects.FirstOrDefault(g => g && g.activeInHierarchy && g.name == name);
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -194,7 +179,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => _go.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => _go.GetComponentInParent<T>(includeInactive);
         public Component GetComponentInParent(Type type, bool includeInactive = false) => _go.GetComponentInParent(type, includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => _go.GetComponentsInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -211,7 +195,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool _awoken, _started, _live;
-        public bool useGUILayout { get; set; } = true;
         protected MonoBehaviour() { Scene.Behaviours.Add(this); }
 
         internal void Wake()
@@ -239,7 +222,6 @@ namespace UnityEngine
             c.Advance();
             return c;
         }
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine((IEnumerator)Scene.Method(GetType(), methodName)?.Invoke(this, null));
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine._done = true; }
         public void StopCoroutine(IEnumerator routine) { foreach (var c in Frames.Coroutines) if (c._owner == this && c._stack.Contains(routine)) c._done = true; }
         public void StopAllCoroutines() { foreach (var c in Frames.Coroutines) if (c._owner == this) c._done = true; }
@@ -248,9 +230,6 @@ namespace UnityEngine
         public void InvokeRepeating(string methodName, float time, float repeatRate) => Frames.Invokes.Add(new Frames.Invocation(this, methodName, time, repeatRate));
         public void CancelInvoke() => Frames.Invokes.RemoveAll(i => i.Owner == this);
         public void CancelInvoke(string methodName) => Frames.Invokes.RemoveAll(i => i.Owner == this && i.Name == methodName);
-        public bool IsInvoking() => Frames.Invokes.Any(i => i.Owner == this);
-        public bool IsInvoking(string methodName) => Frames.Invokes.Any(i => i.Owner == this && i.Name == methodName);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object
@@ -261,18 +240,6 @@ namespace UnityEngine
 
     public class YieldInstruction { }
     public class WaitForSeconds : YieldInstruction { internal float _s; public WaitForSeconds(float seconds) { _s = seconds; } }
-    public class WaitForSecondsRealtime : WaitForSeconds { public WaitForSecondsRealtime(float time) : base(time) { } }
-    public class WaitForEndOfFrame : YieldInstruction { }
-    public class WaitForFixedUpdate : YieldInstruction { }
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-    public sealed class WaitUntil : CustomYieldInstruction { private readonly Func<bool> _p; public WaitUntil(Func<bool> predicate) { _p = predicate; } public override bool keepWaiting => !_p(); }
-    public sealed class WaitWhile : CustomYieldInstruction { private readonly Func<bool> _p; public WaitWhile(Func<bool> predicate) { _p = predicate; } public override bool keepWaiting => _p(); }
 
     public sealed class Coroutine : YieldInstruction
     {

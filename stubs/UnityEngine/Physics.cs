@@ -7,9 +7,6 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
     [Flags]
     public enum RigidbodyConstraints
     {
@@ -31,15 +28,7 @@ namespace UnityEngine
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new() { value = v };
         public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName) is var i && i >= 0 && layerName != "" ? i : -1;
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] : "";
         public static int GetMask(params string[] layerNames) { int m = 0; foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
-    }
-
-    public struct Ray
-    {
-        public Vector3 origin, direction;
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-        public Vector3 GetPoint(float distance) => origin + direction * distance;
     }
 
     public struct RaycastHit
@@ -52,20 +41,13 @@ namespace UnityEngine
         public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
     }
 
-    public class ContactPoint { public Vector3 point, normal; public Collider thisCollider, otherCollider; }
     public class Collision
     {
         public Collider collider;
-        public Vector3 relativeVelocity;
-        public ContactPoint[] contacts = new ContactPoint[0];
         public GameObject gameObject => collider ? collider.gameObject : null;
         public Transform transform => collider ? collider.transform : null;
         public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
-        public int contactCount => contacts.Length;
-        public ContactPoint GetContact(int index) => contacts[index];
     }
-
-    public class PhysicsMaterial : Object { public float dynamicFriction, staticFriction, bounciness; }
 
     public class Rigidbody : Component
     {
@@ -76,33 +58,8 @@ namespace UnityEngine
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public bool useGravity { get; set; } = true;
-        public bool isKinematic { get; set; }
-        public bool detectCollisions { get; set; } = true;
-        public float mass { get; set; } = 1f;
-        public float drag { get; set; }
-        public float angularDrag { get; set; } = 0.05f;
-        public float linearDamping { get => drag; set => drag = value; }
-        public float angularDamping { get => angularDrag; set => angularDrag = value; }
-        public float maxAngularVelocity { get; set; } = 7f;
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public RigidbodyConstraints constraints { get; set; }
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            if (isKinematic) return;
-            _vel += mode switch { ForceMode.Impulse => force / mass, ForceMode.VelocityChange => force, ForceMode.Acceleration => force * Time.fixedDeltaTime, _ => force / mass * Time.fixedDeltaTime };
-        }
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { }
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) => AddForce(force, mode);
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => _vel + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
-        public void Sleep() { }
-        public void WakeUp() { }
-        public bool IsSleeping() => false;
+        public Vector3 GetPointVelocity(Vector3 worldPoint) => _vel + Vector3.Cross(angularVelocity, worldPoint - transform.position);
     }
 
     public abstract class Collider : Component
@@ -111,18 +68,12 @@ namespace UnityEngine
         protected Collider() { All.Add(this); }
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
-        public PhysicsMaterial material { get; set; }
-        public PhysicsMaterial sharedMaterial { get; set; }
-        public LayerMask excludeLayers { get; set; }
-        public LayerMask includeLayers { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
         public virtual Bounds bounds { get { var c = transform.position; return new Bounds(c, Vector3.zero); } }
 
         // Signed distance from the solid (negative inside), and the nearest point of the solid.
         internal abstract float Sdf(Vector3 p);
         public virtual Vector3 ClosestPoint(Vector3 p) { float d = Sdf(p); return d <= 0f ? p : p - Normal(p) * d; }
-        public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
         internal Vector3 Normal(Vector3 p)
         {
             const float e = 1e-3f;
@@ -155,13 +106,6 @@ namespace UnityEngine
                 t += s;
             }
             return false;
-        }
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            if (!Trace(ray.origin, ray.direction.normalized, maxDistance, 0f, out float dist, out var n)) return false;
-            hitInfo = new RaycastHit { collider = this, distance = dist, normal = n, point = ray.GetPoint(dist) };
-            return true;
         }
         internal static Bounds Box(Vector3 c, Quaternion r, Vector3 half)
         {
@@ -213,7 +157,6 @@ namespace UnityEngine
     public class MeshCollider : BoxCollider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         internal override Vector3 LocalCenter => sharedMesh ? sharedMesh.bounds.center : Vector3.zero;
         internal override Vector3 LocalSize => sharedMesh ? sharedMesh.bounds.size : Vector3.zero;
         internal override bool HitsFromInside => true;
@@ -225,11 +168,10 @@ namespace UnityEngine
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         public int direction { get; set; } = 1;
-        internal virtual int Axis => direction;
         internal void Segment(out Vector3 a, out Vector3 b, out float r)
         {
-            Vector3 s = transform.lossyScale, axis = Axis == 0 ? Vector3.right : Axis == 2 ? Vector3.forward : Vector3.up;
-            float along = Mathf.Abs(s[Axis]), across = Axis == 0 ? Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)) : Axis == 2 ? Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.y)) : Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.z));
+            Vector3 s = transform.lossyScale, axis = direction == 0 ? Vector3.right : direction == 2 ? Vector3.forward : Vector3.up;
+            float along = Mathf.Abs(s[direction]), across = direction == 0 ? Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)) : direction == 2 ? Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.y)) : Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.z));
             r = radius * across;
             float half = Mathf.Max(0f, height * along * 0.5f - r);
             Vector3 c = transform.TransformPoint(center), w = transform.rotation * axis * half;
@@ -237,17 +179,6 @@ namespace UnityEngine
         }
         public override Bounds bounds { get { Segment(out var a, out var b, out float r); var bb = new Bounds(a, Vector3.one * 2f * r); bb.Encapsulate(new Bounds(b, Vector3.one * 2f * r)); return bb; } }
         internal override float Sdf(Vector3 p) { Segment(out var a, out var b, out float r); return (p - OnSegment(p, a, b)).magnitude - r; }
-    }
-
-    public class CharacterController : CapsuleCollider
-    {
-        public float slopeLimit { get; set; } = 45f;
-        public float stepOffset { get; set; } = 0.3f;
-        public float skinWidth { get; set; } = 0.08f;
-        public bool isGrounded { get; set; }
-        public Vector3 velocity { get; set; }
-        public void Move(Vector3 motion) => transform.position += motion;
-        public bool SimpleMove(Vector3 speed) { transform.position += speed * Time.deltaTime; return true; }
     }
 
     // The ground: its surface height at (x, z) comes from Physics.GroundHeight.
@@ -293,11 +224,8 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = ~4, AllLayers = -1, IgnoreRaycastLayer = 4;
+        public const int DefaultRaycastLayers = ~4, AllLayers = -1;
         public static bool queriesHitBackfaces { get; set; }
-        public static bool queriesHitTriggers { get; set; } = true;
-        public static Vector3 gravity { get; set; } = new(0f, -9.81f, 0f);
-        private static readonly HashSet<(Collider, Collider)> Ignored = new();
 
         // Host hook: the ground's height at (x, z); null means no ground. The game stand-in sets it and
         // puts a TerrainCollider on its terrain object; without one, a root "Ground" object (layer terrain) is made.
@@ -309,7 +237,7 @@ namespace UnityEngine
             Collider.All.RemoveAll(c => c._destroyed);
             if (GroundHeight != null && !_hasTerrain)
                 new GameObject("Ground") { layer = LayerMask.NameToLayer("terrain") }.AddComponent<TerrainCollider>();
-            bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            bool triggers = q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal;
             foreach (var c in Collider.All.ToArray())
                 if (c && c.enabled && (triggers || !c.isTrigger) && (mask & (1 << c.gameObject.layer)) != 0 && c.gameObject.activeInHierarchy)
                     yield return c;
@@ -351,35 +279,12 @@ namespace UnityEngine
             hitInfo = h.Count > 0 ? h[0] : default;
             return h.Count > 0;
         }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction), results);
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var h = Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction);
-            hitInfo = h.Count > 0 ? h[0] : default;
-            return h.Count > 0;
-        }
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction), results);
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Raycast(start, end - start, (end - start).magnitude, layerMask, queryTriggerInteraction);
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
-        private static int Fill<T>(List<T> found, T[] results) { int n = Math.Min(found.Count, results.Length); for (int i = 0; i < n; i++) results[i] = found[i]; return n; }
 
         // Overlaps: alternating projections between the query shape and each convex collider meet when they touch.
         private static Collider[] Overlap(Func<Vector3, Vector3> closest, Vector3 start, Vector3 lowest, int mask, QueryTriggerInteraction q)
@@ -402,8 +307,6 @@ namespace UnityEngine
         }
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Overlap(p => (p - position).sqrMagnitude <= radius * radius ? p : position + (p - position).normalized * radius, position, position - Vector3.up * radius, layerMask, queryTriggerInteraction);
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction).ToList(), results);
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             var r = orientation.w == 0f && orientation.x == 0f && orientation.y == 0f && orientation.z == 0f ? Quaternion.identity : orientation;
@@ -416,30 +319,16 @@ namespace UnityEngine
             var low = Collider.Box(center, r, halfExtents).min;
             return Overlap(Closest, center, new Vector3(center.x, low.y, center.z), layerMask, queryTriggerInteraction);
         }
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int mask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(OverlapBox(center, halfExtents, orientation, mask, queryTriggerInteraction).ToList(), results);
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             Vector3 Closest(Vector3 p) { var s = Collider.OnSegment(p, point0, point1); return (p - s).sqrMagnitude <= radius * radius ? p : s + (p - s).normalized * radius; }
             var low = (point0.y < point1.y ? point0 : point1) - Vector3.up * radius;
             return Overlap(Closest, (point0 + point1) / 2f, low, layerMask, queryTriggerInteraction);
         }
-        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(OverlapCapsule(point0, point1, radius, layerMask, queryTriggerInteraction).ToList(), results);
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => OverlapCapsule(start, end, radius, layerMask, queryTriggerInteraction).Length > 0;
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction).Length > 0;
 
-        // Kept as a record only: nothing here simulates contacts.
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
-        {
-            if (ignore) Ignored.Add((collider1, collider2)); else { Ignored.Remove((collider1, collider2)); Ignored.Remove((collider2, collider1)); }
-        }
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => Ignored.Contains((collider1, collider2)) || Ignored.Contains((collider2, collider1));
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { }
-        public static void SyncTransforms() { }
+        // Nothing here simulates contacts, so there is nothing to ignore.
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { }
     }
 }

@@ -22,11 +22,9 @@ namespace UnityEngine
         public Vector3 localPosition { get => LP; set => LP = value; }
         public Quaternion localRotation { get => _lr; set => _lr = Quaternion.Normalize(value); }
         public Vector3 localScale { get => _ls; set => _ls = value; }
-        public Vector3 localEulerAngles { get => _lr.eulerAngles; set => _lr = Quaternion.Euler(value); }
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root => _parent is null ? this : _parent.root;
         public int childCount => _children.Count;
-        public bool hasChanged { get; set; }
         public Transform GetChild(int index) => _children[index];
         public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
 
@@ -56,30 +54,10 @@ namespace UnityEngine
             return new Vector3(Div(local.x, _ls.x), Div(local.y, _ls.y), Div(local.z, _ls.z));
         }
         private static float Div(float a, float b) => b == 0f ? 0f : a / b;
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
         public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { LP = localPosition; this.localRotation = localRotation; }
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-        public void Translate(Vector3 translation, Space relativeTo) => position += relativeTo == Space.Self ? TransformDirection(translation) : translation;
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-        public void Rotate(Vector3 eulers, Space relativeTo)
-        {
-            var q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = _lr * q; else rotation = q * rotation;
-        }
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void Rotate(Vector3 axis, float angle) => rotation = rotation * Quaternion.AngleAxis(angle, axis);
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
         public void LookAt(Vector3 worldPosition, Vector3 worldUp) { var d = worldPosition - position; if (d.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(d, worldUp); }
@@ -113,7 +91,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string path) => Find(path);
         public int GetSiblingIndex() => _parent is null ? 0 : _parent._children.IndexOf(this);
         public void SetSiblingIndex(int index)
         {
@@ -122,8 +99,6 @@ namespace UnityEngine
             _parent._children.Insert(Math.Clamp(index, 0, _parent._children.Count), this);
         }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void DetachChildren() { foreach (var c in _children.ToList()) c.SetParent(null); }
     }
 
     internal static class Scene

@@ -1,0 +1,106 @@
+using System.Linq;
+using Pokeheim;
+using Xunit;
+
+/// <summary>The party: sending out and calling back, the keys, the overlay, fainting, feeding and the box.</summary>
+[Collection("game")]
+public class PartyTests
+{
+    readonly Host _host;
+    public PartyTests(Host host) => _host = host;
+
+    /// <summary>
+    /// A new Charmander in socket 1 of a worn belt. The example has no drag from the inventory onto
+    /// a socket, so this does what that drop does (Belt.SocketRune); the old occupant goes back to the
+    /// inventory. A full inventory sends the new rune to the bag.
+    /// </summary>
+    void Fresh()
+    {
+        _host.Cheats(true);
+        var inv = Player.m_localPlayer.GetInventory();
+        if (!inv.GetAllItems().Any(i => i.m_dropPrefab?.name == "PH_Revive")) _host.Run("ph_kit");
+        if (_host.Run("ph_box").Contains("NOT worn")) _host.Run("use Rune Belt");
+        var had = inv.GetAllItems().Concat(Bag.Inv().GetAllItems()).ToList();
+        _host.Run("ph_give charmander 5");
+        var from = inv.GetAllItems().Any(i => !had.Contains(i)) ? inv : Bag.Inv();
+        var rune = from.GetAllItems().Except(had).Single(BoundRune.Is);
+        Assert.Null(Belt.SocketRune(0, rune, from));
+    }
+
+    string Socket1() => _host.Run("ph_box").Split('\n').First(l => l.TrimStart().StartsWith("1."));
+
+    // A wild Gyarados far above its level knocks it out; the wild one is cleared once it has.
+    void KnockOut()
+    {
+        _host.Run("ph_summon 1", "ph_spawn gyarados 60");
+        for (int i = 0; i < 40 && !Socket1().Contains("[fainted]"); i++) _host.Run("wait 0.5");
+        _host.Run("ph_clear");
+        Assert.Contains("[fainted]", Socket1());
+    }
+
+    [Fact]
+    public void SummonAndRecall()
+    {
+        Fresh();
+        Assert.Contains("Go, Charmander!", _host.Run("ph_summon 1"));
+        Assert.Contains("[out]", Socket1());
+        Assert.Contains("Charmander, come back!", _host.Run("ph_recall 1"));
+        Assert.DoesNotContain("[out]", Socket1());
+    }
+
+    [Fact]
+    public void AltKeySendsOutAndCallsBack()
+    {
+        Fresh();
+        _host.Run("key Alt+1");
+        Assert.Contains("[out]", Socket1());
+        _host.Run("key Alt+1");
+        Assert.DoesNotContain("[out]", Socket1());
+    }
+
+    [Fact]
+    public void OverlayShowsTheParty()
+    {
+        Fresh();
+        _host.Run("ph_summon 1", "ph_xp 1 10");
+        var screen = _host.Run("screen");
+        Assert.Contains("1  Charmander  Lv 5", screen);
+        Assert.Contains("Out", screen);
+        Assert.Contains("+10 XP", screen);
+        _host.Run("click 1  Charmander");
+        Assert.Contains("Recall", _host.Run("screen"));   // the summary opened
+        _host.Run("key Escape", "ph_recall 1");
+    }
+
+    [Fact]
+    public void FaintsAndRevivesOnSleep()
+    {
+        Fresh();
+        KnockOut();
+        Assert.Contains("Charmander has fainted.", _host.Run("ph_summon 1"));
+        _host.Run("sleep");
+        Assert.DoesNotContain("[fainted]", Socket1());
+    }
+
+    [Fact]
+    public void FoodFeedsTheParty()
+    {
+        Fresh();
+        KnockOut();
+        Assert.Contains("Charmander ate the Revival Herb.", _host.Run("use Revival Herb"));
+        var back = Socket1();
+        Assert.DoesNotContain("[fainted]", back);
+        Assert.Matches(@"HP (\d+)/\1 ", back);
+    }
+
+    [Fact]
+    public void BoxListsTheSockets()
+    {
+        Fresh();
+        _host.Run("ph_summon 1");
+        var box = _host.Run("ph_box");
+        Assert.Contains("Belt worn", box);
+        Assert.Matches(@"1\. Charmander . \w+ Lv5 HP \d+/\d+ .*\[out\]", box);
+        _host.Run("ph_recall 1");
+    }
+}
