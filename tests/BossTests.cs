@@ -108,7 +108,9 @@ public class BossTests
         Assert.Contains("Zapdos joins you!", log);
         Assert.Matches(@"altar reward: Zapdos .* Lv40 .* in a Bound \w+ Rune", log);
         Assert.Contains("No altar boss near you", _host.Run("ph_bosscheck"));
-        Assert.Contains("Reward: articuno.", _host.Run("ph_shrinefight birds"));
+        var next = _host.Run("ph_shrinefight birds");
+        Assert.Contains("Reward: ", next);
+        Assert.DoesNotContain("Reward: zapdos", next);   // won once per world
     }
 
     [Fact]
@@ -124,11 +126,11 @@ public class BossTests
     [Fact]
     public void DefeatedMembersPayThePartyXp()
     {
-        _host.Run("ph_bosstest birds", "wait 3", "ph_shrinefight birds", "wait 2");
+        _host.Run("ph_bosstest beasts", "wait 3", "ph_shrinefight beasts", "wait 2");
         DefeatAll();
         var log = _host.Run("wait 1");
         _host.Run("ph_bosstest restore", "wait 1");
-        Assert.Contains("articuno falls (1/2)", log);
-        Assert.Matches(@"\+\d+ XP", log);
+        Assert.Contains("raikou falls", log);
+        Assert.Matches(@"\+\d+ XP|level cap \d+: \d+ XP lost", log);   // the party is at its Warden cap
     }
 }

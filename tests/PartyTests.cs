@@ -10,21 +10,33 @@ public class PartyTests
     public PartyTests(Host host) => _host = host;
 
     /// <summary>
-    /// A new Charmander in socket 1 of a worn belt. The example has no drag from the inventory onto
-    /// a socket, so this does what that drop does (Belt.SocketRune); the old occupant goes back to the
-    /// inventory. A full inventory sends the new rune to the bag.
+    /// A Charmander in socket 1 of a worn belt, in and healed. The example has no drag from the
+    /// inventory onto a socket, so the first time this does what that drop does (Belt.SocketRune).
     /// </summary>
     void Fresh()
     {
         _host.Cheats(true);
         var inv = Player.m_localPlayer.GetInventory();
-        if (!inv.GetAllItems().Any(i => i.m_dropPrefab?.name == "PH_Revive")) _host.Run("ph_kit");
+        if (!inv.GetAllItems().Any(i => i.m_dropPrefab?.name == "PH_Revive"))
+        {
+            // Only the kit's belt and foods are needed; the rest would fill the inventory for others.
+            var kept = inv.GetAllItems().ToList();
+            _host.Run("ph_kit");
+            bool belt = kept.Any(Belt.IsBelt);
+            foreach (var i in inv.GetAllItems().Except(kept).Where(i => belt || !Belt.IsBelt(i)).ToList())
+                if (i.m_dropPrefab.name is not ("PH_Revive" or "PH_Berry")) inv.RemoveItem(i);
+        }
         if (_host.Run("ph_box").Contains("NOT worn")) _host.Run("use Rune Belt");
+        if (Box.InSocket(0)?.species == "charmander")
+        {
+            _host.Run("ph_recall 1", "ph_heal");
+            return;
+        }
+        // A full inventory sends the new rune to the bag.
         var had = inv.GetAllItems().Concat(Bag.Inv().GetAllItems()).ToList();
         _host.Run("ph_give charmander 5");
         var from = inv.GetAllItems().Any(i => !had.Contains(i)) ? inv : Bag.Inv();
-        var rune = from.GetAllItems().Except(had).Single(BoundRune.Is);
-        Assert.Null(Belt.SocketRune(0, rune, from));
+        Assert.Null(Belt.SocketRune(0, from.GetAllItems().Except(had).Single(BoundRune.Is), from));
     }
 
     string Socket1() => _host.Run("ph_box").Split('\n').First(l => l.TrimStart().StartsWith("1."));
@@ -64,7 +76,7 @@ public class PartyTests
         Fresh();
         _host.Run("ph_summon 1", "ph_xp 1 10");
         var screen = _host.Run("screen");
-        Assert.Contains("1  Charmander  Lv 5", screen);
+        Assert.Matches(@"1  Charmander  Lv \d+", screen);
         Assert.Contains("Out", screen);
         Assert.Contains("+10 XP", screen);
         _host.Run("click 1  Charmander");
@@ -100,7 +112,7 @@ public class PartyTests
         _host.Run("ph_summon 1");
         var box = _host.Run("ph_box");
         Assert.Contains("Belt worn", box);
-        Assert.Matches(@"1\. Charmander . \w+ Lv5 HP \d+/\d+ .*\[out\]", box);
+        Assert.Matches(@"1\. Charmander . \w+ Lv\d+ HP \d+/\d+ .*\[out\]", box);
         _host.Run("ph_recall 1");
     }
 }

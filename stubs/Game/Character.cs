@@ -562,9 +562,9 @@ public class Player : Humanoid
         {
             if (mb is not (Hoverable or Interactable) || !mb.enabled || !mb.gameObject.activeInHierarchy || mb.transform.IsChildOf(transform)) continue;
             var to = mb.transform.position - eye;
+            float d = to.magnitude;   // nearest in 3D: what hangs overhead is farther than what stands in front
             to.y = 0f;
-            float d = to.magnitude;
-            if (d > bestDist || d > 0.5f && look.sqrMagnitude > 0f && Vector3.Angle(look, to) > 60f) continue;
+            if (d > bestDist || to.magnitude > 0.5f && look.sqrMagnitude > 0f && Vector3.Angle(look, to) > 60f) continue;
             best = mb.gameObject; bestDist = d;
         }
         return best;

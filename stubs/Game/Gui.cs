@@ -582,6 +582,8 @@ public class Minimap : MonoBehaviour
 
     private void Update()
     {
+        // The map key (M) opens the large map and closes it again.
+        if (Input.GetKeyDown(KeyCode.M)) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
         if (Player.m_localPlayer) Explore(Player.m_localPlayer.transform.position, m_exploreRadius);
     }
 
