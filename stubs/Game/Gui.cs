@@ -171,6 +171,28 @@ public class Terminal : MonoBehaviour
             m_cheat = !m_cheat;
             args.Context.AddString("Dev commands: " + m_cheat);
         });
+        // Two of the game's own cheats, so a player can unlock what a vanilla boss unlocks and end a fight.
+        new ConsoleCommand("setkey", "[name] set a global key", args =>
+        {
+            if (args.Length < 2) return;
+            ZoneSystem.instance.SetGlobalKey(args[1]);
+            args.Context.AddString("Setting global key " + args[1]);
+        }, isCheat: true);
+        new ConsoleCommand("killall", "kill nearby enemies", args =>
+        {
+            var me = Player.m_localPlayer;
+            int n = 0;
+            foreach (var c in Character.GetAllCharacters().ToList())
+            {
+                if (c.IsPlayer() || c.IsTamed() || c.IsDead() || Vector3.Distance(c.transform.position, me.transform.position) > 50f) continue;
+                var hit = new HitData();
+                hit.m_damage.m_damage = 1e10f;
+                hit.SetAttacker(me);
+                c.Damage(hit);
+                n++;
+            }
+            args.Context.AddString($"Killed {n} monsters");
+        }, isCheat: true);
     }
 
     public bool IsCheatsEnabled() => m_cheat;
@@ -242,6 +264,7 @@ public class InventoryElement
     public Vector2i m_pos;
     public Image m_icon;
     public Image m_equiped;
+    public UITooltip m_tooltip;
 }
 
 public class InventoryGrid : MonoBehaviour
@@ -271,15 +294,17 @@ public class InventoryGrid : MonoBehaviour
             var go = new GameObject("Element", typeof(RectTransform));
             go.transform.SetParent(transform, false);
             m_elements.Add(new InventoryElement { m_go = go, m_pos = new Vector2i(i % m_width, i / m_width),
-                m_icon = Gui.Child<Image>(go.transform, "icon"), m_equiped = Gui.Child<Image>(go.transform, "equiped") });
+                m_icon = Gui.Child<Image>(go.transform, "icon"), m_equiped = Gui.Child<Image>(go.transform, "equiped"),
+                m_tooltip = go.AddComponent<UITooltip>() });
         }
-        foreach (var e in m_elements) { e.m_icon.sprite = null; e.m_equiped.enabled = false; }
+        foreach (var e in m_elements) { e.m_icon.sprite = null; e.m_equiped.enabled = false; e.m_tooltip.Set("", ""); }
         foreach (var item in m_inventory.GetAllItems())
         {
             var e = GetElement(item.m_gridPos.x, item.m_gridPos.y, m_width);
             if (e == null) continue;
             e.m_icon.sprite = item.GetIcon();
             e.m_equiped.enabled = item.m_equipped;
+            e.m_tooltip.Set(item.m_shared.m_name, item.GetTooltip());   // what shows while the cell is hovered
         }
     }
 
