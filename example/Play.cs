@@ -38,7 +38,11 @@ public static class Play
                 var go = Me.GetHoverObject();
                 if (go) Me.Interact(go, false, false); else System.Console.WriteLine("nothing to interact with");
                 break;
-            case "click": if (!Frames.Click(rest)) System.Console.WriteLine($"no '{rest}' on screen"); break;
+            case "click":
+                // "click Ctrl+<text>" keeps Ctrl down through the click (a move-click).
+                if (rest.StartsWith("ctrl+", StringComparison.OrdinalIgnoreCase)) { Input.Hold(KeyCode.LeftControl); rest = rest.Substring(5); }
+                if (!Frames.Click(rest)) System.Console.WriteLine($"no '{rest}' on screen");
+                break;
             case "sleep": Me.SetSleeping(true); Frames.Run(1f); Me.SetSleeping(false); break;
             case "die":
                 var hit = new HitData();

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using Pokeheim;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -23,6 +25,25 @@ public sealed class Host
     public void Cheats(bool on)
     {
         if (global::Console.instance.IsCheatsEnabled() != on) Run("devcommands");
+    }
+
+    /// <summary>
+    /// A new Runemon in belt socket n (from 1), put there as a player does: its bound rune picked up
+    /// on the inventory screen, then the socket clicked on the panel's Belt tab. Needs a worn belt.
+    /// </summary>
+    public Mon Socket(string species, int level, int n)
+    {
+        Cheats(true);
+        var inv = Player.m_localPlayer.GetInventory();
+        var had = inv.GetAllItems().ToList();
+        Run($"ph_give {species} {level}");
+        var rune = inv.GetAllItems().Except(had).Single(BoundRune.Is);
+        if (InventoryGui.IsVisible()) Run("key Tab");   // the tab first: "Belt" is also the worn belt's cell
+        if (!PokeHud.IsOpen) Run("key P");
+        Run("click Belt", "key Tab");
+        InventoryGui.instance.OnSelectedItem(InventoryGui.instance.m_playerGrid, rune, rune.m_gridPos, InventoryGrid.Modifier.Select);
+        Run($"click Socket #{n}", "key Escape", "key Tab");
+        return Box.InSocket(n - 1);
     }
 
     public string Run(params string[] lines) => Run(() => { foreach (var l in lines) Play.Line(l); });

@@ -9,10 +9,7 @@ public class PartyTests
     readonly Host _host;
     public PartyTests(Host host) => _host = host;
 
-    /// <summary>
-    /// A Charmander in socket 1 of a worn belt, in and healed. The example has no drag from the
-    /// inventory onto a socket, so the first time this does what that drop does (Belt.SocketRune).
-    /// </summary>
+    /// <summary>A Charmander in socket 1 of a worn belt, in and healed.</summary>
     void Fresh()
     {
         _host.Cheats(true);
@@ -32,11 +29,7 @@ public class PartyTests
             _host.Run("ph_recall 1", "ph_heal");
             return;
         }
-        // A full inventory sends the new rune to the bag.
-        var had = inv.GetAllItems().Concat(Bag.Inv().GetAllItems()).ToList();
-        _host.Run("ph_give charmander 5");
-        var from = inv.GetAllItems().Any(i => !had.Contains(i)) ? inv : Bag.Inv();
-        Assert.Null(Belt.SocketRune(0, from.GetAllItems().Except(had).Single(BoundRune.Is), from));
+        Assert.Equal("charmander", _host.Socket("charmander", 5, 1)?.species);
     }
 
     string Socket1() => _host.Run("ph_box").Split('\n').First(l => l.TrimStart().StartsWith("1."));

@@ -85,7 +85,7 @@ public class EffectArea : MonoBehaviour
     }
 }
 
-// Only sets its source's volume (nothing plays), so the plug-in can find, scale and mute sounds.
+// Only sets its source's clip and volume and starts it (nothing is heard), so the plug-in can find, scale and mute sounds.
 public class ZSFX : MonoBehaviour
 {
     public AudioClip[] m_audioClips = new AudioClip[0];
@@ -103,7 +103,10 @@ public class ZSFX : MonoBehaviour
 
     public void Play()
     {
-        if (m_audioSource) m_audioSource.volume = UnityEngine.Random.Range(m_minVol, m_maxVol) * m_volumeModifier;
+        if (!m_audioSource) return;
+        if (m_audioClips.Length > 0) m_audioSource.clip = m_audioClips[0];
+        m_audioSource.volume = UnityEngine.Random.Range(m_minVol, m_maxVol) * m_volumeModifier;
+        m_audioSource.Play();
     }
 
     public void SetVolumeModifier(float v) => m_volumeModifier = v;

@@ -265,6 +265,19 @@ public class InventoryElement
     public Image m_icon;
     public Image m_equiped;
     public UITooltip m_tooltip;
+    public Text m_name;
+}
+
+// A click on a cell hands it to the inventory screen, as a move-click while Ctrl is held.
+public class InventoryCell : MonoBehaviour, IPointerClickHandler
+{
+    public InventoryGrid m_grid;
+    public Vector2i m_pos;
+    public void OnPointerClick(PointerEventData eventData)
+    {
+        var mod = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl) ? InventoryGrid.Modifier.Move : InventoryGrid.Modifier.Select;
+        InventoryGui.instance.OnSelectedItem(m_grid, m_grid.GetInventory().GetItemAt(m_pos.x, m_pos.y), m_pos, mod);
+    }
 }
 
 public class InventoryGrid : MonoBehaviour
@@ -293,11 +306,15 @@ public class InventoryGrid : MonoBehaviour
             int i = m_elements.Count;
             var go = new GameObject("Element", typeof(RectTransform));
             go.transform.SetParent(transform, false);
-            m_elements.Add(new InventoryElement { m_go = go, m_pos = new Vector2i(i % m_width, i / m_width),
+            var pos = new Vector2i(i % m_width, i / m_width);
+            var cell = go.AddComponent<InventoryCell>();
+            cell.m_grid = this;
+            cell.m_pos = pos;
+            m_elements.Add(new InventoryElement { m_go = go, m_pos = pos,
                 m_icon = Gui.Child<Image>(go.transform, "icon"), m_equiped = Gui.Child<Image>(go.transform, "equiped"),
-                m_tooltip = go.AddComponent<UITooltip>() });
+                m_tooltip = go.AddComponent<UITooltip>(), m_name = Gui.Child<Text>(go.transform, "name") });
         }
-        foreach (var e in m_elements) { e.m_icon.sprite = null; e.m_equiped.enabled = false; e.m_tooltip.Set("", ""); }
+        foreach (var e in m_elements) { e.m_icon.sprite = null; e.m_equiped.enabled = false; e.m_tooltip.Set("", ""); e.m_name.text = ""; }
         foreach (var item in m_inventory.GetAllItems())
         {
             var e = GetElement(item.m_gridPos.x, item.m_gridPos.y, m_width);
@@ -305,6 +322,7 @@ public class InventoryGrid : MonoBehaviour
             e.m_icon.sprite = item.GetIcon();
             e.m_equiped.enabled = item.m_equipped;
             e.m_tooltip.Set(item.m_shared.m_name, item.GetTooltip());   // what shows while the cell is hovered
+            e.m_name.text = Localization.instance.Localize(item.m_shared.m_name) + (item.m_stack > 1 ? " x" + item.m_stack : "");
         }
     }
 
@@ -354,6 +372,7 @@ public class InventoryGui : MonoBehaviour
     private void Update()
     {
         var player = Player.m_localPlayer;
+        if (player && Input.GetKeyDown(KeyCode.Tab)) { if (IsVisible()) Hide(); else Show(null); }   // the game's inventory key
         if (!IsVisible() || !player) return;
         m_playerGrid.UpdateInventory(player.GetInventory(), player, m_dragItem);
         UpdateContainer(player);

@@ -57,7 +57,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool showQuality = false)
         {
             var s = item.m_shared;
-            string text = s.m_description + $"\nWeight: {s.m_weight * (stackOverride >= 0 ? stackOverride : item.m_stack):0.0}";
+            string text = s.m_description + $"\n$item_weight: <color=orange>{s.m_weight * (stackOverride >= 0 ? stackOverride : item.m_stack):0.0}</color>";
             if (s.m_maxQuality > 1) text += $"\nQuality: {qualityLevel}";
             if (s.m_damages.GetTotalDamage() > 0f) text += $"\nDamage: {s.m_damages.GetTotalDamage():0}";
             return text;

@@ -107,7 +107,7 @@ public class StatusEffect : ScriptableObject
     public static string GetTimeString(float time, bool sufix = false, bool alwaysShowMinutes = false)
     {
         if (time <= 0f) return "";
-        int m = Mathf.FloorToInt(time / 60f), s = Mathf.CeilToInt(time - m * 60f);
+        int t = Mathf.CeilToInt(time), m = t / 60, s = t % 60;   // whole seconds first, so 179.9 s reads 3:00
         return m > 0 || alwaysShowMinutes ? $"{m}:{s:00}" : sufix ? $"{s}s" : s.ToString();
     }
 

@@ -96,6 +96,9 @@ internal static class VanillaPrefabs
         return go;
     }
 
+    private static AnimationClip Clip(string name, float length, bool loop, params AnimationEvent[] events) =>
+        new() { name = name, length = length, isLooping = loop, events = events };
+
     private static void Mesh(GameObject go, Vector3 size, bool skinned = false)
     {
         var mesh = new Mesh { name = go.name, bounds = new Bounds(Vector3.up * (size.y / 2f), size) };
@@ -213,7 +216,13 @@ internal static class VanillaPrefabs
         go.AddComponent<ZSyncAnimation>();
         go.AddComponent<FootStep>().m_effects.Add(new FootStep.StepEffect { m_name = "step", m_effectPrefabs = new[] { Get("vfx_HitSparks") } });
         var visual = Child(go, "Visual");
-        visual.AddComponent<Animator>();
+        // Its controller holds the body's clips; the attack's event marks where the hit lands.
+        visual.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController
+        {
+            name = name,
+            animationClips = new[] { Clip("idle", 2f, true), Clip("walk", 1f, true), Clip("run", 0.6f, true),
+                Clip("attack", 1f, false, new AnimationEvent { functionName = "OnAttackTrigger", time = 0.5f }) },
+        };
         visual.AddComponent<CharacterAnimEvent>();
         Mesh(Child(visual, "body"), new Vector3(capsule.radius * 2f, height, capsule.radius * 2f), true);
         var hit = New("sfx_" + name + "_hit", false);

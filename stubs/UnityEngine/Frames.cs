@@ -97,21 +97,29 @@ namespace UnityEngine
             return list.Concat(GuiShown).ToList();
         }
 
-        // The nearest clickable object above a text that shows the wanted words gets the click.
+        // The n-th clickable thing showing the words ("words #n", n from 1) gets a left click: the nearest
+        // click handler above a shown text holding them, else above an object so named (an image-only button).
         public static bool Click(string text)
         {
-            foreach (var g in Shown())
+            int n = 1, at = text.LastIndexOf(" #", StringComparison.Ordinal);
+            if (at > 0 && int.TryParse(text.Substring(at + 2), out n)) text = text.Substring(0, at);
+            var shown = Shown().ToList();
+            var hits = shown.Where(g => g._comps.Any(c => TextOf(c)?.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0))
+                .Select(Handlers).Where(h => h != null).ToList();
+            if (hits.Count == 0)
+                hits = shown.Where(g => g.name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0).Select(Handlers).Where(h => h != null).ToList();
+            if (n < 1 || n > hits.Count) return false;
+            foreach (var h in hits[n - 1]) h.OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+            return true;
+        }
+        private static List<IPointerClickHandler> Handlers(GameObject g)
+        {
+            for (var t = g._t; t is not null; t = t._parent)
             {
-                if (!g._comps.Any(c => TextOf(c)?.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)) continue;
-                for (var t = g._t; t is not null; t = t._parent)
-                {
-                    var handlers = t._go._comps.OfType<IPointerClickHandler>().Where(h => h is not Behaviour b || b.enabled).ToList();
-                    if (handlers.Count == 0) continue;
-                    foreach (var h in handlers) h.OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
-                    return true;
-                }
+                var handlers = t._go._comps.OfType<IPointerClickHandler>().Where(h => h is not Behaviour b || b.enabled).ToList();
+                if (handlers.Count > 0) return handlers;
             }
-            return false;
+            return null;
         }
     }
 
@@ -130,6 +138,8 @@ namespace UnityEngine
         public static Vector3 mousePosition { get; set; }
         // Held during the next frame only.
         public static void Press(params KeyCode[] keys) => _next.UnionWith(keys);
+        // Held from now to the end of the next frame: a modifier kept down through a click.
+        public static void Hold(params KeyCode[] keys) { _now.UnionWith(keys); _next.UnionWith(keys); }
         internal static void BeginFrame() { _now = _next; _next = new HashSet<KeyCode>(); }
         internal static void EndFrame() => _now.Clear();
         public static bool GetKey(KeyCode key) => _now.Contains(key);
