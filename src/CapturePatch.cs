@@ -71,7 +71,6 @@ internal static class CapturePatch
         hit = target.Character;
         // Marked before the catch plays, so a second rune is returned while this one resolves.
         proj.Used = true;
-        target.Catching = true;
         var species = target.Mon!.Def!.name;
         var chance = target.CatchChance(rune);
         if (chance <= 0f)
@@ -84,6 +83,7 @@ internal static class CapturePatch
 
             return DropBack();
         }
+        target.Catching = true;
 
         // Three wiggles or more counts as caught; fewer means it broke free on the next.
         var wiggles = Stats.CatchWiggles(chance, () => Random.value);

@@ -626,9 +626,14 @@ public class Minimap : MonoBehaviour
 
     private void Update()
     {
-        // The map key (M) opens the large map and closes it again.
-        if (Input.GetKeyDown(KeyCode.M)) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
-        if (Player.m_localPlayer) Explore(Player.m_localPlayer.transform.position, m_exploreRadius);
+        var player = Player.m_localPlayer;
+        // The map key (M) opens the large map over the player and closes it again.
+        if (Input.GetKeyDown(KeyCode.M))
+        {
+            if (m_mode == MapMode.Large) SetMapMode(MapMode.Small);
+            else if (player) ShowPointOnMap(player.transform.position);
+        }
+        if (player) Explore(player.transform.position, m_exploreRadius);
     }
 
     // Marks the map pixels within radius of p as explored.

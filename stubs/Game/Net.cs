@@ -46,7 +46,7 @@ public class ZDO
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos) { if (m_position != pos) { m_position = pos; DataRevision++; } }
     public Quaternion GetRotation() => m_rotation;
-    public void SetRotation(Quaternion rot) { m_rotation = rot; DataRevision++; }
+    public void SetRotation(Quaternion rot) { if (m_rotation != rot) { m_rotation = rot; DataRevision++; } }
     // Nothing is saved, so a value needs no mark to stay out of the save.
     public void AddSessionHash(int hash) { }
 

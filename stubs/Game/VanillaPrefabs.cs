@@ -225,6 +225,10 @@ internal static class VanillaPrefabs
         };
         visual.AddComponent<CharacterAnimEvent>();
         Mesh(Child(visual, "body"), new Vector3(capsule.radius * 2f, height, capsule.radius * 2f), true);
+        // Bodies are drawn by the creature shader, which shifts their colour by hue, saturation and value.
+        var skin = new Material(Shader.Find("Creature")) { name = name };
+        foreach (var p in new[] { "_Hue", "_Saturation", "_Value" }) skin.SetFloat(p, 0f);
+        visual.GetComponentInChildren<SkinnedMeshRenderer>(true).sharedMaterial = skin;
         var hit = New("sfx_" + name + "_hit", false);
         hit.AddComponent<AudioSource>();
         hit.AddComponent<ZSFX>().m_audioClips = new[] { AudioClip.Create(name + "_hit", 4410, 1, 44100, false, null) };
