@@ -80,7 +80,9 @@ public static class Play
                     (ch.GetHoverName() + " " + ch.name).IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0)
                 .OrderBy(ch => Vector3.Distance(ch.transform.position, Me.transform.position)).FirstOrDefault();
             if (!c) { System.Console.WriteLine($"no '{what}' around"); return; }
-            to = c.transform.position;
+            // At its middle, so a throw meets a small creature too.
+            Me.SetLookDir((c.GetCenterPoint() - Me.GetEyePoint()).normalized, 0f);
+            return;
         }
         var dir = to - Me.transform.position;
         dir.y = 0f;

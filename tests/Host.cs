@@ -40,6 +40,7 @@ public sealed class Host
         var rune = inv.GetAllItems().Except(had).Single(BoundRune.Is);
         if (InventoryGui.IsVisible()) Run("key Tab");   // the tab first: "Belt" is also the worn belt's cell
         if (!PokeHud.IsOpen) Run("key P");
+        if (InventoryGui.IsVisible()) Run("key Tab");   // the Bag tab opens it too
         Run("click Belt", "key Tab");
         InventoryGui.instance.OnSelectedItem(InventoryGui.instance.m_playerGrid, rune, rune.m_gridPos, InventoryGrid.Modifier.Select);
         Run($"click Socket #{n}", "key Escape", "key Tab");

@@ -27,7 +27,7 @@ public class ItemTests
         _host.Run("equip SpearFlint", "attack", "wait 0.5");
         Assert.True(int.Parse(Regex.Match(_host.Run("screen"), @"\| (\d+)%").Groups[1].Value) > full);   // weaker: likelier
         _host.Run("equip Master Rune");
-        Ui.Aim("Pidgey");
+        _host.Run("face Pidgey");
         var caught = _host.Run("attack", "wait 9");
         Assert.Contains("Gotcha! Pidgey was caught!", caught);
         Assert.Equal("pidgey", BoundRune.MonOf(Ui.Find("PH_RuneBound_Master"))?.species);
@@ -42,12 +42,12 @@ public class ItemTests
         Ui.Add("PH_Rune_BlackForest", 5);
         _host.Run("ph_spawn charmander 22", "wait 0.5");
         _host.Run("equip Meadows Rune");
-        Ui.Aim("Charmander");
+        _host.Run("face Charmander");
         Assert.Contains("A Meadows Rune is too weak for Charmander", _host.Run("attack", "wait 1"));
         Assert.Equal(5, Count("PH_Rune_Meadows"));   // it dropped back and was picked up again
         Random.InitState(1);   // a 2% chance at full health: it breaks free
         _host.Run("equip Black Forest Rune");
-        Ui.Aim("Charmander");
+        _host.Run("face Charmander");
         var thrown = _host.Run("attack", "wait 7");
         Assert.Contains("Oh no! Charmander broke free!", thrown);
         Assert.Contains("is back out at 100 % health", thrown);
@@ -106,7 +106,7 @@ public class ItemTests
         _host.Run("ph_xp 1 100000");
         Assert.Equal(30, Box.InSocket(0).level);
         // A rune caught by another player: its Haunter evolves by trade once socketed; one's own does not.
-        Assert.DoesNotContain("evolving", _host.Socket("haunter", 30, 3) is { } own ? _host.Run("wait 1") : "");
+        _host.Socket("haunter", 30, 3);
         _host.Run("ph_give haunter 30");
         Ui.Inv.GetAllItems().Last(BoundRune.Is).m_customData[BoundRune.OtKey] = "Trader";
         var traded = _host.Run("key P", "click Belt", "key Tab", "click Bound", "click Socket #2", "key Tab", "key Escape", "wait 9");

@@ -15,7 +15,7 @@ static class Ui
     public static Inventory Inv => Me.GetInventory();
 
     /// <summary>
-    /// A known start: cheats on, no wild Runemon or Master near, windows closed, sockets and bag empty, cooldowns
+    /// A known start: cheats on, no wild Runemon, Master or dropped item near, windows closed, sockets and bag empty, cooldowns
     /// over, and nothing in the inventory but a worn Rune Belt.
     /// </summary>
     public static void Fresh(Host host)
@@ -24,6 +24,8 @@ static class Ui
         host.Run("ph_clear", "key Escape");
         if (PokeHud.IsOpen) host.Run("key P");
         foreach (var m in UnityEngine.Object.FindObjectsByType<MasterNpc>(FindObjectsSortMode.None)) ZNetScene.instance.Destroy(m.gameObject);
+        foreach (var d in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))   // or it is picked up
+            if (Vector3.Distance(d.transform.position, Me.transform.position) < 10f) ZNetScene.instance.Destroy(d.gameObject);
         Minimap.instance.SetMapMode(Minimap.MapMode.Small);
         InventoryGui.instance.Hide();
         for (int i = 0; i < 3; i++)
@@ -67,16 +69,13 @@ static class Ui
     static Character Near(string what) => Character.GetAllCharacters().First(c => c != Me && c.GetHoverName().Contains(what));
 
     /// <summary>Walks up to 1.5 m short of a creature or a spot and faces it (aims at a creature).</summary>
-    public static void Approach(Host host, string what) { Approach(host, Near(what).transform.position); Aim(what); }
+    public static void Approach(Host host, string what) { Approach(host, Near(what).transform.position); host.Run("face " + what); }
     public static void Approach(Host host, Vector3 at)
     {
         var to = at - (at - Me.transform.position).normalized * 1.5f;
         host.Run(string.Format(CultureInfo.InvariantCulture, "goto {0} {1}", to.x, to.z));
         Me.SetLookDir(at - to);
     }
-
-    /// <summary>Looks at a creature's middle, up or down as the camera would, for a throw.</summary>
-    public static void Aim(string what) => Me.SetLookDir(Near(what).GetCenterPoint() - Me.GetEyePoint());
 }
 
 /// <summary>The Runemons panel and its keys, the Master's window, the map overlay, health bars and rune tooltips.</summary>

@@ -375,7 +375,7 @@ public class Player : Humanoid
     private static readonly List<Player> s_players = new();
     private static long s_nextPlayerID = 1;
 
-    public float m_baseHP = 25f, m_baseStamina = 50f, m_staminaRegen = 6f, m_eitrRegen = 2f, m_autoPickupRange = 2f, m_interactRange = 4f;
+    public float m_baseHP = 25f, m_baseStamina = 50f, m_staminaRegen = 6f, m_eitrRegen = 2f, m_autoPickupRange = 2f, m_interactRange = 5f;
     public Dictionary<string, string> m_customData = new();
 
     private long m_playerID;
