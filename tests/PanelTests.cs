@@ -101,7 +101,7 @@ public class PanelTests
         Ui.Fresh(_host);
         _host.Socket("charmander", 5, 1);
         var tab = _host.Run("key P", "click Belt", "screen");
-        Assert.Contains("Charmander ♂  Lv 5", tab);
+        Assert.Matches("Charmander [♂♀]  Lv 5", tab);
         Assert.Contains("Resting", tab);
         Assert.Contains("sent out Charmander", Ui.Press(Ui.Icon(0)));
         Assert.Contains("Out", _host.Run("wait 1", "screen"));

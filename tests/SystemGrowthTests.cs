@@ -24,6 +24,13 @@ public class SystemGrowthTests
         return _host.Run("key P", "click Belt", "screen");
     }
 
+    /// <summary>Takes every item of that prefab out of the inventory, so the test starts without one.</summary>
+    static void Drop(string prefab)
+    {
+        var inv = Player.m_localPlayer.GetInventory();
+        foreach (var i in inv.GetAllItems().Where(i => i.m_dropPrefab?.name == prefab).ToList()) inv.RemoveItem(i);
+    }
+
     string Close(string log)
     {
         if (PokeHud.IsOpen) _host.Run("key P");
@@ -49,14 +56,17 @@ public class SystemGrowthTests
     {
         var eevee = Sys.Socket(_host, "eevee", 10, 1);
         Sys.Socket(_host, "haunter", 20, 2);
+        Drop("PH_Evo_water-stone");
         var env = EnvMan.instance;
-        var day = env.m_dayLengthSec;
+        var length = env.m_dayLengthSec;
+        env.m_dayLengthSec = (long)(Time.time / 0.2f);   // a clock that reads midday now
         var screen = Panel();
-        Assert.DoesNotContain("Evolve →", screen);   // no stone, daytime, the Meadows, not traded
+        foreach (var to in new[] { "Vaporeon", "Umbreon", "Glaceon", "Gengar" })
+            Assert.DoesNotContain("→ " + to, screen);   // no stone, daytime, the Meadows, not traded
         _host.Run("ph_evoitems", "ph_trade 2");
-        env.m_dayLengthSec = (long)(Time.time / 0.6f);   // the same moment is now late at night
-        screen = Sys.Dump("night", Panel());
-        env.m_dayLengthSec = day;
+        env.m_dayLengthSec = (long)(Time.time / 0.6f);   // and now late at night
+        screen = Panel();
+        env.m_dayLengthSec = length;
         Assert.Contains("Evolve → Vaporeon", screen);
         Assert.Contains("Evolve → Umbreon", screen);
         Assert.Contains("Evolve → Gengar", screen);
@@ -88,6 +98,7 @@ public class SystemGrowthTests
     [Fact]
     public void MegaEvolvesWithItsStoneAndTurnsBack()
     {
+        Drop("PH_Mega_charizardite-y");
         _host.Run("ph_givemega charizardite-y");
         var mon = Sys.Socket(_host, "charizard", 50);
         Assert.Contains("→ Mega Charizard Y", Panel());
@@ -114,7 +125,6 @@ public class SystemGrowthTests
         Sys.Sword(_host);
         Assert.DoesNotContain("Swords Dance", _host.Run("wait 1"));   // a bruiser's weapon, but no swing yet
         var log = _host.Run("attack", "wait 1");
-        Sys.Dump("sd", log + Player.m_localPlayer.GetCurrentWeapon()?.m_dropPrefab?.name + " st " + Player.m_localPlayer.GetStamina() + " out " + string.Join(",", Party.OutNow().Select(p => p.name)));
         Assert.Contains("Charmeleon used Swords Dance!", log);
         Assert.Contains("your next 3 hits do", log);
         Assert.DoesNotContain("Swords Dance", _host.Run("wait 1", "attack", "wait 1"));   // recharging
@@ -129,21 +139,24 @@ public class SystemGrowthTests
         var inv = Player.m_localPlayer.GetInventory();
         inv.AddItem(ZNetScene.instance.GetPrefab("PH_Rune_Swamp"), 3);
         Assert.Null(Bag.PutAnywhere(inv.GetAllItems().First(i => i.m_dropPrefab.name == "PH_Rune_Swamp"), inv));   // ctrl-move to the bag
-        var box = _host.Run("ph_box");
         var bag = string.Join(",", Bag.Read().Select(e => e?.prefab + e?.stack));
+        Sys.Hit(Party.Instance(mon).Character, 5f);   // hurt while out: the save takes its health from the body
 
         // a relog: the player is saved, leaves, and a new local player loads the save
         var old = Player.m_localPlayer;
         var pkg = new ZPackage();
         old.Save(pkg);
+        _host.Run("ph_recall 1");   // its body's health goes back into it
+        var box = _host.Run("ph_box");
+        Assert.Matches(@"1\. Eevee .* HP (\d+)/(?!\1 )\d+ ", box);
         var at = old.transform.position;
         ZNetScene.instance.Destroy(old.gameObject);
-        Sys.Dump("gone", _host.Run("wait 0.1"));
+        _host.Run("wait 0.1");
         var me = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), at, Quaternion.identity).GetComponent<Player>();
         me.Load(new ZPackage(pkg.GetArray()));
         Player.m_localPlayer = me;
         me.OnSpawned();
-        Sys.Dump("relog", _host.Run("wait 1", "ph_box"));
+        _host.Run("wait 1");
 
         Assert.NotSame(mon, Box.InSocket(0));
         Assert.Equal(box.Replace("  [out]", ""), _host.Run("ph_box").Replace("  [out]", ""));

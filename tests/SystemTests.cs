@@ -29,7 +29,7 @@ static class Sys
     public static void Hit(Character c, float damage)
     {
         var hit = new HitData { m_point = c.GetCenterPoint() };
-        hit.m_damage.m_damage = damage;
+        hit.m_damage.m_slash = damage;
         hit.SetAttacker(Me);
         c.Damage(hit);
     }
@@ -49,8 +49,6 @@ static class Sys
     public static float F(string s) => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
 
     public static string Fmt(string f, params object[] a) => string.Format(System.Globalization.CultureInfo.InvariantCulture, f, a);
-
-    public static string Dump(string name, string log) { System.IO.File.WriteAllText("/tmp/tsys/" + name, log); return log; }
 
     /// <summary>Runs the world a second at a time until what it printed holds the text, at most that long.</summary>
     public static string Until(Host host, string text, int seconds)
@@ -112,6 +110,8 @@ public class SystemTests
         Assert.Contains(GameData.Species[spawned.Groups[1].Value].name, region.Groups[2].Value);
         var d = Vector3.Distance(Sys.Near("PH_" + spawned.Groups[1].Value).transform.position, Player.m_localPlayer.transform.position);
         Assert.InRange(d, 35f, 85f);
+        _host.Run("ph_spawn pidgey 3", "ph_spawn pidgey 3");   // the Meadows' cap of 3 within 80 m
+        Assert.DoesNotContain("spawned wild", _host.Run("wait 40"));
     }
 
     [Fact]
@@ -130,6 +130,7 @@ public class SystemTests
         ZNetScene.instance.Destroy(boss);
         Assert.Contains("removed wild geodude (boss fight nearby)", log);
         Assert.True(Sys.Near("PH_mew"));   // a mythical stays through a boss fight
+        _host.Run("ph_clear");
     }
 
     [Fact]
@@ -154,19 +155,39 @@ public class SystemTests
     [Fact]
     public void MovesScaleByTypesAndLevels()
     {
-        Sys.Socket(_host, "charmander", 10);
+        Sys.Socket(_host, "charmander", 30);
         DmgLog.Show = true;
-        _host.Run("ph_summon 1", "wait 1", "ph_spawn geodude 5");
-        var low = Sys.Dump("low", Sys.Until(_host, "It's super effective!", 12) + Sys.Until(_host, "Ember", 4));
-        Assert.Matches(@"Wild Geodude used [\w ]+ on Charmander .*\(\d+\.\d \w+\) It's super effective!", low);   // Rock, Ground on Fire
-        Assert.Matches(@"Charmander used Ember on Geodude .* It's not very effective\.", low);
-        _host.Run("ph_clear", "ph_heal", "ph_spawn geodude 40");
-        var high = Sys.Dump("high", Sys.Until(_host, "Ember", 6));
+        _host.Run("ph_summon 1", "wait 1");
+        string Ember(string species, int level)
+        {
+            Sys.Home(_host);
+            _host.Run("ph_clear", "ph_heal", $"ph_spawn {species} {level}", "wait 0.5");
+            Sys.Hit(Sys.Near("PH_" + species), 0.1f);   // provoked, so the party joins in
+            return Sys.Until(_host, "Charmander used Ember", 8);
+        }
+        string strong = Ember("geodude", 40), weak = Ember("geodude", 5), ice = Ember("glaceon", 5);
         _host.Run("ph_clear", "ph_heal", "ph_recall 1");
         DmgLog.Show = false;
+        Assert.Contains("It's not very effective.", weak);   // Fire on Rock/Ground
+        Assert.Contains("It's super effective!", ice);
         // the same Ember does less to a stronger Geodude
-        float Base(string log) => float.Parse(Regex.Match(log, @"dmg Charmander Ember > Geodude .*: base ([\d.]+)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
-        Assert.True(Base(low) > 1.5f * Base(high), low + high);
+        float Base(string log) => Sys.F(Regex.Match(log, @"dmg Charmander Ember > Geodude .*: base ([\d.]+)").Groups[1].Value);
+        Assert.True(Base(weak) > 1.5f * Base(strong), weak + strong);
+
+        // a weapon blow is weighed against the monsters of the biome the body stands in
+        float Blow()
+        {
+            _host.Run("ph_clear", "ph_spawn pidgey 40", "wait 0.5");
+            var c = Sys.Near("PH_pidgey");
+            Sys.Hit(c, 10f);
+            return c.GetMaxHealth() - c.GetHealth();
+        }
+        float meadows = Blow();
+        _host.Run("goto 0 5000");   // the Plains
+        float plains = Blow();
+        Sys.Home(_host);
+        Assert.True(meadows > 2 * plains, meadows + " vs " + plains);
+        _host.Run("ph_clear");
     }
 
     [Fact]
@@ -174,11 +195,14 @@ public class SystemTests
     {
         var mon = Sys.Socket(_host, "charmander", 3);
         _host.Run("ph_summon 1", "wait 1", "ph_spawn pidgey 12");
+        var pidgey = Sys.Near("PH_pidgey");
+        Sys.Hit(pidgey, 0.1f);   // provoked, so the member out joins in
+        var log = Sys.Until(_host, "Charmander used Ember on Pidgey", 8);
         Sys.Sword(_host);
-        Sys.Step(_host, Sys.Near("PH_pidgey"));
-        var log = Sys.Dump("pay", _host.Run("attack", "wait 2", "attack", "wait 2", "attack", "wait 1"));
+        Sys.Step(_host, pidgey);
+        for (int i = 0; i < 5 && pidgey && !pidgey.IsDead(); i++) log += _host.Run("attack", "wait 1.5");
         _host.Run("ph_recall 1");
-        Assert.Contains("Charmander used Ember on Pidgey", log);   // the member out helps
+        Assert.Contains("Charmander used Ember on Pidgey", log);
         Assert.Contains("wild pidgey L12 dropped 1 PH_Spirit_Meadows", log);
         Assert.Contains("Charmander +42 XP", log);
         Assert.Contains("Charmander grew to Lv 4!", log);

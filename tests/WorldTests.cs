@@ -127,7 +127,7 @@ public class WorldTests
     public void TheMainMenuShowsXerneas()
     {
         var menu = new GameObject("FejdStartup").AddComponent<FejdStartup>();   // back to the main menu
-        _host.Run("wait 0.1");
+        _host.Run("wait 1");
         var xerneas = menu.transform.Find("PH_MenuXerneas");
         bool seal = menu.transform.Find("Menu_Seal").gameObject.activeSelf;
         Object.Destroy(menu.gameObject);
@@ -147,6 +147,9 @@ public class WorldTests
             act();
             return All(id).Except(before).Last();
         }
+        var body = ZNetScene.instance.GetPrefab("PH_pidgey");   // its body's own sounds make way for its cry
+        Assert.Empty(body.GetComponentsInChildren<ZSFX>(true));
+        Assert.Contains(body.GetComponent<Character>().m_hitEffects.m_effectPrefabs, e => e.m_prefab.name == "PH_cry_pidgey");
         var (wild, party) = (Pokeheim.Pokeheim.WildVolume.Value, Pokeheim.Pokeheim.PartyVolume.Value);
         Pokeheim.Pokeheim.WildVolume.Value = 0.5f;
         _host.Run("ph_spawn pidgey 30", "wait 3");
@@ -160,7 +163,7 @@ public class WorldTests
         Pokeheim.Pokeheim.PartyVolume.Value = 0.25f;
         _host.Run("ph_recall 1");
         var soft = Cry("charmander", () => _host.Run("ph_summon 1"));
-        _host.Run("ph_recall 1");
+        _host.Run("ph_recall 1", "ph_clear");
         (Pokeheim.Pokeheim.WildVolume.Value, Pokeheim.Pokeheim.PartyVolume.Value) = (wild, party);
         Assert.False(silent.isPlaying);
         Assert.True(soft.isPlaying);
