@@ -99,6 +99,29 @@ public class PartyTests
     }
 
     [Fact]
+    public void HealRevivesAndHealsTheParty()
+    {
+        Fresh();
+        KnockOut();
+        Assert.Contains("Healed.", _host.Run("ph_heal"));
+        var back = Socket1();
+        Assert.DoesNotContain("[fainted]", back);
+        Assert.Matches(@"HP (\d+)/\1 ", back);
+    }
+
+    [Fact]
+    public void SupportAndStanceCheatsFireFromTheMemberOut()
+    {
+        Fresh();
+        _host.Run("ph_summon 1");
+        Assert.Contains("Support moves: ", _host.Run("ph_support ember"));   // not a support move: the list
+        Assert.Contains("Charmander used Swords Dance", _host.Run("ph_support swords-dance"));
+        Assert.Contains("Stance moves: genesis-supernova", _host.Run("ph_stance"));
+        Assert.Contains("Charmander used Genesis Supernova.", _host.Run("ph_stance genesis-supernova"));
+        _host.Run("ph_recall 1");
+    }
+
+    [Fact]
     public void BoxListsTheSockets()
     {
         Fresh();
