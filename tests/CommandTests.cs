@@ -25,14 +25,10 @@ public class CommandTests
         foreach (var i in Inv.GetAllItems().Where(Loose).Take(full).ToList()) Inv.RemoveItem(i);
     }
 
-    /// <summary>A new Runemon in socket 1 of a worn belt, put there through the panel (Host.Socket).</summary>
+    /// <summary>A new Runemon in socket 1 of a worn belt, with room for it (Host.Socket).</summary>
     internal static Mon Socket(Host host, string species, int level)
     {
-        host.Cheats(true);
-        host.Run("ph_recall 1");
         Room(3);
-        if (!Inv.GetAllItems().Any(Belt.IsBelt)) Inv.AddItem(ZNetScene.instance.GetPrefab("PH_Belt"), 1);
-        if (!Belt.Worn()) host.Run("use Rune Belt");
         return host.Socket(species, level, 1);
     }
 

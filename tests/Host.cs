@@ -29,12 +29,16 @@ public sealed class Host
 
     /// <summary>
     /// A new Runemon in belt socket n (from 1), put there as a player does: its bound rune picked up
-    /// on the inventory screen, then the socket clicked on the panel's Belt tab. Needs a worn belt.
+    /// on the inventory screen, then the socket clicked on the panel's Belt tab. A belt is worn
+    /// first, and the socket's old Runemon called back if it is out.
     /// </summary>
     public Mon Socket(string species, int level, int n)
     {
         Cheats(true);
         var inv = Player.m_localPlayer.GetInventory();
+        if (!inv.GetAllItems().Any(Belt.IsBelt)) inv.AddItem(ZNetScene.instance.GetPrefab("PH_Belt"), 1);
+        if (!Belt.Worn()) Run("use Rune Belt");
+        if (Box.InSocket(n - 1) is { } old && Party.IsOut(old)) Run($"ph_recall {n}");
         var had = inv.GetAllItems().ToList();
         Run($"ph_give {species} {level}");
         var rune = inv.GetAllItems().Except(had).Single(BoundRune.Is);

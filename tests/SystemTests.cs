@@ -9,15 +9,11 @@ static class Sys
 {
     static Player Me => Player.m_localPlayer;
 
-    /// <summary>A new Runemon in that socket of a worn belt (Host.Socket), the old one recalled first.</summary>
+    /// <summary>A new Runemon in that socket of a worn belt (Host.Socket), earlier tests' bound runes dropped.</summary>
     public static Mon Socket(Host host, string species, int level, int socket = 1)
     {
-        host.Cheats(true);
         var inv = Me.GetInventory();
-        if (!inv.GetAllItems().Any(Belt.IsBelt)) host.Run("ph_kit");
-        if (!Belt.Worn()) host.Run("use Rune Belt");
-        if (Box.InSocket(socket - 1) is { } old && Party.IsOut(old)) host.Run($"ph_recall {socket}");
-        foreach (var left in inv.GetAllItems().Where(BoundRune.Is).ToList()) inv.RemoveItem(left);   // earlier tests' Runemon
+        foreach (var left in inv.GetAllItems().Where(BoundRune.Is).ToList()) inv.RemoveItem(left);
         return host.Socket(species, level, socket);
     }
 
