@@ -59,6 +59,16 @@ public class BossTests
     }
 
     [Fact]
+    public void TornAltarPullsAndVanishes()
+    {
+        var log = _host.Run("ph_shrinefight creation", "wait 20");
+        Assert.Contains("palkia's spacial_rend pulls players toward it", log);
+        Assert.Contains("altar: giratina vanishes", log);
+        Assert.Matches(@"giratina marks \([-\d., ]+\) behind Player", log);
+        Assert.Contains("altar: giratina reappears at", log);
+    }
+
+    [Fact]
     public void BossAttackDryNamesEachAttack()
     {
         _host.Run("ph_shrinefight lunar", "wait 1");
