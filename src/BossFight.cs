@@ -42,7 +42,7 @@ internal class BossFight
     private readonly Dictionary<PokeCreature, string> _dead = new();
     /// <summary>Species spawned into this fight, so an after-member comes once.</summary>
     private readonly HashSet<string> _called = new();
-    private float _fallenMax, _turnAt, _groundUntil;
+    private float _fallenMax, _turnAt, _heldUntil, _groundUntil;
     private Vector3 _spotSum;
     private int _spotN, _birdIndex = -1;
     private bool _groundTurn;
@@ -152,7 +152,15 @@ internal class BossFight
     private float Gap => Looped ? (Health() <= Group.loop.enrageAt ? Group.loop.enrageGap : Group.loop.gap)
         : Phases?.attackGap ?? 0f;
 
-    public bool TurnFree() => Time.time >= _turnAt;
+    /// <summary>
+    /// A special asks every half second while the members' moves ask every frame and would take
+    /// the turn the frame it frees, so a special kept waiting holds the next turn for a second.
+    /// </summary>
+    public bool TurnFree(bool special = false)
+    {
+        if (special && Time.time < _turnAt) _heldUntil = Time.time + 1f;
+        return Time.time >= _turnAt && (special || Time.time >= _heldUntil);
+    }
 
     public void TakeTurn(float factor = 1f) => _turnAt = Time.time + Gap * factor;
 

@@ -71,7 +71,7 @@ internal class BossSpecial : MonoBehaviour
             // A looped fight holds the special back for a second, and a fight whose turn is taken
             // retries every half second. The turn is claimed only when a move actually starts.
             if (fight.Looped) _next = Time.time + 1f;
-            else if (!fight.TurnFree()) _next = Time.time + 0.5f;
+            else if (!fight.TurnFree(true)) _next = Time.time + 0.5f;
             else
             {
                 // An altar member's slam instead of a shot from here.

@@ -69,6 +69,13 @@ public class BossTests
     }
 
     [Fact]
+    public void GroundedMembersLeaveASpecialItsTurn()
+    {
+        var log = _host.Run("ph_shrinefight beasts", "wait 35");
+        Assert.Matches(@"altar boss (raikou|entei) winds up", log);
+    }
+
+    [Fact]
     public void BossAttackDryNamesEachAttack()
     {
         _host.Run("ph_shrinefight lunar", "wait 1");
