@@ -86,7 +86,7 @@ public class SightingDef
 {
     public string biome;
     public string boss;
-    /// <summary>Midday, night, dusk or dawn.</summary>
+    /// <summary>Day or night; any other value sets no time limit.</summary>
     public string time;
     public string[] weather;
     public string[] near;
