@@ -1,4 +1,4 @@
-// Stand-in for BepInEx: the plug-in base class and attributes, the plug-in folder and a chainloader that adds the plug-in to a GameObject.
+// Stand-in for BepInEx: the plug-in base class and attributes, the plug-in and config folders and a chainloader that adds the plug-in to a GameObject.
 using System;
 using System.IO;
 using System.Linq;
@@ -12,8 +12,15 @@ namespace BepInEx
     {
         // Set by the chainloader just before AddComponent, so Info is there when Awake runs.
         internal static PluginInfo Pending;
-        public ConfigFile Config { get; } = new ConfigFile();
+        public ConfigFile Config { get; }
         public PluginInfo Info { get; } = Pending;
+
+        // The plug-in's settings file is <GUID>.cfg in the config folder.
+        protected BaseUnityPlugin()
+        {
+            string guid = GetType().GetCustomAttribute<BepInPlugin>()?.GUID ?? GetType().Name;
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath ?? "", guid + ".cfg"), false);
+        }
     }
 
     public class PluginInfo
@@ -38,6 +45,7 @@ namespace BepInEx
     public static class Paths
     {
         public static string PluginPath { get; internal set; }
+        public static string ConfigPath { get; internal set; }
     }
 }
 
@@ -51,6 +59,8 @@ namespace BepInEx.Bootstrap
             Type type = Assembly.LoadFrom(dllPath).GetTypes().First(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && !t.IsAbstract
                 && t.GetCustomAttribute<BepInPlugin>() != null);
             Paths.PluginPath = Path.GetDirectoryName(dllPath);
+            // The config folder sits beside the plug-ins folder, as BepInEx/config beside BepInEx/plugins.
+            Paths.ConfigPath = Path.Combine(Path.GetDirectoryName(Paths.PluginPath) ?? "", "config");
             BaseUnityPlugin.Pending = new PluginInfo { Location = dllPath };
             try { return (BaseUnityPlugin)new GameObject("BepInEx_Manager").AddComponent(type); }
             finally { BaseUnityPlugin.Pending = null; }

@@ -1,5 +1,6 @@
-// Stand-in for the game: characters (health, damage with modifiers, death and drops, stagger, movement, status
-// effects), humanoids (inventory, equipment, attacks) and players (stamina, eitr, foods, hover, messages, sleep).
+// Stand-in for the game: characters (health, damage with modifiers, death and drops, stagger, movement, standing on a
+// ship's deck, status effects), humanoids (inventory, equipment, attacks) and players (stamina, eitr, foods, hover,
+// messages, sleep, a ship's helm).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,6 +31,8 @@ public class Character : MonoBehaviour, Hoverable
     protected Vector3 m_moveDir, m_lookDir = Vector3.forward, m_velocity;
     protected bool m_run, m_dead;
     protected float m_maxHealth = -1f, m_curHealth, m_staggerDamage, m_staggerTimer, m_fallSpeed;
+    protected Collider m_lastGroundCollider;
+    private static readonly int s_vehicleMask = LayerMask.GetMask("vehicle");
 
     protected virtual void Awake()
     {
@@ -81,7 +84,7 @@ public class Character : MonoBehaviour, Hoverable
             transform.rotation = Quaternion.LookRotation(dir.normalized);
             m_lookDir = dir.normalized;
         }
-        float floor = FloorHeight(pos);
+        float floor = Mathf.Max(FloorHeight(pos), DeckHeight(pos));
         if (!m_flying && (!m_body || m_body.useGravity) && pos.y > floor + 0.01f) { m_fallSpeed += 9.81f * dt; pos.y = Mathf.Max(floor, pos.y - m_fallSpeed * dt); }
         else if (!m_flying && pos.y < floor) { m_fallSpeed = 0f; pos.y = floor; }
         else m_fallSpeed = 0f;
@@ -89,6 +92,18 @@ public class Character : MonoBehaviour, Hoverable
         m_velocity = dt > 0f ? (transform.position - before) / dt : Vector3.zero;
         if (!m_dead && GetHealth() <= 0f) OnDeath();
     }
+
+    // A ship's deck up to a step (2 m) above the feet carries the character: it climbs aboard and stands on it.
+    private float DeckHeight(Vector3 p)
+    {
+        m_lastGroundCollider = null;
+        if (Ship.s_currentShips.Count == 0 || !Physics.Raycast(p + Vector3.up * 2f, Vector3.down, out var hit, 2.5f, s_vehicleMask, QueryTriggerInteraction.Ignore))
+            return float.MinValue;
+        m_lastGroundCollider = hit.collider;
+        return hit.point.y;
+    }
+
+    public Ship GetStandingOnShip() => m_lastGroundCollider ? m_lastGroundCollider.GetComponentInParent<Ship>() : null;
 
     public ZDOID GetZDOID() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().m_uid : default;
     public SEMan GetSEMan() => m_seman;
@@ -384,6 +399,7 @@ public class Player : Humanoid
     private bool m_sleeping, m_godMode, m_crouching;
     private readonly List<Food> m_foods = new();
     private GameObject m_hovering;
+    private ShipControlls m_shipControl;
 
     protected override void Awake()
     {
@@ -469,8 +485,15 @@ public class Player : Humanoid
     public bool IsCrouching() => m_crouching;
     public bool IsRunning() => m_run && m_moveDir.sqrMagnitude > 0f;
     public bool IsSitting() => false;
-    public bool IsAttachedToShip() => false;
-    public Ship GetStandingOnShip() => null;
+    // At a ship's helm while within its reach; taking the helm puts the player at its attach point.
+    public bool IsAttachedToShip() => m_shipControl && m_shipControl.InUseDistance(this);
+    public Ship GetControlledShip() => IsAttachedToShip() ? m_shipControl.GetShip() : null;
+    public void StartShipControl(ShipControlls shipControl)
+    {
+        m_shipControl = shipControl;
+        TeleportTo(shipControl.m_attachPoint.position, shipControl.m_attachPoint.rotation, false);
+    }
+    public void StopShipControl() => m_shipControl = null;
     public bool IsSleeping() => m_sleeping;
     public void SetSleeping(bool sleep) => m_sleeping = sleep;
 

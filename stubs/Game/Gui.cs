@@ -1,5 +1,6 @@
 // Stand-in for the game: the game and menu objects, camera, HUDs, messages and chat (printed), the console's command
-// registry, the inventory screen, enemy bars, tooltips, world options and the minimap's pins.
+// registry and cheats, the inventory screen with crafting at a station, enemy bars, tooltips, localization of the game's
+// tokens, world options and the minimap's pins.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -171,7 +172,7 @@ public class Terminal : MonoBehaviour
             m_cheat = !m_cheat;
             args.Context.AddString("Dev commands: " + m_cheat);
         });
-        // Two of the game's own cheats, so a player can unlock what a vanilla boss unlocks and end a fight.
+        // Some of the game's own cheats, so a player can unlock what a vanilla boss unlocks and end a fight.
         new ConsoleCommand("setkey", "[name] set a global key", args =>
         {
             if (args.Length < 2) return;
@@ -192,6 +193,30 @@ public class Terminal : MonoBehaviour
                 n++;
             }
             args.Context.AddString($"Killed {n} monsters");
+        }, isCheat: true);
+        // The game's spawn cheat: the prefab in front of the player; an item comes in stacks to pick up, its level as quality.
+        new ConsoleCommand("spawn", "[amount] [level] spawn something", args =>
+        {
+            var me = Player.m_localPlayer;
+            if (args.Length < 2 || !me) return;
+            var prefab = ZNetScene.instance.GetPrefab(args[1]);
+            if (!prefab)
+            {
+                me.Message(MessageHud.MessageType.TopLeft, "Missing object " + args[1]);
+                return;
+            }
+            int amount = Mathf.Max(1, args.TryParameterInt(2, 1)), level = args.TryParameterInt(3, 1);
+            var drop = prefab.GetComponent<ItemDrop>();
+            int max = drop ? Mathf.Max(1, drop.m_itemData.m_shared.m_maxStackSize) : 1;
+            var at = me.transform.position + me.transform.forward * 2f + Vector3.up;
+            me.Message(MessageHud.MessageType.TopLeft, "Spawning object " + args[1]);
+            for (int left = amount; left > 0; left -= max)
+            {
+                var go = Object.Instantiate(prefab, left == amount ? at : at + UnityEngine.Random.insideUnitSphere * 0.5f, Quaternion.identity);
+                if (go.GetComponent<ItemDrop>() is not ItemDrop item) continue;
+                item.SetStack(Math.Min(left, max));
+                item.m_itemData.m_quality = Mathf.Clamp(level, 1, item.m_itemData.m_shared.m_maxQuality);
+            }
         }, isCheat: true);
     }
 
@@ -254,8 +279,11 @@ public class TextInput : MonoBehaviour
 public class Localization
 {
     public static Localization instance { get; } = new();
-    // No translations are loaded: $tokens come back as they are.
-    public string Localize(string text) => text;
+    // The English words of the game's own tokens that the plug-in shows; other $tokens come back as they are.
+    private readonly Dictionary<string, string> m_translations = new() { ["hud_ready"] = "Ready" };
+    private static readonly System.Text.RegularExpressions.Regex s_token = new(@"\$([A-Za-z0-9_]+)");
+    public string Localize(string text) => string.IsNullOrEmpty(text) ? text
+        : s_token.Replace(text, m => m_translations.TryGetValue(m.Groups[1].Value, out var word) ? word : m.Value);
 }
 
 public class InventoryElement
@@ -338,17 +366,34 @@ public class InventoryGui : MonoBehaviour
     public static InventoryGui instance;
     public InventoryGrid m_playerGrid, m_containerGrid;
     public GameObject m_inventoryRoot;
+    public RectTransform m_crafting, m_recipeListRoot, m_requirementsRoot;
+    public TextMeshProUGUI m_craftingStationName, m_recipeName;
+    public Button m_craftButton;
     private Container m_currentContainer;
     private GameObject m_dragGo;
     private ItemDrop.ItemData m_dragItem;
     private Inventory m_dragInventory;
     private int m_dragAmount = 1;
+    private CraftingStation m_craftStation;
+    private Recipe m_selectedRecipe;
+    private readonly List<GameObject> m_recipeList = new();
+    private readonly List<TextMeshProUGUI> m_requirementTexts = new();
 
     private void Awake()
     {
         instance = this;
         m_inventoryRoot = new GameObject("root", typeof(RectTransform));
         m_inventoryRoot.transform.SetParent(transform, false);
+        // The crafting panel comes first, so a recipe shows before the inventory cell of the same item.
+        m_crafting = Panel(m_inventoryRoot.transform, "Crafting");
+        m_craftingStationName = Gui.Child<TextMeshProUGUI>(m_crafting, "StationName");
+        m_recipeListRoot = Panel(m_crafting, "RecipeList");
+        m_recipeName = Gui.Child<TextMeshProUGUI>(m_crafting, "RecipeName");
+        m_requirementsRoot = Panel(m_crafting, "Requirements");
+        m_craftButton = Gui.Child<Button>(m_crafting, "CraftButton");
+        Gui.Child<TextMeshProUGUI>(m_craftButton.transform, "Text").text = "Craft";
+        m_craftButton.onClick.AddListener(OnCraftPressed);
+        m_crafting.gameObject.SetActive(false);
         m_playerGrid = Gui.Child<InventoryGrid>(m_inventoryRoot.transform, "PlayerGrid");
         m_containerGrid = Gui.Child<InventoryGrid>(m_inventoryRoot.transform, "ContainerGrid");
         m_inventoryRoot.SetActive(false);
@@ -369,6 +414,13 @@ public class InventoryGui : MonoBehaviour
         m_inventoryRoot.SetActive(false);
     }
 
+    private static RectTransform Panel(Transform parent, string name)
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(parent, false);
+        return (RectTransform)go.transform;
+    }
+
     private void Update()
     {
         var player = Player.m_localPlayer;
@@ -376,6 +428,73 @@ public class InventoryGui : MonoBehaviour
         if (!IsVisible() || !player) return;
         m_playerGrid.UpdateInventory(player.GetInventory(), player, m_dragItem);
         UpdateContainer(player);
+        UpdateCraftingPanel(player);
+    }
+
+    // Near a crafting station (and no container open) the panel lists the recipes that station makes; a clicked one
+    // shows what it takes and what the player has of it.
+    private void UpdateCraftingPanel(Player player)
+    {
+        var station = m_currentContainer ? null : CraftingStation.GetCraftingStation(player.transform.position);
+        if (station != m_craftStation) SetupCrafting(station);
+        m_crafting.gameObject.SetActive(station);
+        if (!station) return;
+        var inv = player.GetInventory();
+        m_recipeName.text = m_selectedRecipe ? Localization.instance.Localize(RecipeText(m_selectedRecipe)) : "";
+        for (int i = 0; i < m_requirementTexts.Count; i++)
+        {
+            var req = m_selectedRecipe.m_resources[i];
+            string name = req.m_resItem.m_itemData.m_shared.m_name;
+            m_requirementTexts[i].text = $"{Localization.instance.Localize(name)} {inv.CountItems(name)}/{req.m_amount}";
+        }
+        m_craftButton.gameObject.SetActive(m_selectedRecipe);
+        m_craftButton.interactable = m_selectedRecipe && HaveRequirements(inv, m_selectedRecipe);
+    }
+
+    private void SetupCrafting(CraftingStation station)
+    {
+        m_craftStation = station;
+        foreach (var go in m_recipeList) Destroy(go);
+        m_recipeList.Clear();
+        SelectRecipe(null);
+        if (!station) return;
+        m_craftingStationName.text = Localization.instance.Localize(station.m_name);
+        foreach (var recipe in ObjectDB.instance.m_recipes)
+        {
+            if (!recipe || !recipe.m_enabled || !recipe.m_item || !recipe.m_craftingStation || recipe.m_craftingStation.m_name != station.m_name) continue;
+            var button = Gui.Child<Button>(m_recipeListRoot, "RecipeElement");
+            Gui.Child<TextMeshProUGUI>(button.transform, "name").text = Localization.instance.Localize(RecipeText(recipe));
+            button.onClick.AddListener(() => SelectRecipe(recipe));
+            m_recipeList.Add(button.gameObject);
+        }
+    }
+
+    private static string RecipeText(Recipe recipe) => recipe.m_item.m_itemData.m_shared.m_name + (recipe.m_amount > 1 ? " x" + recipe.m_amount : "");
+
+    private void SelectRecipe(Recipe recipe)
+    {
+        m_selectedRecipe = recipe;
+        foreach (var text in m_requirementTexts) Destroy(text.gameObject);
+        m_requirementTexts.Clear();
+        if (recipe) foreach (var _ in recipe.m_resources) m_requirementTexts.Add(Gui.Child<TextMeshProUGUI>(m_requirementsRoot, "res"));
+    }
+
+    private static bool HaveRequirements(Inventory inv, Recipe recipe) =>
+        recipe.m_resources.All(r => inv.CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.m_amount);
+
+    private void OnCraftPressed() => DoCrafting(Player.m_localPlayer);
+
+    // Takes the resources and adds the made item; with a resource missing, or no room for the item, nothing is made.
+    private void DoCrafting(Player player)
+    {
+        var recipe = m_selectedRecipe;
+        if (!player || !recipe) return;
+        var inv = player.GetInventory();
+        var made = recipe.m_item.m_itemData.Clone();
+        made.m_stack = recipe.m_amount;
+        if (!HaveRequirements(inv, recipe) || !inv.CanAddItem(made)) return;
+        foreach (var req in recipe.m_resources) inv.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount);
+        inv.AddItem(recipe.m_item.gameObject.name, recipe.m_amount, 1, 0, player.GetPlayerID(), player.GetPlayerName());
     }
 
     // The open container's grid follows its inventory; a drag whose item has left its inventory ends.

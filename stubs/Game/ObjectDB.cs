@@ -1,4 +1,5 @@
-// Stand-in for the game: the item, recipe and status-effect database (ObjectDB), looked up by name or stable hash.
+// Stand-in for the game: the item, recipe and status-effect database (ObjectDB), looked up by name or stable hash; recipes
+// and the crafting stations that make them, found near a point.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -52,5 +53,19 @@ public class Recipe : ScriptableObject
 
 public class CraftingStation : MonoBehaviour
 {
+    private static readonly List<CraftingStation> s_allStations = new();
     public string m_name = "";
+    public float m_useDistance = 2f;
+
+    private void Awake() => s_allStations.Add(this);
+    private void OnDestroy() => s_allStations.Remove(this);
+
+    // The station whose body is within its use distance of the point, if any.
+    public static CraftingStation GetCraftingStation(Vector3 point) => s_allStations.Find(s => s && s.InUseDistance(point));
+
+    private bool InUseDistance(Vector3 point)
+    {
+        var body = GetComponent<Collider>();
+        return Vector3.Distance(body ? body.ClosestPoint(point) : transform.position, point) < m_useDistance;
+    }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the game: the vanilla prefabs the plug-in and its data name (effects, projectiles, status effects,
-// items, creatures and bosses, the player, pieces, locations), built at boot from one table under an inactive root.
+// items, creatures and bosses, the player, pieces, a boat, locations), built at boot from one table under an inactive root.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -7,7 +7,7 @@ using SoftReferenceableAssets;
 
 internal static class VanillaPrefabs
 {
-    // kind, name, a number (health, damage, stack, food, ttl, quantity), extra (drop, effect, boss, biome, ...).
+    // kind, name, a number (health, damage, stack, food, ttl, quantity), extra (drop, effect, projectile, boss, biome, ...).
     // Order matters: a row may name prefabs of the rows above it.
     private static readonly (string kind, string name, float n, string extra)[] Table =
     {
@@ -20,15 +20,18 @@ internal static class VanillaPrefabs
         ("sfx", "sfx_Potion_health_Start", 0, ""), ("sfx", "sfx_Potion_health_minor", 0, ""), ("sfx", "sfx_prespawn", 0, ""),
         ("sfx", "sfx_spawn", 0, ""), ("sfx", "sfx_build_hammer_stone", 0, "UI_Build_Stone_01"), ("sfx", "sfx_coins_pile_destroyed", 0, "Pickup_MagicBells03"),
         ("proj", "staff_iceshard_projectile", 0, "fx_iceshard_hit"), ("proj", "Imp_fireball_projectile", 0, "vfx_FireballHit"),
-        ("proj", "spear_projectile", 0, "vfx_HitSparks"),
+        ("proj", "spear_projectile", 0, "vfx_HitSparks"), ("proj", "bow_projectile", 0, "vfx_HitSparks"),
         ("se", "Wet", 120, "Lightning"), ("se", "Cold", 60, ""), ("se", "Freezing", 60, ""), ("se", "Poison", 10, ""),
-        ("se", "Burning", 5, ""), ("se", "Smoked", 10, ""), ("rested", "Rested", 480, ""), ("shield", "Staff_shield", 120, "fx_StaffShield_Hit"),
+        ("se", "Burning", 5, ""), ("se", "Smoked", 10, ""), ("se", "Potion_poisonresist", 600, "Poison Resistant"),
+        ("rested", "Rested", 480, ""), ("shield", "Staff_shield", 120, "fx_StaffShield_Hit"),
         ("Material", "Amber", 20, ""), ("Material", "Ruby", 20, ""), ("Material", "Flint", 50, ""), ("Material", "Wood", 50, ""),
         ("Material", "Stone", 50, ""), ("Material", "Resin", 50, ""), ("Material", "LeatherScraps", 50, ""), ("Material", "DeerHide", 50, ""),
         ("Material", "Dandelion", 50, ""), ("Material", "Coins", 999, ""), ("Misc", "SilverNecklace", 30, ""),
-        ("food", "Blueberries", 8, ""), ("food", "Raspberry", 7, ""), ("food", "Honey", 8, ""), ("Consumable", "MeadHealthMedium", 10, ""),
+        ("food", "Blueberries", 8, ""), ("food", "Raspberry", 7, ""), ("food", "Honey", 8, ""), ("food", "MushroomMagecap", 8, "eitr"),
+        ("Consumable", "MeadHealthMedium", 10, ""), ("Consumable", "MeadPoisonResist", 10, "Potion_poisonresist"),
         ("OneHandedWeapon", "SwordIron", 55, ""), ("OneHandedWeapon", "SwordSilver", 75, ""), ("OneHandedWeapon", "SwordBlackmetal", 95, ""),
-        ("OneHandedWeapon", "SpearFlint", 20, "spear_projectile"),
+        ("OneHandedWeapon", "SpearFlint", 20, "spear_projectile"), ("Bow", "Bow", 22, "bow_projectile"),
+        ("TwoHandedWeapon", "StaffIceShards", 12, "staff_iceshard_projectile"),
         ("Shield", "ShieldBanded", 1, ""), ("Shield", "ShieldSilver", 1, ""), ("Shield", "ShieldBlackmetal", 1, ""),
         ("Utility", "BeltStrength", 1, ""), ("Chest", "ArmorPaddedCuirass", 1, ""), ("Legs", "ArmorPaddedGreaves", 1, ""),
         ("Shoulder", "CapeLox", 1, ""), ("Helmet", "HelmetPadded", 1, ""), ("Customization", "Hair3", 1, ""), ("Customization", "Beard5", 1, ""),
@@ -43,7 +46,7 @@ internal static class VanillaPrefabs
         ("station", "piece_workbench", 0, ""), ("station", "forge", 0, ""), ("station", "piece_cauldron", 0, ""),
         ("piece", "fire_pit_haldor", 0, ""), ("wall", "stone_wall_2x1", 0, ""), ("wall", "stone_pillar", 0, ""),
         ("wall", "stone_wall_1x1", 0, ""), ("wall", "stone_floor_2x2", 0, ""), ("rock", "RockDolmen_1", 0, ""),
-        ("chest", "TreasureChest_meadows_buried", 0, "Coins"),
+        ("chest", "TreasureChest_meadows_buried", 0, "Coins"), ("ship", "Karve", 0, ""),
         ("location", "StartTemple", 1, "Meadows"), ("location", "Runestone_Meadows", 3, "Meadows"),
         ("location", "Vendor_BlackForest", 1, "BlackForest"), ("altar", "Eikthyrnir", 1, "Eikthyr"), ("altar", "GDKing", 1, "gd_king"),
         ("altar", "Bonemass", 1, "Bonemass"), ("altar", "Dragonqueen", 3, "Dragon"), ("altar", "GoblinKing", 1, "GoblinKing"),
@@ -68,9 +71,10 @@ internal static class VanillaPrefabs
                 case "vfx": case "sfx": case "fx": Effect(name, kind, extra); break;
                 case "proj": Projectile(name, extra); break;
                 case "se": case "rested": case "shield": Status(name, kind, n, extra); break;
-                case "food": case "Consumable": case "Material": case "Misc": case "OneHandedWeapon": case "Shield": case "Utility":
-                case "Chest": case "Legs": case "Shoulder": case "Helmet": case "Customization": Item(name, kind, n, extra); break;
+                case "food": case "Consumable": case "Material": case "Misc": case "OneHandedWeapon": case "Bow": case "TwoHandedWeapon":
+                case "Shield": case "Utility": case "Chest": case "Legs": case "Shoulder": case "Helmet": case "Customization": Item(name, kind, n, extra); break;
                 case "creature": case "boss": case "player": Creature(name, kind, n, extra); break;
+                case "ship": Ship(name); break;
                 case "location": case "altar": Location(name, kind, (int)n, extra); break;
                 default: Piece(name, kind, extra); break;
             }
@@ -159,15 +163,18 @@ internal static class VanillaPrefabs
         se.name = name;
         se.m_name = name;
         se.m_ttl = ttl;
+        // A stats effect's extra is a damage type it makes the wearer weak to, or "Type Modifier".
+        var mod = extra.Split(' ');
         if (se is SE_Shield shield) shield.m_hitEffects = shield.m_breakEffects = se.m_startEffects = Effects(extra);
-        else if (se is SE_Stats stats && Enum.TryParse(extra, out HitData.DamageType weak))
-            stats.m_mods.Add(new HitData.DamageModPair { m_type = weak, m_modifier = HitData.DamageModifier.Weak });
+        else if (se is SE_Stats stats && Enum.TryParse(mod[0], out HitData.DamageType type))
+            stats.m_mods.Add(new HitData.DamageModPair { m_type = type, m_modifier = mod.Length > 1 ? Enum.Parse<HitData.DamageModifier>(mod[1]) : HitData.DamageModifier.Weak });
         s_effects[name] = se;
         ObjectDB.instance.Add(se);
     }
 
-    // An item on the ground: a body, a mesh under "attach", and its shared data; n is the stack, damage or food value.
-    private static void Item(string name, string kind, float n, string projectile)
+    // An item on the ground: a body, a mesh under "attach", and its shared data; n is the stack, damage or food value;
+    // extra is a weapon's projectile, a consumable's status effect, or "eitr" for a food that gives eitr.
+    private static void Item(string name, string kind, float n, string extra)
     {
         var go = New(name, true, true, "item");
         go.AddComponent<Rigidbody>();
@@ -185,18 +192,31 @@ internal static class VanillaPrefabs
         s.m_weight = kind == "Material" ? 0.5f : 1f;
         s.m_value = kind == "Misc" ? (int)n : 0;
         item.m_dropPrefab = go;
-        if (kind == "food") { s.m_maxStackSize = 50; s.m_food = n * 2f; s.m_foodStamina = n * 3f; s.m_foodRegen = 1f; }
+        if (kind == "food") { s.m_maxStackSize = 50; s.m_food = n * 2f; s.m_foodStamina = n * 3f; s.m_foodRegen = 1f; if (extra == "eitr") s.m_foodEitr = n * 3f; }
+        if (kind == "Consumable" && s_effects.TryGetValue(extra, out var drink)) s.m_consumeStatusEffect = drink;
         if (kind == "OneHandedWeapon")
         {
-            bool spear = !string.IsNullOrEmpty(projectile);
+            bool spear = !string.IsNullOrEmpty(extra);
             s.m_skillType = spear ? Skills.SkillType.Spears : Skills.SkillType.Swords;
             if (spear) s.m_damages.m_pierce = n; else s.m_damages.m_slash = n;
             s.m_useDurability = true;
             s.m_maxQuality = 4;
             s.m_attack = new Attack { m_attackType = Attack.AttackType.Horizontal, m_attackAnimation = spear ? "spear_poke" : "swing_longsword", m_attackRange = 2f, m_hitEffect = Effects("vfx_HitSparks") };
             s.m_secondaryAttack = spear
-                ? new Attack { m_attackType = Attack.AttackType.Projectile, m_attackAnimation = "spear_throw", m_attackProjectile = Get(projectile), m_projectileVel = 30f, m_consumeItem = true, m_attackStamina = 15f }
+                ? new Attack { m_attackType = Attack.AttackType.Projectile, m_attackAnimation = "spear_throw", m_attackProjectile = Get(extra), m_projectileVel = 30f, m_consumeItem = true, m_attackStamina = 15f }
                 : new Attack { m_attackType = Attack.AttackType.Horizontal, m_attackAnimation = "sword_secondary", m_attackRange = 2.5f, m_damageMultiplier = 3f, m_attackStamina = 20f };
+        }
+        // The bow shoots its arrow; the staff casts its shards for eitr. Neither has a secondary attack.
+        if (kind is "Bow" or "TwoHandedWeapon")
+        {
+            bool bow = kind == "Bow";
+            s.m_skillType = bow ? Skills.SkillType.Bows : Skills.SkillType.ElementalMagic;
+            if (bow) s.m_damages.m_pierce = n; else s.m_damages.m_frost = n;
+            s.m_useDurability = true;
+            s.m_maxQuality = 4;
+            s.m_attack = new Attack { m_attackType = Attack.AttackType.Projectile, m_attackAnimation = bow ? "bow_fire" : "staff_iceshard",
+                m_attackProjectile = Get(extra), m_projectileVel = bow ? 60f : 40f, m_attackStamina = bow ? 10f : 0f, m_attackEitr = bow ? 0f : 5f };
+            s.m_secondaryAttack = new Attack { m_attackType = Attack.AttackType.None };
         }
         Register(go);
     }
@@ -280,7 +300,7 @@ internal static class VanillaPrefabs
         Register(go);
     }
 
-    // Build pieces, crafting stations, breakable walls, a rock and a buried chest.
+    // Build pieces (a fire), crafting stations, breakable walls, a rock and a buried chest.
     private static void Piece(string name, string kind, string loot)
     {
         var go = New(name, true, true, kind == "rock" ? "static_solid" : "piece");
@@ -292,6 +312,14 @@ internal static class VanillaPrefabs
             case "piece":
                 go.AddComponent<global::Piece>().m_name = name;
                 go.AddComponent<EffectArea>().m_type = EffectArea.Type.Fire | EffectArea.Type.Heat;
+                // The flames in its middle burn what stands in them.
+                var flames = Child(go, "FireArea");
+                var burn = flames.AddComponent<BoxCollider>();
+                burn.isTrigger = true;
+                burn.center = Vector3.up * 0.5f;
+                var burning = flames.AddComponent<EffectArea>();
+                burning.m_type = EffectArea.Type.Burning;
+                burning.m_statusEffect = "Burning";
                 break;
             case "wall":
                 go.AddComponent<global::Piece>().m_name = name;
@@ -312,6 +340,23 @@ internal static class VanillaPrefabs
                 go.AddComponent<RandomSpawn>();
                 break;
         }
+        Register(go);
+    }
+
+    // A boat: a hull on the vehicle layer whose top is its deck, and the helm at its stern to take.
+    private static void Ship(string name)
+    {
+        var go = New(name, true, true, "vehicle");
+        go.AddComponent<Rigidbody>();
+        var hull = go.AddComponent<BoxCollider>();
+        hull.size = new Vector3(2.5f, 1f, 8f);
+        var model = Child(go, "hull");
+        model.transform.localPosition = Vector3.down * 0.5f;
+        Mesh(model, hull.size);
+        go.AddComponent<global::Ship>();
+        var helm = Child(go, "rudder");
+        helm.transform.localPosition = new Vector3(0f, 0.5f, -3.5f);
+        helm.AddComponent<ShipControlls>().m_attachPoint = helm.transform;
         Register(go);
     }
 

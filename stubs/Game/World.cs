@@ -1,5 +1,5 @@
 // Stand-in for the game: the world — a fixed seed, biomes in rings by distance from the centre, flat ground,
-// 64 m zones with the location instances placed in them, global keys, environments with day and night.
+// 64 m zones with the location instances placed in them, global keys, environments with day and night, boats and their helm.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -411,8 +411,51 @@ public class Vegvisir : MonoBehaviour { }
 
 public class RuneStone : MonoBehaviour { }
 
+// A boat floats where it is (no sailing): the hull's middle rides the water surface, or rests on higher ground.
 public class Ship : MonoBehaviour
 {
-    // No ship sails in the stand-in world.
-    public static Ship GetLocalShip() => null;
+    internal static readonly List<Ship> s_currentShips = new();
+
+    private void Awake() => s_currentShips.Add(this);
+    private void OnDestroy() => s_currentShips.Remove(this);
+
+    private void FixedUpdate()
+    {
+        var p = transform.position;
+        float y = Mathf.Max(Character.GroundHeight(p), ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : float.MinValue);
+        if (p.y != y) transform.position = new Vector3(p.x, y, p.z);
+    }
+
+    // Aboard: standing on its deck or at its helm.
+    public bool IsPlayerInBoat(Player player) => player && (player.GetStandingOnShip() == this || player.GetControlledShip() == this);
+
+    // The ship the local player is aboard.
+    public static Ship GetLocalShip() => Player.m_localPlayer ? s_currentShips.Find(s => s && s.IsPlayerInBoat(Player.m_localPlayer)) : null;
+}
+
+// The helm: interacting takes it (the player stands at its attach point) or lets it go.
+public class ShipControlls : MonoBehaviour, Hoverable, Interactable
+{
+    public string m_hoverText = "Rudder";
+    public float m_maxUseRange = 10f;
+    public Transform m_attachPoint;
+    private Ship m_ship;
+
+    private void Awake() => m_ship = GetComponentInParent<Ship>();
+
+    public Ship GetShip() => m_ship;
+    public bool InUseDistance(Humanoid human) => Vector3.Distance(human.transform.position, m_attachPoint.position) < m_maxUseRange;
+
+    public string GetHoverText() => m_hoverText;
+    public string GetHoverName() => m_hoverText;
+
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold || character is not Player player || !InUseDistance(player)) return false;
+        if (player.GetControlledShip() == m_ship) player.StopShipControl();
+        else player.StartShipControl(this);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
