@@ -137,7 +137,7 @@ public class SettingsFileTests
         var root = Path.Combine(Path.GetTempPath(), "pokeheim-" + Guid.NewGuid().ToString("N"));
         var plugins = Path.Combine(root, "plugins");
         var from = AppContext.BaseDirectory;
-        foreach (var dir in new[] { "Data", "Models" })
+        foreach (var dir in new[] { "Data", "Models", "Runemons" })
             foreach (var f in Directory.GetFiles(Path.Combine(from, dir), "*", SearchOption.AllDirectories))
             {
                 var to = Path.Combine(plugins, Path.GetRelativePath(from, f));
