@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 /// <summary>
 /// The player's side of the start: each input line is a console command as typed into the game's
@@ -33,6 +34,9 @@ public static class Play
             case "face": Face(rest); break;
             case "equip": if (Item(rest) is { } e) Me.EquipItem(e); break;
             case "attack": Me.StartAttack(null, false); break;
+            // The attack button held down (a bow draws) and let go (a drawn bow fires).
+            case "hold": Me.SetAttackHold(true); break;
+            case "release": Me.SetAttackHold(false); break;
             case "use": if (Item(rest) is { } u) Me.UseItem(Me.GetInventory(), u, false); break;
             case "interact":
                 var go = Me.GetHoverObject();
@@ -41,9 +45,19 @@ public static class Play
             case "click":
                 // "click Ctrl+<text>" keeps Ctrl down through the click (a move-click).
                 if (rest.StartsWith("ctrl+", StringComparison.OrdinalIgnoreCase)) { Input.Hold(KeyCode.LeftControl); rest = rest.Substring(5); }
-                if (!Frames.Click(rest)) System.Console.WriteLine($"no '{rest}' on screen");
+                // "click Right+<text>" is a right-click.
+                var button = PointerEventData.InputButton.Left;
+                if (rest.StartsWith("right+", StringComparison.OrdinalIgnoreCase)) { button = PointerEventData.InputButton.Right; rest = rest.Substring(6); }
+                if (!Frames.Click(rest, button)) System.Console.WriteLine($"no '{rest}' on screen");
                 break;
+            case "hover": if (!Frames.Hover(rest)) System.Console.WriteLine($"no '{rest}' on screen"); break;
+            case "dodge": Me.Dodge(Me.transform.forward); break;
+            // Blocking and crouching toggle, as their keys hold or toggle them; sitting down again stands up.
+            case "block": Me.SetBlocking(!Me.IsBlocking()); break;
+            case "crouch": Me.SetCrouch(!Me.IsCrouching()); break;
+            case "sit": if (Me.IsSitting()) Me.StopEmote(); else Me.StartEmote("sit"); break;
             case "sleep": Me.SetSleeping(true); Frames.Run(1f); Me.SetSleeping(false); break;
+            case "relog": Game.instance.Relog(); break;
             case "die":
                 var hit = new HitData();
                 hit.m_damage.m_damage = 1e9f;

@@ -140,26 +140,16 @@ public class SystemGrowthTests
         inv.AddItem(ZNetScene.instance.GetPrefab("PH_Rune_Swamp"), 3);
         Assert.Null(Bag.PutAnywhere(inv.GetAllItems().First(i => i.m_dropPrefab.name == "PH_Rune_Swamp"), inv));   // ctrl-move to the bag
         var bag = string.Join(",", Bag.Read().Select(e => e?.prefab + e?.stack));
-        Sys.Hit(Party.Instance(mon).Character, 5f);   // hurt while out: the save takes its health from the body
-
-        // a relog: the player is saved, leaves, and a new local player loads the save
-        var old = Player.m_localPlayer;
-        var pkg = new ZPackage();
-        old.Save(pkg);
-        _host.Run("ph_recall 1");   // its body's health goes back into it
+        Sys.Hit(Party.Instance(mon).Character, 5f);   // hurt while out: the box takes its health from the body
+        _host.Run("wait 1");
         var box = _host.Run("ph_box");
         Assert.Matches(@"1\. Eevee .* HP (\d+)/(?!\1 )\d+ ", box);
-        var at = old.transform.position;
-        ZNetScene.instance.Destroy(old.gameObject);
-        _host.Run("wait 0.1");
-        var me = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), at, Quaternion.identity).GetComponent<Player>();
-        me.Load(new ZPackage(pkg.GetArray()));
-        Player.m_localPlayer = me;
-        me.OnSpawned();
-        _host.Run("wait 1");
+
+        // a relog: the player is saved, leaves, and a new local player loads the save
+        _host.Run("relog", "wait 1");
 
         Assert.NotSame(mon, Box.InSocket(0));
-        Assert.Equal(box.Replace("  [out]", ""), _host.Run("ph_box").Replace("  [out]", ""));
+        Assert.Equal(box, _host.Run("ph_box"));
         Assert.Equal(bag, string.Join(",", Bag.Read().Select(e => e?.prefab + e?.stack)));
         Assert.Equal(mon.xp, Box.InSocket(0).xp);
         _host.Run("ph_recall 1");

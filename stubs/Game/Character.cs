@@ -1,5 +1,6 @@
 // Stand-in for the game: characters (health, damage with modifiers, death and drops, stagger, movement, status
-// effects), humanoids (inventory, equipment, attacks) and players (stamina, eitr, foods, hover, messages, sleep).
+// effects), humanoids (inventory, equipment, attacks, a bow's draw) and players (stamina, eitr, foods, hover, messages,
+// sleep, crouch, emotes).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -227,8 +228,8 @@ public class Humanoid : Character
     protected Inventory m_inventory = new("Inventory", null, 8, 4);
     protected ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_ammoItem;
     protected VisEquipment m_visEquipment;
-    protected bool m_blocking;
-    protected float m_blockTimer = 9999f, m_blockStart, m_attackEnd;
+    protected bool m_blocking, m_attackHold;
+    protected float m_blockTimer = 9999f, m_blockStart, m_attackEnd, m_attackDrawTime;
     protected Attack m_currentAttack;
 
     protected override void Awake()
@@ -255,8 +256,29 @@ public class Humanoid : Character
     public bool IsBlocking() => m_blocking;
     public void SetBlocking(bool block) { if (block && !m_blocking) m_blockStart = Time.time; m_blocking = block; }
     internal void RefreshBlockTimer() => m_blockTimer = m_blocking ? Time.time - m_blockStart : 9999f;
-    public float GetAttackDrawPercentage() => 0f;
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
+
+    // A bow held drawn: the time held over its attack's draw time, up to a full draw.
+    public float GetAttackDrawPercentage()
+    {
+        var weapon = GetCurrentWeapon();
+        if (m_attackDrawTime <= 0f || !IsBow(weapon)) return 0f;
+        float duration = weapon.m_shared.m_attack.m_drawDurationMin;
+        return duration > 0f ? Mathf.Clamp01(m_attackDrawTime / duration) : 1f;
+    }
+
+    private static bool IsBow(ItemDrop.ItemData weapon) => weapon != null && weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow;
+
+    // The attack button held down or let go: a bow draws while it is held and fires when it is let go.
+    public void SetAttackHold(bool hold)
+    {
+        if (!hold && m_attackHold && m_attackDrawTime > 0f && IsBow(GetCurrentWeapon())) StartAttack(null, false);
+        m_attackHold = hold;
+        if (!hold) m_attackDrawTime = 0f;
+    }
+
+    // Per frame: the draw goes on while the attack is held with a bow.
+    protected void UpdateAttackDraw(float dt) => m_attackDrawTime = m_attackHold && IsBow(GetCurrentWeapon()) ? m_attackDrawTime + dt : 0f;
 
     public ItemDrop.ItemData GetCurrentWeapon()
     {
@@ -382,6 +404,8 @@ public class Player : Humanoid
     private string m_playerName = "Player";
     private float m_stamina = 50f, m_maxStamina = 50f, m_eitr, m_maxEitr, m_dodgeTimer;
     private bool m_sleeping, m_godMode, m_crouching;
+    private string m_emoteState = "";
+    private Vector3 m_emotePoint;
     private readonly List<Food> m_foods = new();
     private GameObject m_hovering;
 
@@ -419,7 +443,8 @@ public class Player : Humanoid
 
     public void OnSpawned(bool spawnValkyrie = false) { }
 
-    // Per frame: a pending respawn, dodge, foods, stamina and eitr regen, auto pickup and what the player faces.
+    // Per frame: a pending respawn, dodge, the bow's draw, an emote ended by moving, foods, stamina and eitr regen,
+    // auto pickup and what the player faces.
     public void Update()
     {
         float dt = Time.deltaTime;
@@ -432,6 +457,8 @@ public class Player : Humanoid
         }
         TakeInput();
         UpdateDodge(dt);
+        UpdateAttackDraw(dt);
+        if (InEmote() && (Utils.DistanceXZ(transform.position, m_emotePoint) > 0.1f || InAttack())) StopEmote();
         UpdateFood(dt);
         float regen = m_staminaRegen;
         m_seman.ModifyStaminaRegen(ref regen);
@@ -467,8 +494,12 @@ public class Player : Humanoid
     public void SetGodMode(bool godMode) => m_godMode = godMode;
     public bool InCutscene() => false;
     public bool IsCrouching() => m_crouching;
+    public void SetCrouch(bool crouch) => m_crouching = crouch;
     public bool IsRunning() => m_run && m_moveDir.sqrMagnitude > 0f;
-    public bool IsSitting() => false;
+    public bool IsSitting() => m_emoteState == "sit";
+    public bool InEmote() => m_emoteState != "";
+    public void StartEmote(string emote) { m_emoteState = emote; m_emotePoint = transform.position; }
+    public void StopEmote() => m_emoteState = "";
     public bool IsAttachedToShip() => false;
     public Ship GetStandingOnShip() => null;
     public bool IsSleeping() => m_sleeping;
@@ -609,5 +640,7 @@ public class Player : Humanoid
         m_customData.Clear();
         for (int n = pkg.ReadInt(); n > 0; n--) m_customData[pkg.ReadString()] = pkg.ReadString();
         m_inventory.Load(pkg);
+        // What was worn is put on again.
+        foreach (var item in m_inventory.GetAllItems().Where(i => i.m_equipped).ToList()) { item.m_equipped = false; EquipItem(item, false); }
     }
 }

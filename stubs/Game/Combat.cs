@@ -134,6 +134,7 @@ public class Attack
     public string m_attackAnimation = "";
     public float m_attackStamina = 10f, m_attackEitr, m_attackRange = 1.5f, m_attackHeight = 1f, m_attackAngle = 90f, m_maxYAngle;
     public float m_damageMultiplier = 1f, m_forceMultiplier = 1f, m_staggerMultiplier = 1f, m_projectileVel = 10f;
+    public float m_drawDurationMin = 1f;   // a bow's: how long it is held to a full draw
     public int m_projectiles = 1;
     public bool m_consumeItem;
     public GameObject m_attackProjectile, m_spawnOnTrigger;

@@ -22,6 +22,27 @@ public class Game : MonoBehaviour
     private void Awake() => instance = this;
     private void Start() { }
     public int ScaleDrops(GameObject drop, int amount) => Mathf.Max(1, Mathf.RoundToInt(amount * m_resourceRate));
+
+    // A logout and the join after it, one process being both: the local player is saved as its profile keeps it
+    // (id, name and data) and removed, with its followers the world does not keep (not persistent); a new local
+    // player spawns where it stood and loads the profile.
+    public void Relog()
+    {
+        var old = Player.m_localPlayer;
+        if (!old) return;
+        var profile = new ZPackage();
+        old.Save(profile);
+        var (id, name, at, rot) = (old.GetPlayerID(), old.GetPlayerName(), old.transform.position, old.transform.rotation);
+        foreach (var ai in FindObjectsByType<MonsterAI>(FindObjectsSortMode.None))
+            if (ai.GetFollowTarget() == old.gameObject && ai.GetComponent<ZNetView>()?.GetZDO() is { Persistent: false })
+                ZNetScene.instance.Destroy(ai.gameObject);
+        ZNetScene.instance.Destroy(old.gameObject);
+        var player = Instantiate(ZNetScene.instance.GetPrefab("Player"), at, rot).GetComponent<Player>();
+        player.SetPlayerID(id, name);
+        player.Load(new ZPackage(profile.GetArray()));
+        Player.m_localPlayer = player;
+        player.OnSpawned();
+    }
 }
 
 // The main menu; its scene holds the menu seal and the menu camera's marker.

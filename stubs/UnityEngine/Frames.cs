@@ -48,6 +48,8 @@ namespace UnityEngine
                 if (m == null) Debug.LogError($"Trying to Invoke method: {i.Owner.GetType().Name}.{i.Name} couldn't be called.");
                 else Scene.Call(i.Owner, i.Name);
             }
+            // The event system: what the pointer was over and no longer shows is left.
+            if (Over.Count > 0 && !(Over[0] && Over[0].activeInHierarchy)) Point(new List<GameObject>());
             Each(all, "LateUpdate");
             UI.Graphic.Rebuild();
             GuiTexts = new List<string>();
@@ -97,30 +99,61 @@ namespace UnityEngine
             return list.Concat(GuiShown).ToList();
         }
 
-        // The n-th clickable thing showing the words ("words #n", n from 1) gets a left click: the nearest
+        // The n-th clickable thing showing the words ("words #n", n from 1) gets a click of that button: the nearest
         // click handler above a shown text holding them, else above an object so named (an image-only button).
-        public static bool Click(string text)
+        public static bool Click(string text, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
+        {
+            var g = Find<IPointerClickHandler>(text);
+            if (!g) return false;
+            foreach (var h in Handlers<IPointerClickHandler>(g)) h.OnPointerClick(new PointerEventData(null) { button = button });
+            return true;
+        }
+
+        // The pointer moves onto the n-th thing showing the words that reacts to it, found as Click finds one.
+        public static bool Hover(string text)
+        {
+            var g = Find<IPointerEnterHandler>(text);
+            if (!g) return false;
+            var path = new List<GameObject>();
+            for (var t = g._t; t is not null; t = t._parent) path.Add(t._go);
+            Point(path);
+            return true;
+        }
+
+        // What the pointer is over: the object under it, then its parents.
+        private static List<GameObject> Over = new();
+        // As uGUI's event system: the objects the pointer leaves get their exits, those it enters their enters.
+        private static void Point(List<GameObject> path)
+        {
+            var e = new PointerEventData(null);
+            foreach (var g in Over.Where(g => g && !path.Contains(g)))
+                foreach (var h in g._comps.OfType<IPointerExitHandler>().Where(Enabled).ToList()) h.OnPointerExit(e);
+            foreach (var g in path.Where(g => !Over.Contains(g)))
+                foreach (var h in g._comps.OfType<IPointerEnterHandler>().Where(Enabled).ToList()) h.OnPointerEnter(e);
+            Over = path;
+        }
+
+        private static GameObject Find<T>(string text)
         {
             int n = 1, at = text.LastIndexOf(" #", StringComparison.Ordinal);
             if (at > 0 && int.TryParse(text.Substring(at + 2), out n)) text = text.Substring(0, at);
             var shown = Shown().ToList();
             var hits = shown.Where(g => g._comps.Any(c => TextOf(c)?.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0))
-                .Select(Handlers).Where(h => h != null).ToList();
+                .Where(g => Handlers<T>(g) != null).ToList();
             if (hits.Count == 0)
-                hits = shown.Where(g => g.name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0).Select(Handlers).Where(h => h != null).ToList();
-            if (n < 1 || n > hits.Count) return false;
-            foreach (var h in hits[n - 1]) h.OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
-            return true;
+                hits = shown.Where(g => g.name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0).Where(g => Handlers<T>(g) != null).ToList();
+            return n >= 1 && n <= hits.Count ? hits[n - 1] : null;
         }
-        private static List<IPointerClickHandler> Handlers(GameObject g)
+        private static List<T> Handlers<T>(GameObject g)
         {
             for (var t = g._t; t is not null; t = t._parent)
             {
-                var handlers = t._go._comps.OfType<IPointerClickHandler>().Where(h => h is not Behaviour b || b.enabled).ToList();
+                var handlers = t._go._comps.OfType<T>().Where(Enabled).ToList();
                 if (handlers.Count > 0) return handlers;
             }
             return null;
         }
+        private static bool Enabled<T>(T h) => h is not Behaviour b || b.enabled;
     }
 
     public static class Time
