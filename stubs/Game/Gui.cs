@@ -406,11 +406,11 @@ public class InventoryGui : MonoBehaviour
         m_inventoryRoot = new GameObject("root", typeof(RectTransform));
         m_inventoryRoot.transform.SetParent(transform, false);
         // The crafting panel comes first, so a recipe shows before the inventory cell of the same item.
-        m_crafting = Panel(m_inventoryRoot.transform, "Crafting");
+        m_crafting = Gui.Child<RectTransform>(m_inventoryRoot.transform, "Crafting");
         m_craftingStationName = Gui.Child<TextMeshProUGUI>(m_crafting, "StationName");
-        m_recipeListRoot = Panel(m_crafting, "RecipeList");
+        m_recipeListRoot = Gui.Child<RectTransform>(m_crafting, "RecipeList");
         m_recipeName = Gui.Child<TextMeshProUGUI>(m_crafting, "RecipeName");
-        m_requirementsRoot = Panel(m_crafting, "Requirements");
+        m_requirementsRoot = Gui.Child<RectTransform>(m_crafting, "Requirements");
         m_craftButton = Gui.Child<Button>(m_crafting, "CraftButton");
         Gui.Child<TextMeshProUGUI>(m_craftButton.transform, "Text").text = "Craft";
         m_craftButton.onClick.AddListener(OnCraftPressed);
@@ -433,13 +433,6 @@ public class InventoryGui : MonoBehaviour
         SetupDragItem(null, null, 1);
         m_currentContainer = null;
         m_inventoryRoot.SetActive(false);
-    }
-
-    private static RectTransform Panel(Transform parent, string name)
-    {
-        var go = new GameObject(name, typeof(RectTransform));
-        go.transform.SetParent(parent, false);
-        return (RectTransform)go.transform;
     }
 
     private void Update()
