@@ -768,7 +768,7 @@ internal static class Altars
             AltarDef g = Group;
             LegendaryTierDef t = Legendary.Tier(g?.tier);
             string state = g != null && !g.enabled ? "This stone is silent for now"
-                : !Altars.Unlocked(g) ? "The stone sleeps"
+                : t == null || !Altars.Unlocked(g) ? "The stone sleeps"
                 : Busy ? "The fight is under way"
                 : string.Format("[<color=yellow><b>$KEY_Use</b></color>] Offer {0} {1}", t?.offering, Spirit(t));
             return Localization.instance.Localize(g?.title + "\n" + state);

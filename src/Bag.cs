@@ -244,7 +244,14 @@ namespace Pokeheim
                     int slot = FitSlot(item);
                     if (slot < 0) { stuck++; continue; }
                     if (entries[slot] == null) entries[slot] = new BagEntry { prefab = e.prefab, stack = e.stack, data = e.data ?? new Dictionary<string, string>() };
-                    else entries[slot].stack = Mathf.Min(entries[slot].stack + e.stack, item.m_shared.m_maxStackSize);
+                    else
+                    {
+                        // A stack takes what its room allows; the rest of the entry looks for the
+                        // next slot, and stays with the old bag when there is none.
+                        int room = item.m_shared.m_maxStackSize - entries[slot].stack;
+                        if (e.stack > room) { entries[slot].stack += room; e.stack -= room; moved++; i--; continue; }
+                        entries[slot].stack += e.stack;
+                    }
                     // Moved entries are nulled so only the remainder is written back when the old
                     // bag stays.
                     old[i] = null;

@@ -118,13 +118,14 @@ internal class BirdFlight : MonoBehaviour
         Altitude = _ph.altitude;
         Radius = _ph.radius;
         Speed = _ph.speed;
-        // Any living player within 40 m counts as the arena. With none, the bird resets to ground
-        // and clears _until, so the next encounter starts a fresh ground timer and stagger.
+        // Any living player within 40 m counts as the arena. With none, the bird lands, resets to
+        // ground and clears _until, so the next encounter starts a fresh ground timer and stagger.
         bool inArena = Nearest(transform.position);
         if (!inArena)
         {
             Phase = "ground"; // no nearby player: resting, ready
             _until = 0f;
+            Set(false);
             return;
         }
 

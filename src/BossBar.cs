@@ -70,6 +70,7 @@ namespace Pokeheim
                     gui.SetActive(false);
                     continue;
                 }
+                gui.SetActive(true);   // hidden while another member led
                 // The fight's health, as a battle sums it.
                 float hp = fight.Health();
                 (_name.GetValue(e.Value) as TextMeshProUGUI).text = fight.Group.title ?? "";

@@ -44,11 +44,12 @@ internal static class BoundRunePicturePatch
         AccessTools.StaticFieldRefAccess<UITooltip?>(AccessTools.Field(typeof(UITooltip), "m_current"));
 
     /// <summary>
-    /// The last tooltip and text a picture was placed for, so LateUpdate does the layout only once
-    /// for each change.
+    /// The last tooltip, text and tooltip card a picture was placed for, so LateUpdate does the
+    /// layout only once for each change.
     /// </summary>
     private static UITooltip? _placedFor;
     private static string? _placedText;
+    private static GameObject? _placedOn;
 
     private static void Postfix(UITooltip __instance)
     {
@@ -60,14 +61,15 @@ internal static class BoundRunePicturePatch
             return;
         }
 
-        // Only when the hovered tooltip or its text changed.
-        if (ReferenceEquals(_placedFor, __instance) && _placedText == __instance.m_text)
+        // Only when the hovered tooltip, its text or the card built for it changed.
+        if (ReferenceEquals(_placedFor, __instance) && _placedText == __instance.m_text && ReferenceEquals(_placedOn, tooltip))
         {
             return;
         }
 
         _placedFor = __instance;
         _placedText = __instance.m_text;
+        _placedOn = tooltip;
 
         var card = (RectTransform)tooltip.transform.GetChild(0);
         var image = card.GetComponentsInChildren<Image>(true)

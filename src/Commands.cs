@@ -682,7 +682,7 @@ internal static class Commands
     private static void RunParade(Terminal.ConsoleEventArgs args, bool withAttack, string cmd)
     {
         var p = Player.m_localPlayer;
-        if (withAttack && !p) return;
+        if (!p) return;
         var tag = withAttack ? "attackparade" : "parade";
         string a = args.Length > 1 ? args[1].ToLower() : "";
         if (a == "pause")

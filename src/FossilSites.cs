@@ -319,9 +319,10 @@ internal static class FossilSites
         if (!ZNet.instance || _placedFor == ZNet.instance || !ZNet.instance.IsServer() || !zs || !zs.LocationsGenerated
             || WorldGenerator.instance == null || !ZNetScene.instance || ZDOMan.instance == null) return;
         _placedFor = ZNet.instance;
-        // CampPos is cleared before each placing so an earlier world's camp is not carried over.
-        // Place sets it again if it finds or creates a camp.
+        // CampPos and the icon flag are cleared before each placing so an earlier world's camp is
+        // not carried over. Place sets CampPos again if it finds or creates a camp.
         CampPos = null;
+        _iconShown = false;
         try { Place(); }
         catch (System.Exception e) { Jotunn.Logger.LogError("[Pokeheim] placing fossil sites failed: " + e); }
     }

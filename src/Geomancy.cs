@@ -60,8 +60,9 @@ namespace Pokeheim
             if (!Channeling && _staggerFactor >= 0f) RestoreStagger();  // no lowered threshold outlives the channel
             var fight = Fight;
             // With no one within 40 m the timer resets, so when players come back the first
-            // channel again starts a full interval later.
-            if (fight == null || !PlayerNear(fight.Spot, 40f)) { if (!Channeling) _nextChannel = -1f; return; }  // nobody there to be boosted: the charge waits
+            // channel again starts a full interval later. A channel that runs out meanwhile ends
+            // with no heal and no boost.
+            if (fight == null || !PlayerNear(fight.Spot, 40f)) { if (Channeling && Time.time >= _channelEnd) EndChannel(); if (!Channeling) _nextChannel = -1f; return; }  // nobody there to be boosted: the charge waits
             if (_nextChannel < 0f) _nextChannel = Time.time + ChannelSeconds;       // first charge one interval in
             if (!Channeling)
             {

@@ -81,9 +81,10 @@ internal static class ItemIcons
         var rt = RenderTexture.GetTemporary(src.texture.width, src.texture.height, 0, RenderTextureFormat.ARGB32);
 
         // The whole texture goes through a RenderTexture, so a sprite packed in an atlas can be
-        // cut out by its textureRect afterwards.
-        Graphics.Blit(src.texture, rt);
+        // cut out by its textureRect afterwards. The Blit makes rt the active target, so the
+        // previous target is read before it.
         var prev = RenderTexture.active;
+        Graphics.Blit(src.texture, rt);
 
         // ReadPixels reads from the active RenderTexture, so it must be switched before the read.
         // The previous target is restored before the temporary is released.

@@ -91,8 +91,9 @@ namespace Pokeheim
 
         public string Summary()
         {
+            // A species that isn't loaded has no max HP to show.
             return string.Format("{0} {1} {2} Lv{3} HP {4}/{5} IVs {6} EVs {7}",
-                Def?.name ?? species, gender, nature, level, Mathf.CeilToInt(hp), MaxHp,
+                Def?.name ?? species, gender, nature, level, Mathf.CeilToInt(hp), Def != null ? (object)MaxHp : "?",
                 string.Join("/", ivs), string.Join("/", evs));
         }
     }

@@ -264,9 +264,9 @@ internal static class MoveVfx
     // --- emitters ---
 
     // A one-shot burst of soft glowing particles, self-destroying. `alpha` uses an actual
-    // alpha-blended particle material for soft clouds.
+    // alpha-blended particle material for soft clouds; `delay` is a start delay its timer waits out.
     static ParticleSystem Emitter(string name, Vector3 pos, Quaternion rot, string texture,
-        Color c1, Color c2, float startSize, float endSize, float life, float emitFor, bool alpha = false)
+        Color c1, Color c2, float startSize, float endSize, float life, float emitFor, bool alpha = false, float delay = 0)
     {
         var go = new GameObject("PH_vfx_" + name);
         go.transform.SetPositionAndRotation(pos, rot);
@@ -295,22 +295,23 @@ internal static class MoveVfx
         var sh = ps.shape; sh.enabled = false;
         var r = go.GetComponent<ParticleSystemRenderer>();
         r.material = Mat(alpha ? _alpha : _glow, texture ?? "dot");
-        // Destroyed after emission plus one particle lifetime, with 0.5 s slack, so the last
-        // particles finish first.
-        Object.Destroy(go, emitFor + life + 0.5f);
+        // Destroyed after any start delay, emission and one particle lifetime, with 0.5 s slack,
+        // so the last particles finish first; its own material goes with it.
+        Object.Destroy(go, delay + emitFor + life + 0.5f);
+        Object.Destroy(r.sharedMaterial, delay + emitFor + life + 0.5f);
         return ps;
     }
 
     // A small spark burst at a point, self-destroying.
     static void Burst(Vector3 pos, string texture, Color c1, Color c2, float size, int count, float life, float delay = 0)
     {
-        var ps = Emitter("burst", pos, Quaternion.identity, texture, c1, c2, size, size * 1.6f, life, 0.05f);
+        var ps = Emitter("burst", pos, Quaternion.identity, texture, c1, c2, size, size * 1.6f, life, 0.05f, delay: delay);
         // A single particle gets no speed so it stays on the point, as with the bite ring.
         var m = ps.main; m.startDelay = delay; m.startSpeed = count > 1 ? new ParticleSystem.MinMaxCurve(1f, 4f) : new ParticleSystem.MinMaxCurve(0f);
         var sh = ps.shape; sh.enabled = true; sh.shapeType = ParticleSystemShapeType.Sphere; sh.radius = 0.1f;
         var em = ps.emission; em.rateOverTime = 0;
         em.SetBursts(new[] { new ParticleSystem.Burst(0, (short)count) });
-        // Overrides the Emitter timer so the start delay is counted before removal.
+        // A second timer, after Emitter's: the earlier one removes it, and both count the start delay.
         Object.Destroy(ps.gameObject, delay + life + 1f);
         ps.Play();
     }

@@ -579,7 +579,8 @@ namespace Pokeheim
         private static float Hp(Mon mon)
         {
             var c = Party.Instance(mon);
-            return c ? c.Character.GetHealthPercentage() : mon.hp / Mathf.Max(1, mon.MaxHp);
+            // A species that isn't loaded has no max HP: its bar shows empty.
+            return c ? c.Character.GetHealthPercentage() : mon.Def != null ? mon.hp / Mathf.Max(1, mon.MaxHp) : 0f;
         }
 
         // --- Pokédex ---

@@ -121,7 +121,8 @@ public class RegionMap : MonoBehaviour
 
         var mapRect = (RectTransform)map.m_mapImageLarge.transform;
         // One texel per fine cell, with no mipmaps; Clamp stops the edge cells wrapping onto the
-        // opposite side.
+        // opposite side. An earlier build's texture is released first.
+        if (_tex) Destroy(_tex);
         _tex = new Texture2D(Regions.FineSize, Regions.FineSize, TextureFormat.RGBA32, false)
         {
             filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp

@@ -272,8 +272,10 @@ public static class Regions
                 if (Spawnable(b))
                 {
                     // Land fine cells take the nearest seed of their own biome. Borders then
-                    // follow the biome at 20-unit resolution instead of the 128-unit grid.
+                    // follow the biome at 20-unit resolution instead of the 128-unit grid. A
+                    // biome with no region leaves the cell to the coarse region the flood gave it.
                     _fine[i] = (short)FineRegion(p, b);
+                    if (_fine[i] < 0 && CellOf(p) >= 0) _fine[i] = (short)_cellRegion[CellOf(p)];
                     if (_fine[i] >= 0 && All[_fine[i]].biome != b) strays++;
                 }
                 else if (b == Heightmap.Biome.Ocean)

@@ -16,6 +16,7 @@ internal class SE_Stance : StatusEffect
     private static readonly int Burning = "Burning".GetStableHashCode();
 
     private int _stacks, _comboFrame, _cleaveFrame;
+    private float _swingBonus = 1f;
     private float _lastHit, _animSet = 1f;
     private HitData _template;
     private bool _cleavePending;
@@ -152,9 +153,11 @@ internal class SE_Stance : StatusEffect
             _lastHit = Time.time;
             Log.LogInfo($"[Pokeheim] Plasma Fists: combo x{_stacks}");
             finisher = _stacks == 5;
+            _swingBonus = 1f + V * _stacks;
         }
-        // Each stack adds V to the multiplier. With V = 0.1 and 3 stacks, damage is ×1.3.
-        hit.m_damage.Modify(1f + V * _stacks);
+        // Each stack adds V to the multiplier, the same for every target of the swing. With V =
+        // 0.1 and 3 stacks, damage is ×1.3.
+        hit.m_damage.Modify(_swingBonus);
         // After the fifth stack triggers the finisher, the count goes back to 0 and the chain
         // starts over.
         if (finisher) { Lightning(hit); _stacks = 0; }

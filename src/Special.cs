@@ -637,6 +637,8 @@ internal static class Special
     /// radius of the player.</summary>
     private static List<Character> Team(PokeCreature pc, MoveDef move)
     {
+        // A wild caster's side is itself, or the standing members of its fight.
+        if (pc.IsWild) return BossFight.Of(pc.Character) is { } fight ? fight.Members.Where(fight.Standing).Select(m => m.Character).ToList() : new() { pc.Character };
         // The list can repeat someone; AddStatusEffect is called once for each entry.
         List<Character> team = new() { Me };
         team.AddRange(Party.OutNow().Select(p => p.Character));

@@ -112,6 +112,7 @@ namespace Pokeheim
               if (near && AirLock && _lastTurn != -2) { _lastTurn = -2; Message("Air Lock! Rayquaza descends."); }
               return;
             }
+            _lastTurn = -1;   // a fight before its Air Lock: the next lock shows its message again
             int weather = Weather;
             var dark = weather == 1 ? DroughtEnvs : RainEnvs;
             string env = Find(EnvMan.instance, dark, weather == 1 ? DroughtFallback : RainFallback);

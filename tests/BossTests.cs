@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Pokeheim;
 using UnityEngine;
 using Xunit;
 
@@ -90,6 +91,18 @@ public class BossTests
     {
         _host.Run("ph_shrinefight birds", "wait 1");
         Assert.Contains("2 altar boss(es) taking off.", _host.Run("ph_fly on"));
+    }
+
+    [Fact]
+    public void FlyingBirdsLandWhenEveryoneLeaves()
+    {
+        var home = Player.m_localPlayer.transform.position;
+        _host.Run("ph_shrinefight birds", "wait 1", "ph_fly on");
+        var birds = BossFight.Characters.ToList();
+        Assert.All(birds, b => Assert.True(BirdFlight.IsAirborne(b)));
+        _host.Run(string.Format(CultureInfo.InvariantCulture, "goto {0} {1}", home.x + 300, home.z), "wait 10");
+        Assert.All(birds, b => Assert.False(BirdFlight.IsAirborne(b)));
+        _host.Run(string.Format(CultureInfo.InvariantCulture, "goto {0} {1}", home.x, home.z));
     }
 
     [Fact]

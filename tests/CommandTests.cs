@@ -48,10 +48,15 @@ public class CommandTests
             Assert.Contains("could not read " + Path.Combine(dir, "moves.json"), log);
             Assert.Contains($"Reloaded: {int.Parse(before.Groups[1].Value) + 1} species, {before.Groups[2].Value} moves", log);
             Assert.Contains("Pikachu has no model in this build", _host.Run("ph_spawn pikachu"));
+            Socket(_host, "pikachu", 10);
         }
         finally { Directory.Delete(dir, true); }
         Assert.Contains(before.Value, _host.Run("ph_reload"));
         Assert.Contains("Usage: ph_spawn", _host.Run("ph_spawn pikachu"));
+        // A socketed Runemon whose pack is gone still shows, with no max HP.
+        Assert.Matches(@"1\. pikachu \w* \w+ Lv10 HP \d+/\? ", _host.Run("ph_box"));
+        Assert.DoesNotContain("Exception", _host.Run("key P", "wait 0.1", "key P"));
+        Box.Unsocket(0, Box.InSocket(0));
     }
 
     [Fact]

@@ -15,5 +15,6 @@ public class StartTests
         Assert.DoesNotContain("ph_give", help);   // cheat lines only with cheats on
         _host.Cheats(true);
         Assert.Contains("ph_give", _host.Run("ph_help"));
+        Assert.Null(UnityEngine.RenderTexture.active);   // the icons tinted at load put the render target back
     }
 }

@@ -280,7 +280,8 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        public static void Blit(Texture source, RenderTexture dest) { if (source && dest) dest.CopyFrom(source); }
+        // As in Unity, the destination becomes the active render target.
+        public static void Blit(Texture source, RenderTexture dest) { if (source && dest) dest.CopyFrom(source); RenderTexture.active = dest; }
         // A shader pass is not run: nothing changes.
         public static void Blit(Texture source, RenderTexture dest, Material mat) { }
     }
