@@ -297,8 +297,9 @@ internal static class MoveVfx
         r.material = Mat(alpha ? _alpha : _glow, texture ?? "dot");
         // Destroyed after any start delay, emission and one particle lifetime, with 0.5 s slack,
         // so the last particles finish first; its own material goes with it.
-        Object.Destroy(go, delay + emitFor + life + 0.5f);
-        Object.Destroy(r.sharedMaterial, delay + emitFor + life + 0.5f);
+        float ttl = delay + emitFor + life + 0.5f;
+        Object.Destroy(go, ttl);
+        Object.Destroy(r.sharedMaterial, ttl);
         return ps;
     }
 

@@ -275,7 +275,7 @@ public static class Regions
                     // follow the biome at 20-unit resolution instead of the 128-unit grid. A
                     // biome with no region leaves the cell to the coarse region the flood gave it.
                     _fine[i] = (short)FineRegion(p, b);
-                    if (_fine[i] < 0 && CellOf(p) >= 0) _fine[i] = (short)_cellRegion[CellOf(p)];
+                    if (_fine[i] < 0 && CellOf(p) is var cell && cell >= 0) _fine[i] = (short)_cellRegion[cell];
                     if (_fine[i] >= 0 && All[_fine[i]].biome != b) strays++;
                 }
                 else if (b == Heightmap.Biome.Ocean)
