@@ -69,22 +69,22 @@ internal static class Commands
 
     public static void Register()
     {
-        new Terminal.ConsoleCommand("ph_help", "Runemons: list the Runemons commands", _ =>
+        new Terminal.ConsoleCommand("ph_help", "Runemons: list the Runemons commands", args =>
         {
             // Without cheats only the commands in PlayerCommands are listed.
             bool cheats = Console.instance && Console.instance.IsCheatsEnabled();
             foreach (var line in Help)
                 if (cheats || PlayerCommands.Contains(line.Split(' ')[0]))
-                    _.Context.AddString("  " + line);
+                    args.Context.AddString("  " + line);
         });
 
-        new Terminal.ConsoleCommand("ph_dmglog", "Runemons: toggle the damage log panel", _ =>
+        new Terminal.ConsoleCommand("ph_dmglog", "Runemons: toggle the damage log panel", args =>
         {
             DmgLog.Show = !DmgLog.Show;
-            _.Context.AddString("Runemons damage log: " + (DmgLog.Show ? "on" : "off"));
+            args.Context.AddString("Runemons damage log: " + (DmgLog.Show ? "on" : "off"));
         });
 
-        new Terminal.ConsoleCommand("ph_selftest", "Runemons: check the stat/XP/catch/type-chart formulas", _ =>
+        new Terminal.ConsoleCommand("ph_selftest", "Runemons: check the stat/XP/catch/type-chart formulas", args =>
         {
             var fails = Stats.SelfTest() + ChartTest() + MegaTest();
             var coming = string.Join(", ", GameData.Species.Values.Where(d => d.InDex && !d.inGame).Select(d => d.id).OrderBy(i => i));
@@ -93,78 +93,78 @@ internal static class Commands
             if (GameData.Species.Count > 0 && coming != "arceus, mewtwo")
                 fails += "coming-soon list: got [" + coming + "], want [arceus, mewtwo]\n";
             Jotunn.Logger.LogInfo($"[Pokeheim] coming-soon list: {coming}");
-            _.Context.AddString(fails == "" ? "Runemons selftest: all passed" : "Runemons selftest FAILED:\n" + fails);
+            args.Context.AddString(fails == "" ? "Runemons selftest: all passed" : "Runemons selftest FAILED:\n" + fails);
             Jotunn.Logger.LogInfo("[Pokeheim] selftest: " + (fails == "" ? "all passed" : "FAILED\n" + fails));
         }, isCheat: true);
 
-        new Terminal.ConsoleCommand("ph_reload", "Runemons: re-read the JSON data files", _ =>
+        new Terminal.ConsoleCommand("ph_reload", "Runemons: re-read the JSON data files", args =>
         {
             GameData.Reload();
             Regions.Rebuild();
             MoveEffects.Reload();
             Special.Reload();
-            _.Context.AddString($"Reloaded: {GameData.Species.Count} species, {GameData.Moves.Count} moves. New species, colors and recipes need a restart.");
+            args.Context.AddString($"Reloaded: {GameData.Species.Count} species, {GameData.Moves.Count} moves. New species, colors and recipes need a restart.");
         }, isCheat: true);
 
-        new Terminal.ConsoleCommand("ph_spawn", "<species> [level] Runemons: spawn a wild creature in front of you", _ =>
+        new Terminal.ConsoleCommand("ph_spawn", "<species> [level] Runemons: spawn a wild creature in front of you", args =>
         {
-            if (_.Length < 2 || !GameData.Species.TryGetValue(_[1].ToLower(), out var def))
+            if (args.Length < 2 || !GameData.Species.TryGetValue(args[1].ToLower(), out var def))
             {
-                _.Context.AddString("Usage: ph_spawn <species> [level]. Species: " + string.Join(", ", GameData.Species.Keys));
+                args.Context.AddString("Usage: ph_spawn <species> [level]. Species: " + string.Join(", ", GameData.Species.Keys));
                 return;
             }
             var p = Player.m_localPlayer;
-            _.Context.AddString("Spawned " + SpawnWild(def, _.TryParameterInt(2, UnityEngine.Random.Range(2, 11)),
+            args.Context.AddString("Spawned " + SpawnWild(def, args.TryParameterInt(2, UnityEngine.Random.Range(2, 11)),
                 p.transform.position + p.transform.forward * 3f));
         }, isCheat: true, optionsFetcher: () => new List<string>(GameData.Species.Keys));
 
-        new Terminal.ConsoleCommand("ph_shrinefight", "[group|member] Runemons: spawn an altar's boss group around you", _ =>
-            _.Context.AddString(Legendary.Command(_.Length > 1 ? _[1].ToLower() : "", Player.m_localPlayer.transform.position, Player.m_localPlayer.GetPlayerName())),
+        new Terminal.ConsoleCommand("ph_shrinefight", "[group|member] Runemons: spawn an altar's boss group around you", args =>
+            args.Context.AddString(Legendary.Command(args.Length > 1 ? args[1].ToLower() : "", Player.m_localPlayer.transform.position, Player.m_localPlayer.GetPlayerName())),
             isCheat: true, optionsFetcher: () => Altars.All.Select(a => a.id).Concat(Altars.All.SelectMany(Legendary.Members)).ToList());
 
-        new Terminal.ConsoleCommand("ph_bosscheck", "[species id] Runemons: what an altar member's special does to you (level, health, capped hit); no id = state of altar fights near you", _ =>
+        new Terminal.ConsoleCommand("ph_bosscheck", "[species id] Runemons: what an altar member's special does to you (level, health, capped hit); no id = state of altar fights near you", args =>
         {
-            if (_.Length < 2 && (bool)Player.m_localPlayer)
-                _.Context.AddString(BossFight.Report(Player.m_localPlayer.transform.position)
+            if (args.Length < 2 && Player.m_localPlayer)
+                args.Context.AddString(BossFight.Report(Player.m_localPlayer.transform.position)
                     is { Length: > 0 } near ? near
                     : "No altar boss near you. Give a species id: ph_bosscheck articuno");
-            else _.Context.AddString(Legendary.Check(_.Length > 1 ? _[1].ToLower() : ""));
+            else args.Context.AddString(Legendary.Check(args.Length > 1 ? args[1].ToLower() : ""));
         }, isCheat: true, optionsFetcher: () => Altars.All.SelectMany(Legendary.Members).ToList());
 
-        new Terminal.ConsoleCommand("ph_fly", "on|off Runemons: altar bosses near you take off or land", _ =>
-            _.Context.AddString(BirdFlight.Command(_.Length > 1 && _[1].ToLower() == "on", Player.m_localPlayer.transform.position)),
+        new Terminal.ConsoleCommand("ph_fly", "on|off Runemons: altar bosses near you take off or land", args =>
+            args.Context.AddString(BirdFlight.Command(args.Length > 1 && args[1].ToLower() == "on", Player.m_localPlayer.transform.position)),
             isCheat: true, optionsFetcher: () => new List<string> { "on", "off" });
 
-        new Terminal.ConsoleCommand("ph_perf", "on|off Runemons: log fps, players, Runemon counts and our code's ms every 5 s", _ =>
+        new Terminal.ConsoleCommand("ph_perf", "on|off Runemons: log fps, players, Runemon counts and our code's ms every 5 s", args =>
         {
             // With no argument the logging flips; 'on' turns it on and any other word turns it
             // off.
-            Perf.Logging = _.Length > 1 ? _[1].ToLower() == "on" : !Perf.Logging;
+            Perf.Logging = args.Length > 1 ? args[1].ToLower() == "on" : !Perf.Logging;
             Jotunn.Logger.LogInfo($"[Pokeheim] ph_perf logging {(Perf.Logging ? "on" : "off")}");
-            _.Context.AddString($"ph_perf logging {(Perf.Logging ? "on: a line every 5 s in LogOutput.log" : "off")}");
+            args.Context.AddString($"ph_perf logging {(Perf.Logging ? "on: a line every 5 s in LogOutput.log" : "off")}");
         }, isCheat: true, optionsFetcher: () => new List<string> { "on", "off" });
 
-        new Terminal.ConsoleCommand("ph_perf_toggle", "<animators|renderers|shadows|flight|specials|event> Runemons: switch one altar-bird subsystem off/on to find what costs frame rate; no name lists them", _ =>
-            _.Context.AddString(Perf.Toggle(_.Length > 1 ? _[1].ToLower() : "")),
+        new Terminal.ConsoleCommand("ph_perf_toggle", "<animators|renderers|shadows|flight|specials|event> Runemons: switch one altar-bird subsystem off/on to find what costs frame rate; no name lists them", args =>
+            args.Context.AddString(Perf.Toggle(args.Length > 1 ? args[1].ToLower() : "")),
             isCheat: true, optionsFetcher: () => Perf.Switches.ToList());
 
-        new Terminal.ConsoleCommand("ph_mythical", "<species> Runemons: force a mythical sighting near you", _ =>
+        new Terminal.ConsoleCommand("ph_mythical", "<species> Runemons: force a mythical sighting near you", args =>
         {
-            if (_.Length < 2 || !GameData.Species.TryGetValue(_[1].ToLower(), out var def) || def.sighting == null)
+            if (args.Length < 2 || !GameData.Species.TryGetValue(args[1].ToLower(), out var def) || def.sighting == null)
             {
-                _.Context.AddString("Usage: ph_mythical <species>. Mythicals: " + string.Join(", ", Sightings.Mythicals.Select(d => d.id)));
+                args.Context.AddString("Usage: ph_mythical <species>. Mythicals: " + string.Join(", ", Sightings.Mythicals.Select(d => d.id)));
                 return;
             }
             var p = Player.m_localPlayer;
             Jotunn.Logger.LogInfo($"[Pokeheim] ph_mythical {def.id}: conditions " + (Sightings.Holds(def, p) ? "hold" : "do not hold") + " here");
-            _.Context.AddString(Sightings.Spawn(def, p) ?? "No dry ground in its biome 30-50 m away.");
+            args.Context.AddString(Sightings.Spawn(def, p) ?? "No dry ground in its biome 30-50 m away.");
         }, isCheat: true, optionsFetcher: () => Sightings.Mythicals.Select(d => d.id).ToList());
 
-        new Terminal.ConsoleCommand("ph_spawnall", "[level] Runemons: spawn one of every species around you", _ =>
+        new Terminal.ConsoleCommand("ph_spawnall", "[level] Runemons: spawn one of every species around you", args =>
         {
             var p = Player.m_localPlayer;
             var defs = GameData.Species.Values.Where(d => d.InDex).ToList();
-            var level = _.TryParameterInt(1, 5);
+            var level = args.TryParameterInt(1, 5);
             int i = 0, n = defs.Count;
             foreach (var def in defs)
             {
@@ -173,18 +173,18 @@ internal static class Commands
                 var a = i++ * Mathf.PI * 2f / n;
                 SpawnWild(def, level, p.transform.position + new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a)) * 8f);
             }
-            _.Context.AddString($"Spawned {n} creatures at level {level}.");
+            args.Context.AddString($"Spawned {n} creatures at level {level}.");
         }, isCheat: true);
 
         new Terminal.ConsoleCommand("ph_parade", "[<n> [seconds]] | pause | stop  Runemons: show every model 3 at a time (model check)",
-            _ => RunParade(_, withAttack: false, "ph_parade"),
+            args => RunParade(args, withAttack: false, "ph_parade"),
             isCheat: true, optionsFetcher: () => new List<string> { "stop", "pause", "random" });
 
         new Terminal.ConsoleCommand("ph_attackparade", "[<n> [seconds]] | random [n] [seconds] | pause | stop  Runemons: each model attacks you in turn (move look check)",
-            _ => RunParade(_, withAttack: true, "ph_attackparade"),
+            args => RunParade(args, withAttack: true, "ph_attackparade"),
             isCheat: true, optionsFetcher: () => new List<string> { "stop", "pause", "random" });
 
-        new Terminal.ConsoleCommand("ph_clear", "Runemons: despawn every loaded wild Runemon (companions stay)", _ =>
+        new Terminal.ConsoleCommand("ph_clear", "Runemons: despawn every loaded wild Runemon (companions stay)", args =>
         {
             // Only what is loaded near this client. Ownership first so peers' clients drop theirs too.
             int n = 0;
@@ -198,18 +198,18 @@ internal static class Commands
                 n++;
             }
             Jotunn.Logger.LogInfo($"[Pokeheim] ph_clear: removed {n} wild creatures");
-            _.Context.AddString($"Removed {n} wild Runemon (only ones loaded near you; companions untouched).");
+            args.Context.AddString($"Removed {n} wild Runemon (only ones loaded near you; companions untouched).");
         }, isCheat: true);
 
-        new Terminal.ConsoleCommand("ph_region", "Runemons: the region you stand in and its spawn chances", _ =>
+        new Terminal.ConsoleCommand("ph_region", "Runemons: the region you stand in and its spawn chances", args =>
         {
             var r = Regions.At(Player.m_localPlayer.transform.position);
-            _.Context.AddString(!Regions.Ready ? "Regions are still being built, try again in a few seconds." : r == null ? "No region here (ocean?)." :
+            args.Context.AddString(!Regions.Ready ? "Regions are still being built, try again in a few seconds." : r == null ? "No region here (ocean?)." :
                 $"{r.name} ({r.biome}, {Regions.All.Count} regions in this world): " +
                 string.Join(", ", r.cohort.Select(x => $"{x.def.name} {Regions.Pct(x.weight)}" + (Regions.IsWaterSpecies(x.def) ? " (water)" : ""))));
         });
 
-        new Terminal.ConsoleCommand("ph_kit", "Runemons: get the belt, runes, Spirits and Warden Runes for testing", _ =>
+        new Terminal.ConsoleCommand("ph_kit", "Runemons: get the belt, runes, Spirits and Warden Runes for testing", args =>
         {
             var inv = Player.m_localPlayer.GetInventory();
             Give(inv, "PH_Belt", 1);
@@ -217,75 +217,75 @@ internal static class Commands
             foreach (var r in GameData.Items.runes) Give(inv, GameData.RuneId(r.biome), 20);
             foreach (var s in GameData.Items.spirits) Give(inv, GameData.SpiritId(s.biome), 20);
             foreach (var f in GameData.Items.foods) Give(inv, f.id, 5);
-            _.Context.AddString("Kit added (whatever fits in your inventory).");
+            args.Context.AddString("Kit added (whatever fits in your inventory).");
         }, isCheat: true);
 
-        new Terminal.ConsoleCommand("ph_box", "Runemons: list your belt sockets", _ =>
+        new Terminal.ConsoleCommand("ph_box", "Runemons: list your belt sockets", args =>
         {
             var box = Box.Data;
-            if (box == null) { _.Context.AddString("No player."); return; }
-            _.Context.AddString($"Belt {(Belt.Worn() ? "worn" : "NOT worn (sockets locked)")}, Warden Rune {box.trainer} (level cap {Belt.LevelCap}), seen {box.seen.Count}, caught {box.caught.Count}");
-            for (int i = 0; i < 3; i++)
+            if (box == null) { args.Context.AddString("No player."); return; }
+            args.Context.AddString($"Belt {(Belt.Worn() ? "worn" : "NOT worn (sockets locked)")}, Warden Rune {box.trainer} (level cap {Belt.LevelCap}), seen {box.seen.Count}, caught {box.caught.Count}");
+            for (int i = 0; i < Box.PartySize; i++)
             {
                 var m = Box.InSocket(i);
-                _.Context.AddString($"  {i + 1}. {(m == null ? "empty" : m.Summary() + (m.fainted ? "  [fainted]" : "") + (Party.IsOut(m) ? "  [out]" : ""))}");
+                args.Context.AddString($"  {i + 1}. {(m == null ? "empty" : m.Summary() + (m.fainted ? "  [fainted]" : "") + (Party.IsOut(m) ? "  [out]" : ""))}");
             }
         });
 
-        new Terminal.ConsoleCommand("ph_give", "<species> [level] Runemons: a bound rune holding a new Runemon", _ =>
+        new Terminal.ConsoleCommand("ph_give", "<species> [level] Runemons: a bound rune holding a new Runemon", args =>
         {
-            if (_.Length < 2 || !GameData.Species.TryGetValue(_[1].ToLower(), out var def))
+            if (args.Length < 2 || !GameData.Species.TryGetValue(args[1].ToLower(), out var def))
             {
-                _.Context.AddString("Usage: ph_give <species> [level]. Species: " + string.Join(", ", GameData.Species.Keys));
+                args.Context.AddString("Usage: ph_give <species> [level]. Species: " + string.Join(", ", GameData.Species.Keys));
                 return;
             }
-            _.Context.AddString(GiveMon(def, _.TryParameterInt(2, GameData.BandFor(def).minLevel)));
+            args.Context.AddString(GiveMon(def, args.TryParameterInt(2, GameData.BandFor(def).minLevel)));
         }, isCheat: true, optionsFetcher: () => [.. GameData.Species.Keys]);
 
-        new Terminal.ConsoleCommand("ph_givemega", "<stone> [level] Runemons: a Mega Stone and a bound rune of a Runemon that uses it", _ =>
+        new Terminal.ConsoleCommand("ph_givemega", "<stone> [level] Runemons: a Mega Stone and a bound rune of a Runemon that uses it", args =>
         {
-            var m = _.Length < 2 ? null : GameData.Megas.Values.SelectMany(l => l).FirstOrDefault(f => f.stone == _[1].ToLower());
-            if (m == null) { _.Context.AddString("Usage: ph_givemega <stone> [level]. Stones: " + string.Join(", ", GameData.Items.megaStones.Select(s => s.id))); return; }
+            var m = args.Length < 2 ? null : GameData.Megas.Values.SelectMany(l => l).FirstOrDefault(f => f.stone == args[1].ToLower());
+            if (m == null) { args.Context.AddString("Usage: ph_givemega <stone> [level]. Stones: " + string.Join(", ", GameData.Items.megaStones.Select(s => s.id))); return; }
             Give(Player.m_localPlayer.GetInventory(), GameData.MegaStoneId(m.stone), 1);
-            _.Context.AddString(Mega.StoneName(m.stone) + " + " + GiveMon(GameData.Species[m.megaOf], _.TryParameterInt(2, 50)));
+            args.Context.AddString(Mega.StoneName(m.stone) + " + " + GiveMon(GameData.Species[m.megaOf], args.TryParameterInt(2, 50)));
         }, isCheat: true, optionsFetcher: () => GameData.Items.megaStones.Select(s => s.id).ToList());
 
-        new Terminal.ConsoleCommand("ph_special", "Runemons: the special move is ready again (resets its cooldown)", _ =>
+        new Terminal.ConsoleCommand("ph_special", "Runemons: the special move is ready again (resets its cooldown)", args =>
         {
             if (Box.Data == null) return;
             Box.Data.specialLeft = 0f;
             Box.Save();
             Jotunn.Logger.LogInfo("[Pokeheim] ph_special: special cooldown reset");
-            _.Context.AddString("Special move ready.");
+            args.Context.AddString("Special move ready.");
         }, isCheat: true);
 
-        new Terminal.ConsoleCommand("ph_summon", "<socket #> Runemons: send a socketed Runemon out", _ =>
+        new Terminal.ConsoleCommand("ph_summon", "<socket #> Runemons: send a socketed Runemon out", args =>
         {
-            var m = BoxEntry(_);
+            var m = BoxEntry(args);
             if (m == null) return;
             // Toggle is only called when the Runemon is not out already; err stays null when it is
             // out.
             var err = Party.IsOut(m) ? null : Party.Toggle(m);
-            _.Context.AddString(err ?? "Go, " + m.Def.name + "!");
+            args.Context.AddString(err ?? "Go, " + m.Def.name + "!");
         });
 
-        new Terminal.ConsoleCommand("ph_recall", "<socket #> Runemons: call a socketed Runemon back", _ =>
+        new Terminal.ConsoleCommand("ph_recall", "<socket #> Runemons: call a socketed Runemon back", args =>
         {
-            var m = BoxEntry(_);
+            var m = BoxEntry(args);
             // Recall only toggles a Runemon that is out, so it never sends one out by mistake.
             if (m != null && Party.IsOut(m))
             {
                 Party.Toggle(m);
-                _.Context.AddString(m.Def.name + ", come back!");
+                args.Context.AddString(m.Def.name + ", come back!");
             }
         });
 
-        new Terminal.ConsoleCommand("ph_movefx", "<move> Runemons: show a move's visuals 8 m ahead (no effect)", _ =>
+        new Terminal.ConsoleCommand("ph_movefx", "<move> Runemons: show a move's visuals 8 m ahead (no effect)", args =>
         {
             var p = Player.m_localPlayer;
-            if (!p || _.Length < 2 || !GameData.Moves.TryGetValue(_[1], out var mv))
+            if (!p || args.Length < 2 || !GameData.Moves.TryGetValue(args[1], out var mv))
             {
-                _.Context.AddString("Moves: " + string.Join(", ", GameData.Moves.Keys));
+                args.Context.AddString("Moves: " + string.Join(", ", GameData.Moves.Keys));
                 return;
             }
             var pc = Party.OutNow().FirstOrDefault();
@@ -301,75 +301,75 @@ internal static class Commands
             var dur = MoveLooks.Play(mv, from, buffToSelf ? p.transform.position : to, buffToSelf ? p.transform : null,
                 0f, pc ? pc.Character : p);
             Fx.Play(mv.hitFx, buffToSelf ? p.GetCenterPoint() : to, pc?.Mon?.Def, MoveLooks.TintOf(mv));
-            _.Context.AddString(mv.Look != null ? $"{mv.name}: look {mv.Look.id} ({mv.Look.kind}), lands after {dur:0.00}s"
+            args.Context.AddString(mv.Look != null ? $"{mv.name}: look {mv.Look.id} ({mv.Look.kind}), lands after {dur:0.00}s"
                 : mv.vfx == null ? $"{mv.name} has no vfx (vanilla effects only)"
                 : $"{mv.name}: {mv.vfx.style}, lands after {dur:0.00}s");
         }, isCheat: true, optionsFetcher: () => GameData.Moves.Keys.ToList());
 
-        new Terminal.ConsoleCommand("ph_look", "<look> Runemons: show a vanilla-style move look 8 m ahead (no effect)", _ =>
+        new Terminal.ConsoleCommand("ph_look", "<look> Runemons: show a vanilla-style move look 8 m ahead (no effect)", args =>
         {
-            if (_.Length < 2 || !GameData.Looks.TryGetValue(_[1], out var look))
+            if (args.Length < 2 || !GameData.Looks.TryGetValue(args[1], out var look))
             {
-                _.Context.AddString("Looks: " + string.Join(", ", GameData.Looks.Keys));
+                args.Context.AddString("Looks: " + string.Join(", ", GameData.Looks.Keys));
                 return;
             }
-            _.Context.AddString(MoveLooks.Show(look));
+            args.Context.AddString(MoveLooks.Show(look));
         }, isCheat: true, optionsFetcher: () => GameData.Looks.Keys.ToList());
 
         new Terminal.ConsoleCommand("ph_lookgallery", "Runemons: show every move look in turn (again = stop)",
-            _ => _.Context.AddString(MoveLooks.Gallery(2.5f)), isCheat: true);
+            args => args.Context.AddString(MoveLooks.Gallery(2.5f)), isCheat: true);
 
-        new Terminal.ConsoleCommand("ph_support", "<move> Runemons: cast a support move now from your first Runemon out", _ =>
+        new Terminal.ConsoleCommand("ph_support", "<move> Runemons: cast a support move now from your first Runemon out", args =>
         {
-            if (_.Length < 2 || !GameData.Moves.TryGetValue(_[1], out var mv) || mv.kind != "support")
+            if (args.Length < 2 || !GameData.Moves.TryGetValue(args[1], out var mv) || mv.kind != "support")
             {
-                _.Context.AddString("Support moves: " + string.Join(", ", GameData.Moves.Values.Where(m => m.kind == "support").Select(m => m.id)));
+                args.Context.AddString("Support moves: " + string.Join(", ", GameData.Moves.Values.Where(m => m.kind == "support").Select(m => m.id)));
                 return;
             }
-            _.Context.AddString(Support.Force(mv));
+            args.Context.AddString(Support.Force(mv));
         }, isCheat: true, optionsFetcher: () => GameData.Moves.Values.Where(m => m.kind == "support").Select(m => m.id).ToList());
 
-        new Terminal.ConsoleCommand("ph_stance", "<move> Runemons: start a mythical stance now", _ =>
+        new Terminal.ConsoleCommand("ph_stance", "<move> Runemons: start a mythical stance now", args =>
         {
-            if (_.Length < 2 || !GameData.Moves.TryGetValue(_[1], out var mv) || mv.kind != "stance")
+            if (args.Length < 2 || !GameData.Moves.TryGetValue(args[1], out var mv) || mv.kind != "stance")
             {
-                _.Context.AddString("Stance moves: " + string.Join(", ", GameData.Moves.Values.Where(m => m.kind == "stance").Select(m => m.id)));
+                args.Context.AddString("Stance moves: " + string.Join(", ", GameData.Moves.Values.Where(m => m.kind == "stance").Select(m => m.id)));
                 return;
             }
-            _.Context.AddString(Stance.Force(mv));
+            args.Context.AddString(Stance.Force(mv));
         }, isCheat: true, optionsFetcher: () => GameData.Moves.Values.Where(m => m.kind == "stance").Select(m => m.id).ToList());
 
-        new Terminal.ConsoleCommand("ph_level", "<box #> <level> Runemons: set a creature's level", _ =>
+        new Terminal.ConsoleCommand("ph_level", "<box #> <level> Runemons: set a creature's level", args =>
         {
-            var m = BoxEntry(_);
+            var m = BoxEntry(args);
             if (m == null) return;
-            Progress.SetLevel(m, _.TryParameterInt(2, m.level + 1));
+            Progress.SetLevel(m, args.TryParameterInt(2, m.level + 1));
             Box.Save();
-            _.Context.AddString(m.Summary());
+            args.Context.AddString(m.Summary());
         }, isCheat: true);
 
-        new Terminal.ConsoleCommand("ph_evoitems", "[count] Runemons: every evolution item", _ =>
+        new Terminal.ConsoleCommand("ph_evoitems", "[count] Runemons: every evolution item", args =>
         {
             var p = Player.m_localPlayer;
             if (!p) return;
-            int count = _.TryParameterInt(1, 1);
+            int count = args.TryParameterInt(1, 1);
             foreach (var x in GameData.Items.evoItems)
                 p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(GameData.EvoItemId(x.id)), count);
-            _.Context.AddString($"gave {count} of each of {GameData.Items.evoItems.Count} evolution items");
+            args.Context.AddString($"gave {count} of each of {GameData.Items.evoItems.Count} evolution items");
         }, isCheat: true);
 
-        new Terminal.ConsoleCommand("ph_fossil", "[ancient|archaic] [count] Runemons: fossils", _ =>
+        new Terminal.ConsoleCommand("ph_fossil", "[ancient|archaic] [count] Runemons: fossils", args =>
         {
             var p = Player.m_localPlayer;
             if (!p) return;
-            int count = _.TryParameterInt(2, 1);
-            var items = GameData.Items.fossils.Where(f => _.Length < 2 || f.id.ToLower() == _[1].ToLower()).ToList();
+            int count = args.TryParameterInt(2, 1);
+            var items = GameData.Items.fossils.Where(f => args.Length < 2 || f.id.ToLower() == args[1].ToLower()).ToList();
             foreach (var f in items)
                 p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(GameData.FossilId(f.id)), count);
-            _.Context.AddString($"gave {count} of: {string.Join(", ", items.Select(f => f.name))}");
+            args.Context.AddString($"gave {count} of: {string.Join(", ", items.Select(f => f.name))}");
         }, isCheat: true, optionsFetcher: () => GameData.Items.fossils.Select(f => f.id.ToLower()).ToList());
 
-        new Terminal.ConsoleCommand("ph_items", "Runemons: drop one of each modded item in front of you", _ =>
+        new Terminal.ConsoleCommand("ph_items", "Runemons: drop one of each modded item in front of you", args =>
         {
             var p = Player.m_localPlayer;
             if (!p) return;
@@ -383,53 +383,53 @@ internal static class Commands
                 UnityEngine.Object.Instantiate(prefabs[n], pos, Quaternion.identity);
             }
             Jotunn.Logger.LogInfo($"[Pokeheim] ph_items: dropped {prefabs.Count} items");
-            _.Context.AddString($"dropped {prefabs.Count} items");
+            args.Context.AddString($"dropped {prefabs.Count} items");
         }, isCheat: true);
 
-        new Terminal.ConsoleCommand("ph_master", "Runemons: spawn The Master in front of you", _ =>
+        new Terminal.ConsoleCommand("ph_master", "Runemons: spawn The Master in front of you", args =>
         {
             var p = Player.m_localPlayer;
             var prefab = ZNetScene.instance.GetPrefab("PH_Master");
-            if (!p || !prefab) { _.Context.AddString("no player or no PH_Master"); return; }
+            if (!p || !prefab) { args.Context.AddString("no player or no PH_Master"); return; }
             var pos = p.transform.position + p.transform.forward * 4f;
             UnityEngine.Object.Instantiate(prefab, pos, Quaternion.LookRotation(-p.transform.forward));
             Jotunn.Logger.LogInfo($"[Pokeheim] ph_master: The Master spawned at {pos}");
-            _.Context.AddString("The Master is here (revived fossils come at level " + Master.ReviveLevel() + ")");
+            args.Context.AddString("The Master is here (revived fossils come at level " + Master.ReviveLevel() + ")");
         }, isCheat: true);
 
-        new Terminal.ConsoleCommand("ph_camp", "Runemons: log the nearest Master camp's parts", _ =>
+        new Terminal.ConsoleCommand("ph_camp", "Runemons: log the nearest Master camp's parts", args =>
         {
             var p = Player.m_localPlayer;
             var camp = p ? UnityEngine.Object.FindObjectsByType<CampDecor>(FindObjectsSortMode.None)
                 .OrderBy(c => Vector3.Distance(c.transform.position, p.transform.position)).FirstOrDefault() : null;
-            if (!camp) { _.Context.AddString("no Master camp loaded near you"); return; }
+            if (!camp) { args.Context.AddString("no Master camp loaded near you"); return; }
             foreach (Transform child in camp.transform)
             {
                 var rends = child.GetComponentsInChildren<Renderer>(true);
                 int missing = child.GetComponentsInChildren<MeshFilter>(true).Count(f => !f.sharedMesh);
                 var line = $"{child.name} at {child.position:F1}: {rends.Count(r => r.enabled && r.gameObject.activeInHierarchy)}/{rends.Length} renderers on, {missing} meshes missing";
                 Jotunn.Logger.LogInfo("[Pokeheim] ph_camp " + line);
-                _.Context.AddString(line);
+                args.Context.AddString(line);
             }
         }, isCheat: true);
 
-        new Terminal.ConsoleCommand("ph_find", "master|monument|altar Runemons: pin the nearest camp, fossil monument or altar", _ =>
+        new Terminal.ConsoleCommand("ph_find", "master|monument|altar Runemons: pin the nearest camp, fossil monument or altar", args =>
         {
             var p = Player.m_localPlayer;
             // Any argument other than "monument" looks for a Master camp; "altar" is handled below
             // before this prefab is used.
-            var prefab = _.Length > 1 && _[1].ToLower() == "monument" ? "PH_FossilMonument" : "PH_MasterCamp";
+            var prefab = args.Length > 1 && args[1].ToLower() == "monument" ? "PH_FossilMonument" : "PH_MasterCamp";
             if (!p || ZDOMan.instance == null) return;
-            if (_.Length > 1 && _[1].ToLower() == "altar")
+            if (args.Length > 1 && args[1].ToLower() == "altar")
             {
-                var a = _.Length > 2 ? Altars.Get(_[2].ToLower()) : Altars.All.FirstOrDefault();
-                if (a == null) { _.Context.AddString("Unknown group. Groups: " + string.Join(", ", Altars.All.Select(x => x.id))); return; }
+                var a = args.Length > 2 ? Altars.Get(args[2].ToLower()) : Altars.All.FirstOrDefault();
+                if (a == null) { args.Context.AddString("Unknown group. Groups: " + string.Join(", ", Altars.All.Select(x => x.id))); return; }
                 var what = Altars.LocationName(a);
                 if (!Altars.Nearest(a, p.transform.position, out var at))
-                { _.Context.AddString($"no {what} known here (only the host has the list)"); return; }
+                { args.Context.AddString($"no {what} known here (only the host has the list)"); return; }
                 Minimap.instance.AddPin(at, Minimap.PinType.Icon4, a.title, false, false);
                 Jotunn.Logger.LogInfo($"[Pokeheim] ph_find: {what} at {at:F0}");
-                _.Context.AddString($"{what} at {at:F0}, {Vector3.Distance(at, p.transform.position):F0} m away (pinned until you log out)");
+                args.Context.AddString($"{what} at {at:F0}, {Vector3.Distance(at, p.transform.position):F0} m away (pinned until you log out)");
                 return;
             }
             var ids = new List<ZDO>();
@@ -437,11 +437,11 @@ internal static class Commands
             // whole list has been walked, so the empty loop calls it until done; skip carries the
             // position between calls.
             int skip = 0; while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(prefab, ids, ref skip)) { }
-            if (ids.Count == 0) { _.Context.AddString($"no {prefab} known here (on a server only the host sees far ones)"); return; }
+            if (ids.Count == 0) { args.Context.AddString($"no {prefab} known here (on a server only the host sees far ones)"); return; }
             var near = ids.OrderBy(z => Vector3.Distance(z.GetPosition(), p.transform.position)).First().GetPosition();
             Minimap.instance.AddPin(near, Minimap.PinType.Icon4, prefab, false, false);
             Jotunn.Logger.LogInfo($"[Pokeheim] ph_find: {prefab} at {near:F0}");
-            _.Context.AddString($"{prefab} at {near:F0}, {Vector3.Distance(near, p.transform.position):F0} m away (pinned until you log out)");
+            args.Context.AddString($"{prefab} at {near:F0}, {Vector3.Distance(near, p.transform.position):F0} m away (pinned until you log out)");
         }, isCheat: true, optionsFetcher: () => new List<string> { "master", "monument", "altar" });
 
         new Terminal.ConsoleCommand("ph_bosstest", "<group>|restore Runemons: altar fight test with the expected gear and party", BossTest.Run,
@@ -450,24 +450,24 @@ internal static class Commands
         new Terminal.ConsoleCommand("ph_bossattack", "<kind>|all [dry] Runemons: the nearest Pokémon fires a demo boss attack at you", BossAttacks.Test,
             isCheat: true, optionsFetcher: () => BossAttacks.DemoKinds.Append("all").ToList());
 
-        new Terminal.ConsoleCommand("ph_trade", "<socket #> Runemons: make a party Runemon count as traded", _ =>
+        new Terminal.ConsoleCommand("ph_trade", "<socket #> Runemons: make a party Runemon count as traded", args =>
         {
-            var m = BoxEntry(_);
+            var m = BoxEntry(args);
             if (m == null) return;
             m.ot = "Trader";
             Box.Save();
-            _.Context.AddString(m.Summary() + " now has OT Trader: trade evolutions show its Evolve button");
+            args.Context.AddString(m.Summary() + " now has OT Trader: trade evolutions show its Evolve button");
         }, isCheat: true);
 
-        new Terminal.ConsoleCommand("ph_xp", "<box #> <amount> Runemons: give a creature XP", _ =>
+        new Terminal.ConsoleCommand("ph_xp", "<box #> <amount> Runemons: give a creature XP", args =>
         {
-            var m = BoxEntry(_);
+            var m = BoxEntry(args);
             if (m == null) return;
-            Progress.Gain(m, _.TryParameterInt(2, 100));
-            _.Context.AddString(m.Summary() + $" XP {m.xp}");
+            Progress.Gain(m, args.TryParameterInt(2, 100));
+            args.Context.AddString(m.Summary() + $" XP {m.xp}");
         }, isCheat: true);
 
-        new Terminal.ConsoleCommand("ph_heal", "Runemons: revive and fully heal your party", _ =>
+        new Terminal.ConsoleCommand("ph_heal", "Runemons: revive and fully heal your party", args =>
         {
             if (Box.Data == null) return;
             foreach (var m in Box.Data.mons)
@@ -478,23 +478,23 @@ internal static class Commands
                 if (pc) pc.Character.SetHealth(pc.Character.GetMaxHealth());
             }
             Box.Save();
-            _.Context.AddString("Healed.");
+            args.Context.AddString("Healed.");
         }, isCheat: true);
 
-        new Terminal.ConsoleCommand("ph_animinfo", "<species or prefab> Runemons: list a body's animation clips", _ =>
+        new Terminal.ConsoleCommand("ph_animinfo", "<species or prefab> Runemons: list a body's animation clips", args =>
         {
-            var id = _.Length > 1 ? _[1] : "Boar";
+            var id = args.Length > 1 ? args[1] : "Boar";
             // The name is tried exactly as typed first, so vanilla prefabs work, then as a mod
             // prefab with "PH_" and a lower-case id.
             var prefab = ZNetScene.instance.GetPrefab(id) ?? ZNetScene.instance.GetPrefab("PH_" + id.ToLower());
-            if (prefab) Models.Describe(prefab, _.Context); else _.Context.AddString("No prefab " + id);
+            if (prefab) Models.Describe(prefab, args.Context); else args.Context.AddString("No prefab " + id);
         }, isCheat: true);
 
-        new Terminal.ConsoleCommand("ph_dumpprefabs", "[filter] Runemons: log the vanilla prefab names boss attacks can reuse", _ =>
+        new Terminal.ConsoleCommand("ph_dumpprefabs", "[filter] Runemons: log the vanilla prefab names boss attacks can reuse", args =>
         {
             // The console can't scroll through the world's whole prefab list, so boss-attack Json
             // Prefab names are picked from the LogOutput.log this writes (the console line says how many).
-            string filter = _.Length > 1 ? _[1].ToLowerInvariant() : "";
+            string filter = args.Length > 1 ? args[1].ToLowerInvariant() : "";
             var lines = new List<string>();
             foreach (var kv in ZNetScene.instance.m_namedPrefabs)
             {
@@ -510,13 +510,13 @@ internal static class Commands
             }
             lines.Sort();
             Jotunn.Logger.LogInfo($"[Pokeheim] ph_dumpprefabs{(filter == "" ? "" : " " + filter)}: {lines.Count} prefabs" + Environment.NewLine + string.Join(Environment.NewLine, lines));
-            _.Context.AddString($"Logged {lines.Count} vanilla prefab names (kind, name) to LogOutput.log");
+            args.Context.AddString($"Logged {lines.Count} vanilla prefab names (kind, name) to LogOutput.log");
         }, isCheat: true);
 
-        new Terminal.ConsoleCommand("ph_dumpattacks", "Runemons: write vanilla-attacks.md (creature attacks, projectiles, Aoes, fx names) next to the plugin DLL", _ =>
+        new Terminal.ConsoleCommand("ph_dumpattacks", "Runemons: write vanilla-attacks.md (creature attacks, projectiles, Aoes, fx names) next to the plugin DLL", args =>
         {
             var path = DumpAttacks();
-            _.Context.AddString("Wrote " + path);
+            args.Context.AddString("Wrote " + path);
         }, isCheat: true);
 
         new Terminal.ConsoleCommand("ph_tint", "<hue> <saturation> <value> Runemons: recolor the nearest creature to try colors", Tint, isCheat: true);
@@ -979,8 +979,8 @@ internal static class Commands
         eq("Bug/Flying slash", GameData.ResistMult("slash", ["Bug", "Flying"]), 1.5f);
         eq("Water/Ground pierce", GameData.ResistMult("pierce", ["Water", "Ground"]), 0.5f);
         eq("Grass fire", GameData.ResistMult("fire", ["Grass"]), 2f);
-        if (GameData.Species.TryGetValue("xerneas", out var xernS)) eq("Xerneas slash", GameData.ResistMult("slash", xernS.types), 1f);
-        if (GameData.Species.TryGetValue("aggron", out var aggnS)) { eq("Aggron slash", GameData.ResistMult("slash", aggnS.types), 0.25f); eq("Aggron blunt", GameData.ResistMult("blunt", aggnS.types), 2f); }
+        if (GameData.Species.TryGetValue("xerneas", out var xerneas)) eq("Xerneas slash", GameData.ResistMult("slash", xerneas.types), 1f);
+        if (GameData.Species.TryGetValue("aggron", out var aggron)) { eq("Aggron slash", GameData.ResistMult("slash", aggron.types), 0.25f); eq("Aggron blunt", GameData.ResistMult("blunt", aggron.types), 2f); }
         return fails;
     }
 
