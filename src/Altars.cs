@@ -151,9 +151,9 @@ internal static class Altars
             Logger.LogWarning("[Pokeheim] " + locName + ": unknown biome '" + def.biome + "', no altar");
             return;
         }
-        GameObject clone = src.m_prefab.Asset;
-        var srcLoc = clone.GetComponent<Location>();
-        GameObject container = ZoneManager.Instance.CreateLocationContainer(clone);
+        GameObject prefab = src.m_prefab.Asset;
+        var srcLoc = prefab.GetComponent<Location>();
+        GameObject container = ZoneManager.Instance.CreateLocationContainer(prefab);
         container.name = locName;
         OfferingBowl bowl = container.GetComponentsInChildren<OfferingBowl>(true).FirstOrDefault();
         // The bowl's spot is stored in container space before Strip may destroy it, so the stone
@@ -184,8 +184,8 @@ internal static class Altars
         AltarPedestal altar = summonObj.AddComponent<AltarPedestal>();
         altar.m_group = def.id;
         // A light in the group's colour above the stone.
-        if (!ColorUtility.TryParseHtmlString(def.color ?? "", out Color col2)) col2 = Color.white;
-        Light(container.transform, bowlLocal + Vector3.up * 2f, col2, 9f, 1.5f);
+        if (!ColorUtility.TryParseHtmlString(def.color ?? "", out Color lightColor)) lightColor = Color.white;
+        Light(container.transform, bowlLocal + Vector3.up * 2f, lightColor, 9f, 1.5f);
         // Levels the ground around the stone and blends it into its surroundings; snow biomes
         // keep their snow, anywhere else the ground is painted.
         var flat = new GameObject("PH_altar_flatten").AddComponent<TerrainModifier>();
@@ -202,7 +202,7 @@ internal static class Altars
         flat.m_paintType = TerrainModifier.PaintType.Dirt;
         flat.m_paintRadius = Radius;
         // The clone's own terrain modifiers, for the log.
-        var src2 = string.Join(", ", container.GetComponentsInChildren<TerrainModifier>(true).Where(t => t != flat).Select(t => t.name + " level " + (t.m_level ? t.m_levelRadius : 0f).ToString("F1") + "/smooth " + (t.m_smooth ? t.m_smoothRadius : 0f).ToString("F1")));
+        var vanillaModifiers = string.Join(", ", container.GetComponentsInChildren<TerrainModifier>(true).Where(t => t != flat).Select(t => t.name + " level " + (t.m_level ? t.m_levelRadius : 0f).ToString("F1") + "/smooth " + (t.m_smooth ? t.m_smoothRadius : 0f).ToString("F1")));
         var loc = container.GetComponent<Location>();
         if (!loc) loc = container.AddComponent<Location>();
         loc.m_exteriorRadius = Radius;
@@ -218,7 +218,7 @@ internal static class Altars
             + ", removed " + (removed.Count > 0 ? string.Join(", ", removed) : "nothing") + ", "
             + "bounds " + Bounds(container.transform) + " (vanilla radius " + (srcLoc ? srcLoc.m_exteriorRadius : -1f).ToString("F1") + ", ours " + Radius + "); "
             + "summon stone at " + bowlLocal.ToString("F1") + " (" + (bowlName == "" ? "no bowl found, plain spot" : (vanillaBowl ? "on the bowl's object " : "plain spot, the bowl was networked: ") + bowlName) + "); "
-            + "vanilla terrain modifiers: " + (src2.Length > 0 ? src2 : "none"));
+            + "vanilla terrain modifiers: " + (vanillaModifiers.Length > 0 ? vanillaModifiers : "none"));
         Logger.LogInfo("[Pokeheim] " + locName + ": location added (" + def.title + ", " + biome + ", " + def.perWorld
             + " per world, flat within " + MaxDelta + " m over " + Radius + " m, "
             + (snow ? "snow kept" : "ground painted clear of grass over " + Radius + " m") + ", "
@@ -939,7 +939,7 @@ internal static class Altars
                 done?.Create(points[i], Quaternion.identity);
                 // members that come after another one are not spawned here
                 if (GameData.Species.TryGetValue(ids[i], out SpeciesDef def) && group.members[i].after.Length == 0)
-                    Legendary.Spawn(def, group, points[i] + Vector3.up * 1f, pick, who);
+                    Legendary.Spawn(def, group, points[i] + Vector3.up, pick, who);
             }
             // Frees the server claim once the group is out; Busy then depends on live creatures.
             ZRoutedRpc.instance.InvokeRoutedRPC(ReleaseRpc, ClaimKey(c));

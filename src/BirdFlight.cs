@@ -133,7 +133,7 @@ internal class BirdFlight : MonoBehaviour
         // multiplied by enrageFactor. For example, groundSeconds 10 with factor 0.5 gives 5 s on
         // the ground.
         float enrage = GroupHealth() <= _ph.enrageAt ? _ph.enrageFactor : 1f;
-        int state = _nview.GetZDO().GetInt(ZdoFlight, 0);
+        int state = _nview.GetZDO().GetInt(ZdoFlight, Ground);
         // _until of 0 marks "no timer yet". It is set here on first contact and again after the
         // bird leaves the arena.
         if (_until == 0f)
@@ -423,7 +423,7 @@ internal class BirdFlight : MonoBehaviour
     {
         ZNetView nv = c ? c.GetComponent<ZNetView>() : null;
         // An invalid or missing view reads as Ground.
-        return nv && nv.IsValid() ? nv.GetZDO().GetInt(ZdoFlight, 0) : 0;
+        return nv && nv.IsValid() ? nv.GetZDO().GetInt(ZdoFlight, Ground) : Ground;
     }
 
     public static bool IsAirborne(Character c)
@@ -435,7 +435,7 @@ internal class BirdFlight : MonoBehaviour
         Set(bool fly) // owner-only (all writes from the owner's Update); the landing sink is decided in Move
     {
         if (!_nview.IsOwner()) return;
-        int state = _nview.GetZDO().GetInt(ZdoFlight, 0);
+        int state = _nview.GetZDO().GetInt(ZdoFlight, Ground);
         // Landing is used only when the bird is off the ground. Asking a grounded bird to land
         // changes nothing.
         int next = fly ? Air : state == Ground ? Ground : Landing;
@@ -464,7 +464,7 @@ internal class BirdFlight : MonoBehaviour
     {
         if (!_nview || !_nview.IsValid() || !_nview.IsOwner() || !_body) return;
         ZDO zdo = _nview.GetZDO();
-        int state = zdo.GetInt(ZdoFlight, 0);
+        int state = zdo.GetInt(ZdoFlight, Ground);
         if (state == Ground)
         {
             // on the ground: physics owns the Rigidbody
@@ -483,11 +483,10 @@ internal class BirdFlight : MonoBehaviour
 
         // ground under the body -> sink target height
         Vector3 p = transform.position;
-        float groundY;
         // The ray starts 0.5 m above the pivot so ground just under the feet is still found. With
         // no ground within 60 m, the current height minus Altitude is used, which keeps the bird
         // level.
-        groundY = Physics.Raycast(p + Vector3.up * 0.5f, Vector3.down, out RaycastHit info, 60f, Solid,
+        float groundY = Physics.Raycast(p + Vector3.up * 0.5f, Vector3.down, out RaycastHit info, 60f, Solid,
             QueryTriggerInteraction.Ignore)
             ? info.point.y
             : p.y - Altitude;
@@ -676,7 +675,7 @@ internal static class BirdFlightMeleePatch
     /// <summary>
     /// This custom hit type marks damage from moves, which counts as able to reach airborne birds.
     /// </summary>
-    private const HitData.HitType MoveHit = (HitData.HitType)200;
+    private const HitData.HitType MoveHit = MoveRunner.MoveHit;
 
     // non-ranged hits from an attacker miss airborne birds
     private static bool Prefix(Character __instance, HitData hit)

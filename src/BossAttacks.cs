@@ -174,7 +174,7 @@ namespace Pokeheim
         {
             // Sent as one comma-joined string, so effect names must not contain commas.
             if (csv != "") Fx.Play(csv.Split(','), pos);
-            if (shake > 0f && GameCamera.instance) GameCamera.instance.AddShake(pos, FallHeight, shake, false);
+            if (shake > 0f && GameCamera.instance) GameCamera.instance.AddShake(pos, 30f, shake, false);
         }
 
         private static void OnShot(long sender, string projectile, Vector3 from, Vector3 to, float speed)

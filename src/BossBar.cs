@@ -33,12 +33,12 @@ namespace Pokeheim
             Perf.End("bossbar", t);
         }
 
-        private static void Merge(EnemyHud __instance)
+        private static void Merge(EnemyHud hud)
         {
             // With no fight going on, the game's bars are left as they are.
             if (BossFight.Count == 0) return;
-            if (Huds?.GetValue(__instance) is not IDictionary huds) return;
-            RemakeAsBossBars(__instance, huds);
+            if (Huds?.GetValue(hud) is not IDictionary huds) return;
+            RemakeAsBossBars(hud, huds);
 
             // First pass: which boss bar stays, per fight.
             Leaders.Clear();

@@ -37,9 +37,8 @@ namespace Pokeheim
         // fills the blanks on the altar, nobody writes code for a number.
         protected float Param(string key, float fallback)
         {
-            float v;
             // the fallback comes back when there is no altar, no parameters table, or no such key.
-            return Group?.parameters != null && Group.parameters.TryGetValue(key, out v) ? v : fallback;
+            return Group?.parameters != null && Group.parameters.TryGetValue(key, out float v) ? v : fallback;
         }
 
         // damage her attacks do and damage she takes. 1 = as designed.
@@ -160,13 +159,11 @@ namespace Pokeheim
         // costs ONE dictionary-empty check
         public static bool IsDormant(Character c)
         {
-            BossMechanic b;
-            return c && ByCharacter.Count > 0 && ByCharacter.TryGetValue(c, out b) && b.Dormant;
+            return c && ByCharacter.Count > 0 && ByCharacter.TryGetValue(c, out BossMechanic b) && b.Dormant;
         }
         internal static bool IsDormant(MonsterAI ai)
         {
-            BossMechanic b;
-            return ByAI.Count > 0 && ByAI.TryGetValue(ai, out b) && b.Dormant;
+            return ByAI.Count > 0 && ByAI.TryGetValue(ai, out BossMechanic b) && b.Dormant;
         }
 
         // dormant poses freeze the ANIMATION, not the world. Speed 0 takes the clocks off, the
@@ -217,10 +214,9 @@ namespace Pokeheim
         // a mechanic driving its own AI, on the owner only
         internal static bool Drive(MonsterAI ai, float dt)
         {
-            BossMechanic m;
             // the owner check comes before DriveAI, so a mechanic never drives a copy it doesn't
             // own.
-            return ByAI.Count > 0 && ByAI.TryGetValue(ai, out m)
+            return ByAI.Count > 0 && ByAI.TryGetValue(ai, out BossMechanic m)
                 && m.NView && m.NView.IsValid() && m.NView.IsOwner() && m.DriveAI(ai, dt);
         }
 

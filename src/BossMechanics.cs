@@ -109,7 +109,7 @@ namespace Pokeheim
         public static void RegisterRpcs()
         {
             // registered once, so the routed call finds its handler on every peer.
-            ZRoutedRpc.instance.Register<ZDOID, string, string, float>(PoseRpc, new RoutedMethod<ZDOID, string, string, float>.Method(OnPose));
+            ZRoutedRpc.instance.Register<ZDOID, string, string, float>(PoseRpc, OnPose);
         }
 
         public static void Play(PokeCreature pc, string motion, string clip, float seconds)
@@ -161,7 +161,7 @@ namespace Pokeheim
             UnityEngine.Playables.AnimationPlayableUtilities.PlayClip(animator, clip, out PlayableGraph graph);
             // stretch only over a real window and a real clip, never toward a near-zero divide
             if (graph.IsValid() && seconds > .1f && clip.length > .1f)
-                graph.GetRootPlayable(0).SetSpeed((double)(clip.length / seconds));
+                graph.GetRootPlayable(0).SetSpeed(clip.length / seconds);
             // at least 0.1 s, even for a shorter window.
             yield return new WaitForSeconds(Mathf.Max(seconds, .1f));
             if (graph.IsValid()) graph.Destroy();

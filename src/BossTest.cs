@@ -181,11 +181,11 @@ namespace Pokeheim
             // The flag marks the belt as worn for the code that reads "ph_worn".
             if (belt != null) belt.m_customData["ph_worn"] = "1";
             // The tier's sacrifice comes first in the group's items.
-            LegendaryTierDef goldenTier = Legendary.Tier(tier.tier);
+            LegendaryTierDef legendaryTier = Legendary.Tier(tier.tier);
             // This changes the kit loaded for this run only. Load reads the file afresh each time,
             // so the inserted offering never piles up across runs.
-            if (goldenTier != null)
-                kit.items.Insert(0, new Kit { item = GameData.SpiritId(goldenTier.biome), count = goldenTier.offering });
+            if (legendaryTier != null)
+                kit.items.Insert(0, new Kit { item = GameData.SpiritId(legendaryTier.biome), count = legendaryTier.offering });
             foreach (Kit k in tier.items.Concat(kit.items))
             {
                 ItemDrop.ItemData it = inv.AddItem(k.item, k.count, k.quality, 0, p.GetPlayerID(), p.GetPlayerName(), true, false);
@@ -202,10 +202,10 @@ namespace Pokeheim
             Box.Replace(new BoxData { seen = was.seen, caught = was.caught, tip = was.tip, trainer = tier.warden });
             Logger.LogInfo($"[Pokeheim] ph_bosstest: Warden Rune {tier.warden} (level cap {Belt.LevelCap})");
             var picked = new List<SpeciesDef>();
-            foreach (string id in kit.party.Take(3))
+            foreach (string id in kit.party.Take(Box.PartySize))
             {
-                SpeciesDef d = GameData.Species.TryGetValue(id, out SpeciesDef real) && HasModel(real) ? real : Stand_in(tier.partyLevel, picked);
-                // Stand_in returns null when no species fits. That slot is then skipped, so the
+                SpeciesDef d = GameData.Species.TryGetValue(id, out SpeciesDef real) && HasModel(real) ? real : StandIn(tier.partyLevel, picked);
+                // StandIn returns null when no species fits. That slot is then skipped, so the
                 // party can be smaller than listed.
                 if (d == null) continue;
                 if (d.id != id) Logger.LogWarning($"[Pokeheim] ph_bosstest: {id} is not in this build, {d.id} stands in");
@@ -237,7 +237,7 @@ namespace Pokeheim
         }
 
         // Stand-in with a model in this build: this test is about the recipe, not the branch.
-        private static SpeciesDef Stand_in(int level, List<SpeciesDef> picked)
+        private static SpeciesDef StandIn(int level, List<SpeciesDef> picked)
         {
             // A level outside every band falls back to the last biome.
             BiomeDef band = GameData.Biomes.Find(b => level >= b.minLevel && level <= b.maxLevel)

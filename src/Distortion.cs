@@ -15,7 +15,7 @@ namespace Pokeheim
         /// below must stay distinct.
         /// </summary>
         const string Rpc = "PH_Distortion";
-        const int Vanish_ = 0, Pull = 1;
+        const int VanishFx = 0, PullFx = 1;
         /// <summary>
         /// Only these layers block the reappear spot, and triggers are ignored in the linecast, so
         /// a trigger volume behind the player never pushes the spot in front.
@@ -85,7 +85,7 @@ namespace Pokeheim
             Jotunn.Logger.LogInfo($"[Pokeheim] altar: {Species}'s {a.id} pulls players toward it ({PullSpeed:0.#} m/s, {PullSeconds:0.#} s)");
             // The pull centre goes to every client, and each one decides for itself whether its
             // own player is inside PullRadius.
-            NView.InvokeRPC(ZNetView.Everybody, Rpc, Pull, transform.position);
+            NView.InvokeRPC(ZNetView.Everybody, Rpc, PullFx, transform.position);
         }
 
         /// Shadow Force: vanish until it reappears, or until the failsafe runs out.
@@ -96,7 +96,7 @@ namespace Pokeheim
             _vanishEnd = Time.time + failsafe;
             Dormant = true;
             Jotunn.Logger.LogInfo($"[Pokeheim] altar: {Species} vanishes");
-            NView.InvokeRPC(ZNetView.Everybody, Rpc, Vanish_, Character.GetCenterPoint());
+            NView.InvokeRPC(ZNetView.Everybody, Rpc, VanishFx, Character.GetCenterPoint());
         }
 
         /// Shadow Force: where it appears — behind the player; in front of an obstacle when
@@ -157,11 +157,11 @@ namespace Pokeheim
             string who = Pc?.Mon?.Def?.name ?? "It";
             switch (what)
             {
-                case Vanish_:
+                case VanishFx:
                     MoveVfx.Sparks(at, to, from, 0.5f, 30, 1.2f);
                     Message($"{who} vanishes!");
                     break;
-                case Pull:
+                case PullFx:
                     var local = Player.m_localPlayer;
                     // Only a living local player within PullRadius of the sent centre is pulled;
                     // everyone else ignores the RPC.
@@ -179,12 +179,12 @@ namespace Pokeheim
 
         static Player NearestPlayer(Vector3 at, float within)
         {
-            Player best = null; float bd = within;
+            Player best = null; float bestDist = within;
             foreach (var p in Player.GetAllPlayers())
             {
                 if (!p || p.IsDead()) continue;
                 float dist = Vector3.Distance(at, p.transform.position);
-                if (dist < bd) { best = p; bd = dist; }
+                if (dist < bestDist) { best = p; bestDist = dist; }
             }
             return best;
         }
@@ -194,15 +194,15 @@ namespace Pokeheim
         /// is no longer Dormant, and on disable.
         void LateUpdate()
         {
-            // 'solid' is true while the phaser should be hidden; a dead character is always shown
+            // 'hide' is true while the phaser should be hidden; a dead character is always shown
             // again.
-            bool solid = _phaser && Dormant && Character && !Character.IsDead();
+            bool hide = _phaser && Dormant && Character && !Character.IsDead();
             // It only acts when the state changes, so the renderer and collider lists fill once
             // for each vanish.
-            if (solid == _hidden) return;
-            _hidden = solid;
+            if (hide == _hidden) return;
+            _hidden = hide;
             var body = GetComponent<Rigidbody>();
-            if (solid)
+            if (hide)
             {
                 _hiddenRenderers.Clear();
                 foreach (var r in GetComponentsInChildren<Renderer>())
@@ -223,7 +223,7 @@ namespace Pokeheim
                 if (Character && !Character.IsDead()) MoveVfx.Sparks(Character.GetCenterPoint(), Color.white, new Color(0.45f, 0.25f, 0.45f), 0.5f, 30, 1.2f);
             }
             // The HUD follows the shown/hidden state too.
-            if (Character) Character.m_hideHud = solid;
+            if (Character) Character.m_hideHud = hide;
         }
 
         void Show(Rigidbody body)

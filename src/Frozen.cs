@@ -22,10 +22,10 @@ namespace Pokeheim
                 // reports at least one faint.
                 if (_sleeper || fight == null || fight.Fallen == 0) return false;
                 // With two non-dormant members listed and one still standing, left is 1 and
-                // standing is 2, so the boost applies.
-                int standing = Group.members.Count(m => m.role != "dormant");
+                // listed is 2, so the boost applies.
+                int listed = Group.members.Count(m => m.role != "dormant");
                 int left = fight.Members.Count(m => m && !m.Character.IsDead() && RoleOf(m) != "dormant");
-                return left < standing;
+                return left < listed;
             }
         }
 
@@ -54,10 +54,10 @@ namespace Pokeheim
         {
             if (!_sleeper) return;
             var fight = Fight;
-            bool nowrite = default;
+            bool stored = default;
             // This runs only once; it freezes the sleeper only if the ZDO frozen flag is unset and
             // no one has fallen yet.
-            if (!_checked) { _checked = true; if (!NView.GetZDO().GetBool(ZdoFrozen, ref nowrite) && (fight?.Fallen ?? 0) == 0) Dormant = true; }
+            if (!_checked) { _checked = true; if (!NView.GetZDO().GetBool(ZdoFrozen, ref stored) && (fight?.Fallen ?? 0) == 0) Dormant = true; }
             // It thaws only when at least one member has fallen and none of the non-dormant
             // members are left standing.
             if (!Dormant || fight == null || fight.Fallen == 0 || PairStanding(fight) > 0) return;

@@ -13,7 +13,7 @@ namespace Pokeheim
         /// Hits with this type already carry battle-computed damage, so stat and type scaling is
         /// skipped for them.
         /// </summary>
-        private const HitData.HitType MoveHitType = (HitData.HitType)200;
+        private const HitData.HitType MoveHitType = MoveRunner.MoveHit;
 
         /// <summary>Hits without an attacker that a boss can still cause: burning, freezing,
         /// poison and self damage.</summary>
@@ -39,10 +39,10 @@ namespace Pokeheim
             if (pa && pa.WildMythical) hit.m_damage.Modify(1.5f);
 
             // A hit from a player or a tame one provokes a wild Pokémon, and so does a wild one hitting them.
-            PokeCreature seme = PokeCreature.Of(__instance);
-            if (seme && seme.IsWild && attacker
+            PokeCreature victim = PokeCreature.Of(__instance);
+            if (victim && victim.IsWild && attacker
                 && (attacker.IsPlayer() || attacker.IsTamed()))
-                seme.ProvokedUntil = Time.time + PokeCreature.ProvokedSeconds;
+                victim.ProvokedUntil = Time.time + PokeCreature.ProvokedSeconds;
             if (pa && pa.IsWild && (__instance.IsPlayer() || __instance.IsTamed()))
                 pa.ProvokedUntil = Time.time + PokeCreature.ProvokedSeconds;
 
@@ -67,9 +67,9 @@ namespace Pokeheim
                     BiomeDef band = MoveRunner.Band(__instance.transform.position);
                     int lvl = MoveRunner.RefLevel(band);
                     float k = Pokeheim.LevelEffect.Value;
-                    float hp = Pokeheim.HpScale.Value;
-                    def = Stats.WeaponTaken(p.Mon.MaxHp, p.Mon.Stat(2), lvl, k, band.mobHealth, hp);
-                    res = Stats.WeaponTaken(p.Mon.MaxHp, p.Mon.Stat(4), lvl, k, band.mobHealth, hp);
+                    float hpScale = Pokeheim.HpScale.Value;
+                    def = Stats.WeaponTaken(p.Mon.MaxHp, p.Mon.Stat(2), lvl, k, band.mobHealth, hpScale);
+                    res = Stats.WeaponTaken(p.Mon.MaxHp, p.Mon.Stat(4), lvl, k, band.mobHealth, hpScale);
                 }
                 ref HitData.DamageTypes d = ref hit.m_damage;
                 d.m_blunt *= def; d.m_slash *= def; d.m_pierce *= def;

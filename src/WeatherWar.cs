@@ -30,8 +30,8 @@ namespace Pokeheim
         /// Alternates between 1 and 2 every WeatherSeconds of server time, e.g. with 30 s, seconds
         /// 0-29 give 1 (Drought) and 30-59 give 2 (Rain); without a network instance it stays at 1.
         /// </summary>
-        private int Weather => ZNet.instance == null ? 1 : (int)((long)(ZNet.instance.GetTimeSeconds() / (double)WeatherSeconds) % 2L) + 1;
-        private static string WeatherName(int w) => w == 1 ? "Drought" : RainFallback;
+        private int Weather => ZNet.instance == null ? 1 : (int)((long)(ZNet.instance.GetTimeSeconds() / WeatherSeconds) % 2L) + 1;
+        private static string WeatherName(int w) => w == 1 ? "Drought" : "Rain";
         /// <summary>
         /// Once every non-flight member of the group has fallen the fight is latched here, so the
         /// lock holds even if the fallen count changes later; entries for fights no longer in
@@ -148,11 +148,11 @@ namespace Pokeheim
                 _envsLogged = true;
                 Jotunn.Logger.LogInfo("[Pokeheim] altar: environments: " + string.Join(", ", env.m_environments.Select(e => e.m_name)));
                 // One line per side: the dark sky it uses, or the fallback when none of its dark environments exist.
-                foreach (var (labelFor, envs, back) in new[] { ("Drought", DroughtEnvs, DroughtFallback), (RainFallback, RainEnvs, RainFallback) })
+                foreach (var (label, envs, back) in new[] { ("Drought", DroughtEnvs, DroughtFallback), ("Rain", RainEnvs, RainFallback) })
                 {
                     string have = Known(env, envs);
-                    if (have != "") Jotunn.Logger.LogInfo($"[Pokeheim] altar: weather war {labelFor} sky = '{have}' (dark)");
-                    else Jotunn.Logger.LogWarning($"[Pokeheim] altar: none of the dark environments {string.Join("/", envs)} exist, {labelFor} uses {(Known(env, new[] { back }) != "" ? $"'{back}' (NOT dark)" : "no forced weather")}");
+                    if (have != "") Jotunn.Logger.LogInfo($"[Pokeheim] altar: weather war {label} sky = '{have}' (dark)");
+                    else Jotunn.Logger.LogWarning($"[Pokeheim] altar: none of the dark environments {string.Join("/", envs)} exist, {label} uses {(Known(env, new[] { back }) != "" ? $"'{back}' (NOT dark)" : "no forced weather")}");
                 }
             }
             string found = Known(env, candidates);
