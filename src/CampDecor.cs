@@ -96,7 +96,7 @@ namespace Pokeheim
             var set = new GameObject("PH_camp_harness").transform;
             set.SetParent(transform, false);
             Vector3 World(Vector3 local) => t.position + t.rotation * local;
-            (Vector3[] loop, Vector3 f, Vector3 b, Vector3 r) CrossSection(float at)
+            (Vector3[] loop, Vector3 left, Vector3 right, Vector3 top) CrossSection(float at)
             {
                 // at runs from 0 at the low-z end to 1 at the high-z end, e.g. 0.5 is mid-length.
                 float z = o.z + len * at;
@@ -121,18 +121,18 @@ namespace Pokeheim
                 // A single pass: a gap wider than two facets can still leave zeros here.
                 for (int i = 0; i < 32; i++) if (far[i] == 0) far[i] = Mathf.Max(far[(i + 32 - 1) % 32], far[(i + 1) % 32]);
                 // The median of three drops single spikes, such as a stray horn or tail vertex.
-                var gap = far.Select((_, i) => new[] { far[(i + 32 - 1) % 32], far[i], far[(i + 1) % 32] }.OrderBy(x => x).ElementAt(1)).ToArray();
+                var smoothed = far.Select((_, i) => new[] { far[(i + 32 - 1) % 32], far[i], far[(i + 1) % 32] }.OrderBy(x => x).ElementAt(1)).ToArray();
                 var pts = new Vector3[32];
                 for (int i = 0; i < 32; i++)
                 {
                     float a = i * 2 * Mathf.PI / 32;
                     // The 0.03 m lifts the rope slightly off the skin.
-                    var p = mid + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * (gap[i] + 0.03f);
+                    var p = mid + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * (smoothed[i] + 0.03f);
                     // Kept above the belly.
                     pts[i] = World(new Vector3(p.x, Mathf.Max(p.y, belly), z));
                 }
-                // Facet 16 faces -x, 0 faces +x and 8 faces +y; the tuple names f, b and r keep
-                // this order.
+                // Facet 16 faces -x, 0 faces +x and 8 faces +y; the tuple names left, right and
+                // top keep this order.
                 return (pts, pts[16], pts[0], pts[8]);
             }
             var rump = CrossSection(0.74f);  // the strap across the quarters
@@ -140,7 +140,7 @@ namespace Pokeheim
             var head = CrossSection(0.2f);   // the breast harness
             foreach (var sl in new[] { rump, barrel, head })
                 Rope(set, rope, sl.loop, true);
-            Rope(set, rope, new[] { rump.r, barrel.r, head.r }, false);  // the three tops along the back
+            Rope(set, rope, new[] { rump.top, barrel.top, head.top }, false);  // the three tops along the back
             // Only the first half of the ring, facets 0 to 16, which runs over the top.
             for (int i = 0; i < rump.loop.Length / 2; i++) Beam(set, yard, rump.loop[i], rump.loop[i + 1], 0.08f); // a wooden rump strap
             // Two shafts, each from its pole tip along the creature's left or right side, whichever the tip is on.
@@ -151,7 +151,7 @@ namespace Pokeheim
                 // The side is picked from where the tip lies, so shafts never cross the body
                 // whatever way the wagon faces.
                 bool right = Vector3.Dot(tip - t.position, t.right) > 0;
-                Vector3 Side((Vector3[] loop, Vector3 f, Vector3 b, Vector3 r) sl) => right ? sl.b : sl.f;
+                Vector3 Side((Vector3[] loop, Vector3 left, Vector3 right, Vector3 top) sl) => right ? sl.right : sl.left;
                 Beam(set, yard, tip, Side(head), 0.06f);
                 Beam(set, yard, Side(head), Side(barrel), 0.06f);
                 Beam(set, yard, Side(barrel), Side(rump), 0.06f);
@@ -186,9 +186,9 @@ namespace Pokeheim
         // The wagon's own material, tinted, so the harness reads as part of it.
         static Material RopeMaterial(Transform wagon)
         {
-            var tex = wagon.GetComponent<Renderer>()?.sharedMaterial;
+            var wagonMat = wagon.GetComponent<Renderer>()?.sharedMaterial;
             // A copy, so the tint does not change the wagon's shared material.
-            var m = tex ? new Material(tex) : new Material(Shader.Find("Sprites/Default"));
+            var m = wagonMat ? new Material(wagonMat) : new Material(Shader.Find("Sprites/Default"));
             m.color = new Color(0.62f, 0.5f, 0.34f);
             return m;
         }

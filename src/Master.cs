@@ -182,10 +182,8 @@ namespace Pokeheim
                     new Vector2(width, 32f), Color.white,
                     PokeHud.Spr(selected ? "button_tab_selected" : "button_tab"));
                 PokeHud.Txt(name, plate.transform, Vector2.zero, width, 15, selected ? PokeHud.Gold : PokeHud.Muted);
-                var kind = tab;
-                // Copying tab into kind gives each lambda its own value. Switching tabs goes back
-                // to page 0, because the new list may have fewer pages.
-                PokeHud.Click(plate, () => { _tab = kind; _page = 0; Refresh(); });
+                // Switching tabs goes back to page 0, because the new list may have fewer pages.
+                PokeHud.Click(plate, () => { _tab = tab; _page = 0; Refresh(); });
                 tx += width + 6f;
             }
 
@@ -200,7 +198,7 @@ namespace Pokeheim
         }
 
         /// <summary>The things for sale, each with its icon, name, price and a Buy button that lights up when affordable.</summary>
-        void BuildItems(IEnumerable<(string, int, string, string)> forSale)
+        void BuildItems(IEnumerable<(string name, int price, string unlock, string prefab)> forSale)
         {
             var player = Player.m_localPlayer;
             if (!player) return;
@@ -209,8 +207,8 @@ namespace Pokeheim
             // Items priced at zero or below are hidden, as are entries whose prefab id does not
             // resolve to an ItemDrop, so a bad id never shows an iconless row.
             var items = forSale
-                .Where(e => e.Item2 > 0)
-                .Select(e => (row: e, drop: ObjectDB.instance.GetItemPrefab(e.Item4)?.GetComponent<ItemDrop>()))
+                .Where(e => e.price > 0)
+                .Select(e => (row: e, drop: ObjectDB.instance.GetItemPrefab(e.prefab)?.GetComponent<ItemDrop>()))
                 .Where(i => i.drop)
                 .ToList();
             int coins = Coins(player);
@@ -232,8 +230,8 @@ namespace Pokeheim
                 float y = top - line * rowH;
                 // An empty unlock key means the item is for sale from the start. Otherwise the
                 // named global key must be set.
-                bool unlocked = string.IsNullOrEmpty(row.Item3) || ZoneSystem.instance.GetGlobalKey(row.Item3);
-                bool affordable = coins >= row.Item2;
+                bool unlocked = string.IsNullOrEmpty(row.unlock) || ZoneSystem.instance.GetGlobalKey(row.unlock);
+                bool affordable = coins >= row.price;
 
                 var slot = PokeHud.Img("Slot", _body, new Vector2(x - colW / 2f + 26f, y),
                     new Vector2(36f, 36f), new Color(0, 0, 0, 0.5f), PokeHud.Spr("item_background"));
@@ -243,10 +241,10 @@ namespace Pokeheim
 
                 float textX = x - colW / 2f + 52f;
                 float textW = colW - 52f - 74f;
-                PokeHud.Txt(row.Item1, _body, new Vector2(textX + textW / 2f, y + 8f), textW, 14,
+                PokeHud.Txt(row.name, _body, new Vector2(textX + textW / 2f, y + 8f), textW, 14,
                     unlocked ? PokeHud.Cream : PokeHud.Dim, TextAnchor.MiddleLeft);
-                string cost = unlocked ? row.Item2 + " coins"
-                    : "Unlocks after " + (Bosses.GetValueOrDefault(row.Item3) ?? row.Item3);
+                string cost = unlocked ? row.price + " coins"
+                    : "Unlocks after " + (Bosses.GetValueOrDefault(row.unlock) ?? row.unlock);
                 PokeHud.Txt(cost, _body, new Vector2(textX + textW / 2f, y - 9f), textW, 12,
                     unlocked ? (affordable ? PokeHud.Gold : PokeHud.Fainted) : PokeHud.Dim,
                     TextAnchor.MiddleLeft);
@@ -257,10 +255,7 @@ namespace Pokeheim
                 buy.color = affordable ? Color.white : new Color(0.6f, 0.6f, 0.6f);
                 PokeHud.Txt("Buy", buy.transform, Vector2.zero, 64f, 14,
                     affordable ? PokeHud.Cream : PokeHud.Dim);
-                // Each button captures its own row and prefab so that clicks do not all refer to
-                // the last loop value.
-                var captured = (row, drop);
-                PokeHud.Click(buy, () => Buy(captured.row.Item1, captured.row.Item2, captured.drop));
+                PokeHud.Click(buy, () => Buy(row.name, row.price, drop));
             }
 
             if (pages > 1)
@@ -330,7 +325,7 @@ namespace Pokeheim
             Altars.PinsChanged = Refresh;
 
             float height = _body.sizeDelta.y;
-            var heading = PokeHud.Txt("Legendary altars", _body, new Vector2(0, height / 2f - 26f),
+            PokeHud.Txt("Legendary altars", _body, new Vector2(0, height / 2f - 26f),
                 _body.sizeDelta.x, 26, PokeHud.Gold);
             var zs = ZoneSystem.instance;
             // Altars with an unknown tier are dropped. An altar that needs other altars first
@@ -346,9 +341,8 @@ namespace Pokeheim
                 if (Altars.Unlocked(altar))
                 {
                     string status = Altars.IsPinned(altar) ? "pinned on your map, click to remove" : "click to pin on your map";
-                    var toggled = altar;
                     PokeHud.Click(PokeHud.Txt(altar.title + ": " + status, _body, new Vector2(0, y),
-                        _body.sizeDelta.x - 80f, 15, PokeHud.Cream), () => Altars.TogglePin(toggled));
+                        _body.sizeDelta.x - 80f, 15, PokeHud.Cream), () => Altars.TogglePin(altar));
                 }
                 else
                 {
@@ -743,10 +737,10 @@ namespace Pokeheim
         {
             var def = GameData.Items.master;
             var body = master.transform;
-            var mimikyu = Make(def.shoulder, body, Vector3.up * 1.6f, Quaternion.identity, size: 0.7f); // over his shoulder
+            var companion = Make(def.shoulder, body, Vector3.up * 1.6f, Quaternion.identity, size: 0.7f); // over his shoulder
             // The scene's barrels may load after him, so the search is retried over time. The
             // companion keeps its shoulder spot until a barrel is found.
-            if (mimikyu) master.StartCoroutine(OverBarrels(body, mimikyu)); // hovers just above the barrels to his right, once the scene has them
+            if (companion) master.StartCoroutine(OverBarrels(body, companion)); // hovers just above the barrels to his right, once the scene has them
             Make(def.side, body, new Vector3(1.8f, 0f, 0.4f), Quaternion.Euler(0f, -75f, 0f), size: 1f); // his far side, turned out
         }
 
@@ -844,15 +838,15 @@ namespace Pokeheim
             box.size = new Vector3(b.size.x / t.lossyScale.x, b.size.y / t.lossyScale.y, b.size.z / t.lossyScale.z);
             // The nonsolid layer keeps the petting box from blocking movement.
             holder.layer = LayerMask.NameToLayer("piece_nonsolid");
-            var vet = FossilSites.HalsteinPet;
+            var borrowed = FossilSites.HalsteinPet;
             var pet = holder.AddComponent<Petable>();
             pet.m_name = def.name;
             // Without the borrowed petable, a single tame-love line is used and there are no
             // effects beyond the cry.
-            pet.m_randomPetTexts = vet ? new List<string>(vet.m_randomPetTexts) : new List<string> { "$hud_tamelove" };
+            pet.m_randomPetTexts = borrowed ? new List<string>(borrowed.m_randomPetTexts) : new List<string> { "$hud_tamelove" };
             // Sound-only effects from the borrowed pet are dropped, so the species' cry is the
             // only voice.
-            var effects = vet ? vet.m_petEffect.m_effectPrefabs.Where(e => e.m_prefab && !Voice.SoundOnly(e.m_prefab)).ToList() : new List<EffectList.EffectData>();
+            var effects = borrowed ? borrowed.m_petEffect.m_effectPrefabs.Where(e => e.m_prefab && !Voice.SoundOnly(e.m_prefab)).ToList() : new List<EffectList.EffectData>();
             var cry = Fx.CryPrefab(def);
             if (cry) effects.Add(new EffectList.EffectData { m_prefab = cry, m_enabled = true });
             pet.m_petEffect = new EffectList { m_effectPrefabs = effects.ToArray() };

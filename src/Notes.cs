@@ -176,10 +176,10 @@ internal static class Perf
     {
         if (!Switches.Contains(name)) return "Switches: " + string.Join(", ", Switches) + ". Now: " + Active();
         // Add returns false when the name is already off, which turns the switch back on.
-        var on = Off.Add(name);
-        if (!on) Off.Remove(name);
+        var off = Off.Add(name);
+        if (!off) Off.Remove(name);
         Apply();
-        return name + " " + (on ? "OFF" : "on") + " for the altar birds. Now: " + Active();
+        return name + " " + (off ? "OFF" : "on") + " for the altar birds. Now: " + Active();
     }
 
     // animators, renderers and shadows of the fight's models follow the switches

@@ -366,9 +366,9 @@ namespace Pokeheim
                     continue;
                 }
 
-                bool out_ = Party.IsOut(mon);
+                bool isOut = Party.IsOut(mon);
                 var icon = Slot(socket.transform, new Vector2(-53, 53), 44, mon.Def,
-                    mon.fainted ? Fainted : out_ ? Teal : Dim, false);
+                    mon.fainted ? Fainted : isOut ? Teal : Dim, false);
                 Click(icon,
                     () => { if (!DropOnSocket(slot))
                     { var held = Box.InSocket(slot); if (held != null) Say(Party.Toggle(held)); } Refresh(); },
@@ -378,9 +378,9 @@ namespace Pokeheim
                     _body, pos + new Vector2(0, -88), 146, 15, Cream).supportRichText = true;
                 float hp = mon.fainted ? 0 : Hp(mon);
                 Bar(_body, pos + new Vector2(0, -108), 120, 6, hp, HpColor(hp));
-                string status = mon.fainted ? Healing.Countdown(mon) ?? "Fainted" : out_ ? "Out" : "Resting";
+                string status = mon.fainted ? Healing.Countdown(mon) ?? "Fainted" : isOut ? "Out" : "Resting";
                 var st = Txt(status, _body, pos + new Vector2(0, -126), 146, 12,
-                    mon.fainted ? Fainted : out_ ? Teal : Muted);
+                    mon.fainted ? Fainted : isOut ? Teal : Muted);
                 if (mon.fainted) _countdowns.Add((st, mon));
                 EvolveButtons(mon, pos + new Vector2(0, -152));
             }
@@ -424,30 +424,30 @@ namespace Pokeheim
             {
                 var pos = new Vector2((n % BagCols - 3.5f) * 68, BodyH / 2 - 46 - (n / BagCols) * 62);
                 var entry = entries[n];
-                var slot = Img("Cell", _body, pos, new Vector2(58, 58), new Color(0, 0, 0, 0.5f), Spr("item_background"));
-                slot.raycastTarget = true;
+                var cell = Img("Cell", _body, pos, new Vector2(58, 58), new Color(0, 0, 0, 0.5f), Spr("item_background"));
+                cell.raycastTarget = true;
                 var prefab = entry != null ? ObjectDB.instance.GetItemPrefab(entry.prefab) : null;
                 if (prefab)
                 {
-                    var icon = Img("Icon", slot.transform, Vector2.zero, new Vector2(50, 50), Color.white,
+                    var icon = Img("Icon", cell.transform, Vector2.zero, new Vector2(50, 50), Color.white,
                         prefab.GetComponent<ItemDrop>().m_itemData.GetIcon());
                     icon.preserveAspect = true;
-                    if (entry.stack > 1) Txt($"{entry.stack}", slot.transform, new Vector2(12, -18), 30, 12, Cream, TextAnchor.MiddleRight);
-                    Mon box = entry.data != null && entry.data.TryGetValue("ph_mon", out var s)
+                    if (entry.stack > 1) Txt($"{entry.stack}", cell.transform, new Vector2(12, -18), 30, 12, Cream, TextAnchor.MiddleRight);
+                    Mon mon = entry.data != null && entry.data.TryGetValue("ph_mon", out var s)
                         ? Mon.FromJson(s) : null;
-                    if (box?.Def != null)
-                        Txt($"{box.Def.name} {box.level}", slot.transform, new Vector2(0, 22), 60, 9, Muted);
+                    if (mon?.Def != null)
+                        Txt($"{mon.Def.name} {mon.level}", cell.transform, new Vector2(0, 22), 60, 9, Muted);
                 }
-                int slot_ = n;
-                var click = slot.gameObject.AddComponent<SocketClicks>();
+                int slot = n;
+                var click = cell.gameObject.AddComponent<SocketClicks>();
                 click.Left = () =>
                 {
-                    if (DropInBag(slot_)) { }
-                    else if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)) Bag.Take(slot_);
-                    else PickUpFromBag(slot_);
+                    if (DropInBag(slot)) { }
+                    else if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)) Bag.Take(slot);
+                    else PickUpFromBag(slot);
                     Refresh();
                 };
-                click.Drag = () => { if (DragItem(InventoryGui.instance) == null) PickUpFromBag(slot_); };
+                click.Drag = () => { if (DragItem(InventoryGui.instance) == null) PickUpFromBag(slot); };
             }
             Footer("Click a rune to pick it up, click a slot to put it in  ·  ctrl+click: move between bag and inventory");
         }
@@ -631,9 +631,9 @@ namespace Pokeheim
             Txt($"{how}\nHeight {d.height:0.#} m  ·  catch rate {d.catchRate}{(evos != "" ? "\n" + evos : "")}",
                 _body, art + new Vector2(0, -200), 300, 12, Muted, TextAnchor.UpperCenter, 110);
 
-            var at = new Vector2(SocketSize, top - 135);
-            var g = Rect("Hex", _body, at, new Vector2(TrainerSize, TrainerSize)).gameObject.AddComponent<HexGraph>();
-            for (int i = 0; i < 6; i++) g.Values[i] = Mathf.Clamp01(d.baseStats[HexOrder[i]] / (float)SocketSize);
+            var at = new Vector2(150, top - 135);
+            var g = Rect("Hex", _body, at, new Vector2(170, 170)).gameObject.AddComponent<HexGraph>();
+            for (int i = 0; i < 6; i++) g.Values[i] = Mathf.Clamp01(d.baseStats[HexOrder[i]] / 150f);
             g.color = Teal;
             g.SetVerticesDirty();
             for (int i = 0; i < 6; i++)
@@ -650,20 +650,20 @@ namespace Pokeheim
         /// <summary>Each type as a coloured pill with its icon and name.</summary>
         private void TypeBadges(SpeciesDef d, Vector2 at)
         {
-            float spacing = -(d.types.Length - 1) * 42;
+            float offset = -(d.types.Length - 1) * 42;
             foreach (var type in d.types)
             {
-                var badge = Pill("Type", _body, at + new Vector2(spacing, 0), new Vector2(78, 22), ItemIcons.TypeColor(type));
+                var badge = Pill("Type", _body, at + new Vector2(offset, 0), new Vector2(78, 22), ItemIcons.TypeColor(type));
                 Img("Icon", badge.transform, new Vector2(-28, 0), new Vector2(18, 18), Color.white, ItemIcons.TypeIcon(type));
                 Txt(type, badge.transform, new Vector2(9, 0), 60, 12, Color.white);
-                spacing += 84;
+                offset += 84;
             }
         }
 
         /// <summary>A species's moves under a heading; all but damage moves show a panel on hover saying what they do.</summary>
         private void Moves(SpeciesDef d, Mon m, float my)
         {
-            Txt("Moves", _body, new Vector2(SocketSize, my), 260, 13, Muted);
+            Txt("Moves", _body, new Vector2(150, my), 260, 13, Muted);
             foreach (var name in (d.moves ?? new string[0]).Concat(string.IsNullOrEmpty(d.special) ? new string[0] : new[] { d.special }))
             {
                 if (!GameData.Moves.TryGetValue(name, out var mv)) continue;
@@ -734,7 +734,7 @@ namespace Pokeheim
             var d = m.Def;
             var box = Box.Data;
             bool inSocket = box.party.Contains(m.uid);
-            bool out_ = Party.IsOut(m);
+            bool isOut = Party.IsOut(m);
             float top = BodyH / 2;
 
             Click(Txt("‹ Back", _body, new Vector2(-_body.sizeDelta.x / 2 + 40, top - 22), 80, 14, Muted),
@@ -742,7 +742,7 @@ namespace Pokeheim
 
             // Left: the picture and the identity.
             var art = new Vector2(-170, top - 115);
-            Slot(_body, art, 120, d, m.fainted ? Fainted : out_ ? Teal : Dim);
+            Slot(_body, art, 120, d, m.fainted ? Fainted : isOut ? Teal : Dim);
             Txt($"{d.name} {m.GenderMark}", _body, art + new Vector2(0, -82), 260, 22, Cream).supportRichText = true;
             Txt($"Lv {m.level}   ·   {m.nature}   ·   #{d.dex:000}", _body, art + new Vector2(0, -106), 260, 13, Muted);
             TypeBadges(d, art + new Vector2(0, -130));
@@ -753,7 +753,7 @@ namespace Pokeheim
             Bar(_body, art + new Vector2(0, -174), 200, 6, hp, HpColor(hp));
 
             int cur = Stats.XpForLevel(d.growthRate, m.level), next = Stats.XpForLevel(d.growthRate, m.level + 1);
-            bool maxed = m.level >= 100;
+            bool maxed = m.level >= Stats.MaxLevel;
             Txt(maxed ? "XP  max level" : $"XP  {next - m.xp} to Lv {m.level + 1}", _body, art + new Vector2(-50, -190), 160, 12, Muted, TextAnchor.MiddleLeft);
             Bar(_body, art + new Vector2(0, -206), 200, 4, maxed ? 1 : (m.xp - cur) / (float)Mathf.Max(1, next - cur), XpBlue);
 
@@ -761,9 +761,9 @@ namespace Pokeheim
             Txt(evos, _body, art + new Vector2(0, -248), 300, 11, Muted, TextAnchor.UpperCenter, 60).supportRichText = true;
 
             // Right: the base-stat hexagon, with each stat, its nature colour and IV around it.
-            var at = new Vector2(SocketSize, top - 135);
-            var g = Rect("Hex", _body, at, new Vector2(TrainerSize, TrainerSize)).gameObject.AddComponent<HexGraph>();
-            for (int i = 0; i < 6; i++) g.Values[i] = Mathf.Clamp01(d.baseStats[HexOrder[i]] / (float)SocketSize);
+            var at = new Vector2(150, top - 135);
+            var g = Rect("Hex", _body, at, new Vector2(170, 170)).gameObject.AddComponent<HexGraph>();
+            for (int i = 0; i < 6; i++) g.Values[i] = Mathf.Clamp01(d.baseStats[HexOrder[i]] / 150f);
             g.color = Teal;
             g.SetVerticesDirty();
             for (int i = 0; i < 6; i++)
@@ -783,9 +783,9 @@ namespace Pokeheim
 
             float by = -BodyH / 2 + 30;
             // Send out or recall, for a Runemon in a socket.
-            if (inSocket) Action(m.fainted ? "Fainted" : out_ ? "Recall" : "Send out", new Vector2(0, by),
+            if (inSocket) Action(m.fainted ? "Fainted" : isOut ? "Recall" : "Send out", new Vector2(0, by),
                 () => { Say(Party.Toggle(m)); Refresh(); });
-            if (inSocket) EvolveButtons(m, new Vector2(TrainerSize, by));
+            if (inSocket) EvolveButtons(m, new Vector2(170, by));
         }
 
         /// <summary>Up to three Evolve buttons and up to two Mega buttons for one Runemon, stacked downwards.</summary>

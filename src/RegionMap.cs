@@ -72,7 +72,7 @@ public class RegionMap : MonoBehaviour
 
     // ---------------------------------------------------------------- coordinates
 
-    private float Span => Regions.FineSize * 20f; // world width the fine grid covers
+    private float Span => Regions.FineSize * Regions.Fine; // world width the fine grid covers
 
     /// <summary>Map texcoord -> world point.</summary>
     private Vector3 MapToWorld(float u, float v) => new Vector3(
@@ -91,7 +91,7 @@ public class RegionMap : MonoBehaviour
         float s = _map.m_textureSize * _map.m_pixelSize / Span;
         // The fine grid is taken to start at world -10000 on both axes, so adding 10000 and
         // dividing by Span gives our texcoord.
-        return new Rect((lo.x + 10000f) / Span, (lo.z + 10000f) / Span, mapUv.width * s, mapUv.height * s);
+        return new Rect((lo.x + Regions.WorldRadius) / Span, (lo.z + Regions.WorldRadius) / Span, mapUv.width * s, mapUv.height * s);
     }
 
     private bool IsExplored(Vector3 p)
@@ -323,10 +323,10 @@ public class RegionMap : MonoBehaviour
 
             // Centroid in overlay-local space; hide it if that spot is off the map or isn't
             // explored yet, so nothing is labelled what it isn't.
-            float ou = ((r.center.x + 10000f) / Span - uv.xMin) / uv.width;
+            float ou = ((r.center.x + Regions.WorldRadius) / Span - uv.xMin) / uv.width;
             // Region centre into our texcoords, then into 0..1 across the visible part. Example:
             // uv xMin 0.4, width 0.2, centre at 0.5 gives ou = 0.5.
-            float ov = ((r.center.z + 10000f) / Span - uv.yMin) / uv.height;
+            float ov = ((r.center.z + Regions.WorldRadius) / Span - uv.yMin) / uv.height;
             // Strict bounds, so a label exactly on the edge is hidden too.
             bool show = ou > 0 && ou < 1 && ov > 0 && ov < 1 && IsExplored(r.center);
             txt.gameObject.SetActive(show);

@@ -209,10 +209,10 @@ public static class Regions
             var n = RegionsFor(cs, targetCells[biome[cs[0]]]);
             // Split can return fewer than n pieces when a seed ends with no cells, so region ids
             // stay dense.
-            foreach (var (cells2, seedPoint) in Split(cs, n, rng))
+            foreach (var (pieceCells, seedPoint) in Split(cs, n, rng))
             {
-                var r = new Region { id = All.Count, biome = biome[cells2[0]], cells = cells2, seed = seedPoint };
-                foreach (var c in cells2) _cellRegion[c] = r.id;
+                var r = new Region { id = All.Count, biome = biome[pieceCells[0]], cells = pieceCells, seed = seedPoint };
+                foreach (var c in pieceCells) _cellRegion[c] = r.id;
                 All.Add(r);
             }
         }
