@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Entities;
@@ -34,18 +35,18 @@ namespace Pokeheim
         public static void Build()
         {
             BeltDef def = GameData.Items.bag;
-            CustomItem belt = new CustomItem(Id, def.basePrefab, new ItemConfig { Name = def.name,
+            CustomItem bag = new CustomItem(Id, def.basePrefab, new ItemConfig { Name = def.name,
                 Description = "An old bag. Keep it in your inventory and its runes move into the bag in your Runemons menu (P).",
                 Enabled = false, Icon = ItemIcons.Item("bag") });
-            var shared = belt.ItemDrop.m_itemData.m_shared;
+            var shared = bag.ItemDrop.m_itemData.m_shared;
             shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
             shared.m_food = shared.m_foodStamina = shared.m_foodEitr = 0;
             shared.m_consumeStatusEffect = null;
             // One per slot keeps each old bag's contents in a single item's data.
             shared.m_maxStackSize = 1;
             shared.m_value = 0;
-            if (ItemIcons.Item("bag") is Sprite bagIcon) GroundIcon.Add(belt.ItemDrop.gameObject, bagIcon, 0.4f);
-            ItemManager.Instance.AddItem(belt);
+            if (ItemIcons.Item("bag") is Sprite bagIcon) GroundIcon.Add(bag.ItemDrop.gameObject, bagIcon, 0.4f);
+            ItemManager.Instance.AddItem(bag);
             Jotunn.Logger.LogInfo("[Pokeheim] built PH_RuneBag (old bag, migration only)");
         }
 
@@ -169,13 +170,11 @@ namespace Pokeheim
         {
             BagEntry[] entries = Read();
             string prefab = item.m_dropPrefab.name;
-            int[] open;
-            open = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, Slots), (int i) => new { i, e = entries[i] }), l => l.e != null && l.e.prefab == prefab && l.e.stack < item.m_shared.m_maxStackSize), l => l.i));
+            int[] open = Enumerable.Range(0, Slots).Select(i => new { i, e = entries[i] }).Where(l => l.e != null && l.e.prefab == prefab && l.e.stack < item.m_shared.m_maxStackSize).Select(l => l.i).ToArray();
             // Bound runes never merge, so only an empty slot qualifies.
             if (BoundRune.Is(item)) open = new int[0];
             // -1 when no stack has room and no slot is empty.
-            int free = open.Length == 0 ? System.Array.FindIndex(entries, e => e == null) : open[0];
-            return free;
+            return open.Length == 0 ? System.Array.FindIndex(entries, e => e == null) : open[0];
         }
 
         // Puts a whole stack into the bag without touching any inventory; false when it does not fit.

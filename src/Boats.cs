@@ -25,8 +25,8 @@ namespace Pokeheim
             public List<Collider> cols;
         }
 
-        public static bool On { get { return (bool)_ship; } }
-        public static bool IsAnchored(Character c) { return (bool)c && Anchored.ContainsKey(c); }
+        public static bool On { get { return _ship; } }
+        public static bool IsAnchored(Character c) { return c && Anchored.ContainsKey(c); }
 
         public static void Update()
         {
@@ -66,14 +66,14 @@ namespace Pokeheim
         {
             if (_vehicle == 0) _vehicle = LayerMask.GetMask("vehicle");
             Transform t = ship.transform;
-            List<Collider> rim = ship.GetComponentsInChildren<Collider>()
+            List<Collider> hull = ship.GetComponentsInChildren<Collider>()
                 .Where(c => !c.isTrigger && c.enabled).ToList();
             var spots = new List<Vector3>();
-            if (rim.Count == 0) return spots;
+            if (hull.Count == 0) return spots;
             // Each world-space bounds box is taken to ship space by its 8 corners, so a rotated
             // hull yields a local box that can be larger than the hull.
             Vector3 min = Vector3.positiveInfinity, max = Vector3.negativeInfinity;
-            foreach (Collider c in rim)
+            foreach (Collider c in hull)
             {
                 Bounds b = c.bounds;
                 for (int i = 0; i < 8; i++)
@@ -182,8 +182,7 @@ namespace Pokeheim
         /// </summary>
         public static void Hold(Character c)
         {
-            Anchor anchor;
-            if (!_ship || !Anchored.TryGetValue(c, out anchor)) return;
+            if (!_ship || !Anchored.TryGetValue(c, out Anchor anchor)) return;
             var nv = c.GetComponent<ZNetView>();
             // Only the owner moves the creature, so clients don't fight over its position.
             if (!nv || !nv.IsOwner()) return;

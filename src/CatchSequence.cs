@@ -67,7 +67,7 @@ namespace Pokeheim
             }
             for (int i = 1; i <= _wiggles; i++)
             {
-                yield return Hold(1f);
+                yield return Hold(Gap);
                 Fx.Play(Fx.Wiggle, _pos);
                 MoveVfx.Sparks(_pos, _color, Color.white, 0.1f, 10, 0.6f);
                 bool breaks = !_caught && i == _wiggles;
@@ -91,7 +91,7 @@ namespace Pokeheim
             string name = _mon.Def.name;
             if (_caught)
             {
-                yield return Hold(1f);
+                yield return Hold(Gap);
                 Fx.Play(Fx.Wiggle, _pos);
                 MoveVfx.Sparks(_pos, Color.white, _color, 0.3f, 24, 0.7f);
                 MoveVfx.Stars(_pos);

@@ -31,8 +31,8 @@ internal static class Evolution
         if (!string.IsNullOrEmpty(e.other)) return "a later update";
         if (mon.level < e.level) return $"Lv {e.level}";
         // physical holds the wanted sign of Atk minus Def: 1, -1 or 0.
-        if (e.physical is int ratio && System.Math.Sign(mon.Stat(Stat.Attack) - mon.Stat(Stat.Defense)) != ratio)
-            return ratio > 0 ? "Atk above Def" : ratio < 0 ? "Atk below Def" : "Atk equal to Def";
+        if (e.physical is int sign && System.Math.Sign(mon.Stat(Stat.Attack) - mon.Stat(Stat.Defense)) != sign)
+            return sign > 0 ? "Atk above Def" : sign < 0 ? "Atk below Def" : "Atk equal to Def";
         if (e.time == "day" && !EnvMan.IsDay()) return "daytime";
         if (e.time == "night" && EnvMan.IsDay()) return "night";
         string here = Me ? Me.GetCurrentBiome().ToString() : null;
@@ -51,7 +51,7 @@ internal static class Evolution
         if (!string.IsNullOrEmpty(e.other)) return "(a later update)";
         var parts = new List<string>();
         if (e.level > 0) parts.Add($"at Lv {e.level}");
-        if (e.physical is int ratio) parts.Add(ratio > 0 ? "if Atk > Def" : ratio < 0 ? "if Atk < Def" : "if Atk = Def");
+        if (e.physical is int sign) parts.Add(sign > 0 ? "if Atk > Def" : sign < 0 ? "if Atk < Def" : "if Atk = Def");
         if (e.trade) parts.Add(string.IsNullOrEmpty(e.item) ? "by trade" : "by trade holding a " + ItemName(e.item));
         else if (!string.IsNullOrEmpty(e.item)) parts.Add("with a " + ItemName(e.item));
         if (!string.IsNullOrEmpty(e.time)) parts.Add(e.time == "day" ? "by day" : "at night");

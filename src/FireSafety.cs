@@ -8,14 +8,14 @@ namespace Pokeheim;
 // out of one it stands in, and finding a party mon near a point.
 internal static class FireSafety
 {
-    private const EffectArea.Type Fire = EffectArea.Type.Burning;
+    private const EffectArea.Type Burning = EffectArea.Type.Burning;
     private const float FireMargin = 1f; // land outside the flames, not on the edge
 
     // a spot outside the fire for the mon to run to, or null if none nearby
     public static Vector3? Spot(Vector3 spot, Vector3 you)
     {
         // A spot that isn't on fire is returned unchanged.
-        if (!EffectArea.IsPointInsideArea(spot, Fire, 0.5f)) return spot;
+        if (!EffectArea.IsPointInsideArea(spot, Burning, 0.5f)) return spot;
         Vector3 away = spot - you;
         for (int ring = 1; ring <= 4; ring++)
         foreach (int side in new[] { 1, -1 })
@@ -23,7 +23,7 @@ internal static class FireSafety
             // Rotates the run vector around you by ±45°, ±90°, ±135°, ±180°, trying both sides at
             // each ring before widening; same distance each time.
             Vector3 p = you + Quaternion.Euler(0f, side * 45f * ring, 0f) * away;
-            if (!EffectArea.IsPointInsideArea(p, Fire, 0.5f)) return p;
+            if (!EffectArea.IsPointInsideArea(p, Burning, 0.5f)) return p;
         }
         return null;
     }
@@ -38,7 +38,7 @@ internal static class FireSafety
         Vector3 pos = pc.transform.position;
         foreach (EffectArea area in EffectArea.GetAllAreas())
         {
-            if (!area || (area.m_type & Fire) == 0) continue;
+            if (!area || (area.m_type & Burning) == 0) continue;
             Collider col = AreaCollider(area);
             if (!col) continue;
             Bounds b = col.bounds;

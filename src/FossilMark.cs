@@ -35,7 +35,7 @@ namespace Pokeheim
                 // Zero doubles as "not read yet", so a stored zero site, or a view whose ZDO is
                 // not ready, is looked up again on every call.
                 if (_site == Vector3.zero)
-                    _site = GetComponent<ZNetView>()?.GetZDO()?.GetVec3("ph_site", Vector3.zero) ?? Vector3.zero;
+                    _site = GetComponent<ZNetView>()?.GetZDO()?.GetVec3(FossilSites.SiteKey, Vector3.zero) ?? Vector3.zero;
                 return _site;
             }
         }

@@ -369,9 +369,9 @@ internal static class FossilSites
                 CampPos = cp;
                 CampCenter = CenterOf(cp, rot);
                 // The Master at his spot in the camp, facing the camp
-                var likes = cp + rot * MasterSpot;
-                likes.y = wg.GetHeight(likes.x, likes.z);
-                Create("PH_Master", likes, Quaternion.LookRotation(Flat(cp - likes)));
+                var masterPos = cp + rot * MasterSpot;
+                masterPos.y = wg.GetHeight(masterPos.x, masterPos.z);
+                Create(Master.PrefabName, masterPos, Quaternion.LookRotation(Flat(cp - masterPos)));
                 // A 300 m ring around the camp keeps monuments away from it, on top of the 50 m
                 // kept around every location.
                 avoid.Add((cp, 300f));
@@ -566,10 +566,10 @@ internal static class FossilSites
         if (!player) return;
         foreach (var pin in OurPins())
         {
-            var newMark = FossilMark.All.FirstOrDefault(f => f.m_monument && Flat(f.transform.position - pin.m_pos).magnitude < 2f);
+            var monument = FossilMark.All.FirstOrDefault(f => f.m_monument && Flat(f.transform.position - pin.m_pos).magnitude < 2f);
             // A monument that appeared less than 5 s ago is skipped, which gives its caches time
             // to load before their absence is read as dug out.
-            if (!newMark || Time.time - newMark.Since < 5f) continue;
+            if (!monument || Time.time - monument.Since < 5f) continue;
             // Pins are only checked at monuments that are loaded. A pin at an unloaded monument
             // stays until the server's reply removes it.
             if (FossilMark.All.Any(f => !f.m_monument && Flat(f.Site - pin.m_pos).magnitude < 2f)) continue;

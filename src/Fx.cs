@@ -213,7 +213,7 @@ namespace Pokeheim
                 // The cry token plays nothing when no species is given.
                 if (name == CryToken) { if (cryOf != null) Cry(cryOf, pos); continue; }
                 // Our own PH_ prefabs are never tinted.
-                Effect(name, pos, Quaternion.identity, name.StartsWith("PH_") ? (Color?)null : tint);
+                Effect(name, pos, Quaternion.identity, name.StartsWith("PH_") ? null : tint);
             }
         }
 

@@ -263,12 +263,12 @@ namespace Pokeheim
             {
                 // The sorted order of paths fixes the merge order, so a later pack overrides an
                 // earlier one the same way on every machine.
-                foreach (var dir in Directory.GetFiles(Paths.PluginPath, PackMarker, SearchOption.AllDirectories).OrderBy(p => p, StringComparer.OrdinalIgnoreCase))
+                foreach (var marker in Directory.GetFiles(Paths.PluginPath, PackMarker, SearchOption.AllDirectories).OrderBy(p => p, StringComparer.OrdinalIgnoreCase))
                 {
-                    var dir2 = Path.GetDirectoryName(dir);
+                    var dir = Path.GetDirectoryName(marker);
                     // Only the directory counts: two markers in one folder, or a pack that is the
                     // mod's own folder, add it once.
-                    if (!dirs.Contains(dir2)) dirs.Add(dir2);
+                    if (!dirs.Contains(dir)) dirs.Add(dir);
                 }
             }
             catch (Exception e) { Logger.LogError("[Pokeheim] could not look for data packs: " + e.Message); }

@@ -28,7 +28,7 @@ namespace Pokeheim
             foreach (GameObject go in __result) if (go) Hide(go);
         }
 
-        private static bool Ours(VisEquipment v) => (bool)v.GetComponent<PokeCreature>();
+        private static bool Ours(VisEquipment v) => v.GetComponent<PokeCreature>();
 
         private static void Hide(GameObject go)
         {

@@ -111,10 +111,10 @@ internal static class Mega
     {
         // The share is taken before the species changes, because MaxHp follows the species.
         // Example: 30 of 60 hp is 0.5, so with a new max of 90 the mon has 45.
-        var were = mon.Def != null && mon.MaxHp > 0 ? mon.hp / mon.MaxHp : 1f;
+        var share = mon.Def != null && mon.MaxHp > 0 ? mon.hp / mon.MaxHp : 1f;
         mon.species = id;
         // A fainted mon keeps its hp as it is. A live one never drops below 1 from the change.
-        if (!mon.fainted) mon.hp = Mathf.Max(1, were * mon.MaxHp);   // keep the same share of the new max
+        if (!mon.fainted) mon.hp = Mathf.Max(1, share * mon.MaxHp);   // keep the same share of the new max
     }
 
     private static void NewBody(Mon mon)

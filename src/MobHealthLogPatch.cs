@@ -44,9 +44,9 @@ internal static class MobHealthLogPatch
             if (vanilla.Count == 0) continue;
             var healths = new List<float>(vanilla.Values);
             healths.Sort();
-            var list2 = string.Join(", ", vanilla.Select(m => $"{m.Key} {m.Value}"));
+            var mobs = string.Join(", ", vanilla.Select(m => $"{m.Key} {m.Value}"));
             // Upper median: with 4 healths sorted [10, 20, 30, 40] this picks index 2, so 30.
-            Jotunn.Logger.LogInfo($"[Pokeheim] {bd.biome} vanilla mobs (mobHealth {bd.mobHealth}, median {healths[healths.Count / 2]}): {list2}");
+            Jotunn.Logger.LogInfo($"[Pokeheim] {bd.biome} vanilla mobs (mobHealth {bd.mobHealth}, median {healths[healths.Count / 2]}): {mobs}");
         }
     }
 }

@@ -135,7 +135,7 @@ namespace Pokeheim
             // the old colliders were shaped for the old model
             foreach (Collider c in prefab.GetComponentsInChildren<Collider>(true)) UnityEngine.Object.DestroyImmediate(c);
             // bounds in the prefab's frame, every mesh's scale and skew baked in
-            Bounds? items = null;
+            Bounds? bounds = null;
             foreach (MeshRenderer r in m.GetComponentsInChildren<MeshRenderer>(true))
             {
                 Bounds? b = MeshBounds(r);
@@ -143,12 +143,12 @@ namespace Pokeheim
                 // Built from the two transformed corners only, in the prefab's frame.
                 Bounds bb = new Bounds(pt.InverseTransformPoint(b.Value.min), Vector3.zero);
                 bb.Encapsulate(pt.InverseTransformPoint(b.Value.max));
-                if (items == null) items = bb; else { Bounds x = items.Value; x.Encapsulate(bb); items = x; }
+                if (bounds == null) bounds = bb; else { Bounds x = bounds.Value; x.Encapsulate(bb); bounds = x; }
             }
-            BoxCollider box = (BoxCollider)prefab.AddComponent(typeof(BoxCollider));
+            BoxCollider box = prefab.AddComponent<BoxCollider>();
             // With no measurable mesh, the box keeps its default centre and size.
-            if (items != null) { box.center = items.Value.center; box.size = items.Value.size; }
-            Logger.LogInfo($"[Pokeheim] {prefab.name}: 3D model PHM_Item_{name}, box " + (items == null ? "none" : Vector3.Scale(items.Value.size, pt.lossyScale).ToString("F2")) + " m");
+            if (bounds != null) { box.center = bounds.Value.center; box.size = bounds.Value.size; }
+            Logger.LogInfo($"[Pokeheim] {prefab.name}: 3D model PHM_Item_{name}, box " + (bounds == null ? "none" : Vector3.Scale(bounds.Value.size, pt.lossyScale).ToString("F2")) + " m");
             return true;
         }
 
@@ -253,9 +253,9 @@ namespace Pokeheim
             // the vanilla body's solid colliders go: the capsule on the prefab is fitted to the model below
             List<Collider> vanillaCols = host.GetComponentsInChildren<Collider>(true)
                 .Where(c => !c.isTrigger && c.gameObject != prefab).ToList();
-            string prints = string.Join(", ", vanillaCols.Select(c => c.name).Distinct());
+            string colliderNames = string.Join(", ", vanillaCols.Select(c => c.name).Distinct());
             foreach (Collider c in vanillaCols) UnityEngine.Object.DestroyImmediate(c);
-            if (vanillaCols.Count > 0) Logger.LogInfo($"[Pokeheim] {def.id}: removed {vanillaCols.Count} vanilla body collider(s): {prints}");
+            if (vanillaCols.Count > 0) Logger.LogInfo($"[Pokeheim] {def.id}: removed {vanillaCols.Count} vanilla body collider(s): {colliderNames}");
 
             // a Pokemon's meshes live under the body's animator.
             GameObject go = UnityEngine.Object.Instantiate(meshSource);
@@ -389,8 +389,8 @@ namespace Pokeheim
             // Example: target 1.5 m, extent 2, height 0.5 gives s = 3. The body would then be 6 m
             // long, more than 2.5 * 1.5 = 3.75, so s drops to 3.75 / 2 = 1.875.
             if (extent * s > LongSide * target) s = LongSide * target / extent; // no body longer than LongSide times its target height
-            float parent = host.lossyScale.y;
-            prefab.transform.localScale *= s / parent;
+            float parentScale = host.lossyScale.y;
+            prefab.transform.localScale *= s / parentScale;
             float meters = size.height * s;
             // the hit capsule: the target's own extent, min(width,length)/2, clamped to 0.2..3 m
             float radius = Mathf.Clamp(Mathf.Min(0.5f * Mathf.Min(size.width, size.length) * s, 0.5f * Mathf.Max(meters, MinHitHeight)), MinHitRadius, MaxHitRadius);
@@ -402,13 +402,13 @@ namespace Pokeheim
                 Transform pt = prefab.transform;
                 // The Y scale stands in for all axes: a non-uniform scale would make the radius
                 // off by that ratio.
-                float parentXZ = Mathf.Max(0.0001f, pt.lossyScale.y);
+                float worldScale = Mathf.Max(0.0001f, pt.lossyScale.y);
                 cap.direction = 1;
-                cap.radius = radius / parentXZ;
+                cap.radius = radius / worldScale;
                 // Height at least the model's height, at least 0.4 m, and at least the diameter.
                 // Both values are divided by the world scale because the capsule fields are in
                 // local units.
-                cap.height = Mathf.Max(meters, MinHitHeight, 2f * radius) / parentXZ;
+                cap.height = Mathf.Max(meters, MinHitHeight, 2f * radius) / worldScale;
                 cap.center = new Vector3(cap.center.x, pt.InverseTransformPoint(host.position).y + cap.height * 0.5f, cap.center.z);
             }
             Logger.LogInfo($"[Pokeheim] {def.id}: cobblemon size x{s:0.000}: {meters:0.00} m tall, {size.width * s:0.00} wide, "

@@ -75,7 +75,7 @@ namespace Pokeheim
         public static Mon Roll(SpeciesDef def, int level)
         {
             // A level outside 1..100 is clamped.
-            var mon = new Mon { uid = Guid.NewGuid().ToString("N"), species = def.id, level = Mathf.Clamp(level, 1, 100), gender = RollGender(def), nature = RollNature() };
+            var mon = new Mon { uid = Guid.NewGuid().ToString("N"), species = def.id, level = Mathf.Clamp(level, 1, Stats.MaxLevel), gender = RollGender(def), nature = RollNature() };
             for (int i = 0; i < 6; i++) mon.ivs[i] = UnityEngine.Random.Range(0, 32);
             // Xp starts at the floor of the level, so the bar shows zero progress.
             mon.xp = Stats.XpForLevel(def.growthRate, mon.level);

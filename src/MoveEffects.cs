@@ -102,21 +102,21 @@ internal static class MoveEffects
     }
 
     /// <summary>incoming-damage stats read by ScaleTaken, keyed by the effect name's hash: physical or elemental, and the amount</summary>
-    private static readonly Dictionary<int, (bool blunt, float a)> Taken = new();
+    private static readonly Dictionary<int, (bool physical, float a)> Taken = new();
 
     /// <summary>scales an incoming hit by the damage-taken effects active on this character</summary>
     public static void ScaleTaken(Character c, HitData hit)
     {
         if (!c || Taken.Count == 0) return;
         SEMan sem = c.GetSEMan();
-        float blunt = 0, elem = 0;
+        float physical = 0, elem = 0;
         // Active effects add up: two physical effects of -0.3 and 0.2 give a physical factor of 1
         // - 0.1 = 0.9.
-        foreach (var kv in Taken) if (sem.HaveStatusEffect(kv.Key)) { if (kv.Value.blunt) blunt += kv.Value.a; else elem += kv.Value.a; }
-        if (blunt == 0 && elem == 0) return;
+        foreach (var kv in Taken) if (sem.HaveStatusEffect(kv.Key)) { if (kv.Value.physical) physical += kv.Value.a; else elem += kv.Value.a; }
+        if (physical == 0 && elem == 0) return;
         // Worked number: a total of -1.4 would give -0.4, so it is clamped to 0 and the hit does
         // nothing rather than healing.
-        float B = Mathf.Max(0, 1 + blunt), E = Mathf.Max(0, 1 + elem);                  // never below zero
+        float B = Mathf.Max(0, 1 + physical), E = Mathf.Max(0, 1 + elem);                  // never below zero
         ref HitData.DamageTypes d = ref hit.m_damage;
         d.m_blunt *= B; d.m_slash *= B; d.m_pierce *= B;
         d.m_fire *= E; d.m_frost *= E; d.m_lightning *= E; d.m_poison *= E; d.m_spirit *= E;

@@ -331,10 +331,10 @@ namespace Pokeheim
                 // This uses the same wet factor as Inflict, so a wet player takes the intended
                 // Electric damage.
                 amount /= WetLightning(target, move.type); // take the player's wet factor back out
-                hit.m_toolTier += 20; // class 2: a hit on a player
+                hit.m_toolTier += MoveSpiritPatch.NoStatus; // class 2: a hit on a player
             }
             else
-                hit.m_toolTier += 10; // class 1: a hit on a creature
+                hit.m_toolTier += MoveSpiritPatch.Plain; // class 1: a hit on a creature
             AddDamage(ref hit.m_damage, move.type, amount);
             hit.SetAttacker(_pc.Character);
             if (Wild && target == Player.m_localPlayer)
@@ -388,10 +388,10 @@ namespace Pokeheim
 
             float dmg;
             PokeCreature victimPc = target.GetComponent<PokeCreature>();
-            Mon def = victimPc?.Mon;
-            if (def?.Def != null)
+            Mon defender = victimPc?.Mon;
+            if (defender?.Def != null)
             {
-                float defStat = def.Stat(move.physical ? 2 : 4);
+                float defStat = defender.Stat(move.physical ? 2 : 4);
                 dmg = Stats.MoveDamage(level, power, atk, defStat)
                       * Pokeheim.DamageScale.Value * Pokeheim.HpScale.Value;
             }

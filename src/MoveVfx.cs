@@ -136,7 +136,7 @@ internal static class MoveVfx
         if (!Ready()) return;
         Color c = ItemIcons.Parse(v?.color, Color.white), c2 = ItemIcons.Parse(v?.color2, c);
         Aura(mouth, null, c2, c, glow, time, gather: true);
-        if (area) Ring(feet, radius, time, new Color(1f, 0.15f, 0.1f));
+        if (area) Ring(feet, radius, time, Danger);
     }
 
     // A flat marker on the ground showing where an attack hits.

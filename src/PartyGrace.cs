@@ -164,13 +164,13 @@ namespace Pokeheim
             // is the player picked with chance playerTargetChance.
             if (!player) { why = mon ? "no player in reach" : "nobody in reach"; return mon; }
             if (!mon) { why = "no party Pokémon in reach"; return player; }
-            bool at = Random.value < def.playerTargetChance;
-            why = $"{(at ? "player" : "party")} roll, {def.playerTargetChance * 100f:0}% player";
-            return at ? player : mon;
+            bool pickPlayer = Random.value < def.playerTargetChance;
+            why = $"{(pickPlayer ? "player" : "party")} roll, {def.playerTargetChance * 100f:0}% player";
+            return pickPlayer ? player : mon;
         }
         private static void Postfix(MonsterAI __instance)
         {
-            var boss = CharacterOf((BaseAI)__instance);
+            var boss = CharacterOf(__instance);
             if (!boss || !boss.IsBoss() || boss.IsDead()) return;
             // Pull or confuse effects own the target, so the hold is neither updated nor applied
             // while either is active.

@@ -38,13 +38,13 @@ namespace Pokeheim
         {
             // The local flag answers at once on this client; the ZDO flag lets every peer see a
             // capture started elsewhere.
-            get => _catching || (bool)(Object)_nview && _nview.IsValid() && _nview.GetZDO().GetBool(ZdoCatching);
+            get => _catching || _nview && _nview.IsValid() && _nview.GetZDO().GetBool(ZdoCatching);
             set
             {
                 _catching = value;
                 // Only true is written: clearing the local flag leaves the shared one set, so a
                 // capture once started stays visible to others.
-                if (value && (bool)(Object)_nview && _nview.IsValid()) _nview.GetZDO().Set(ZdoCatching, true);
+                if (value && _nview && _nview.IsValid()) _nview.GetZDO().Set(ZdoCatching, true);
             }
         }
 

@@ -48,7 +48,7 @@ namespace Pokeheim
         private float _rest;
         private float _still;
         private float _nextStep;
-        private float _lastStep;
+        private float _lastStrideSign;
         public const float RestAfter = 20f;
 
         private string _pose;
@@ -77,11 +77,11 @@ namespace Pokeheim
             if (_character && GameData.Species.TryGetValue(CreatureFactory.SpeciesOf(_character.gameObject), out var sp))
                 _hover = Mathf.Max(0f, sp.hover);
 
-            var by = new Dictionary<string, Transform>();
+            var bonesByName = new Dictionary<string, Transform>();
             foreach (Transform ch in transform)
                 if (ch.name.StartsWith(ModelPrefix))
                     foreach (Transform t in ch.GetComponentsInChildren<Transform>(true))
-                        if (!by.ContainsKey(t.name)) by[t.name] = t;
+                        if (!bonesByName.ContainsKey(t.name)) bonesByName[t.name] = t;
 
             _waist = B("waist", "hips"); _spine1 = B("spine_01", "spine"); _spine2 = B("spine_02");
             foreach (var n in new[] { "neck", "neck_01", "neck_02", "neck_03" })
@@ -92,7 +92,7 @@ namespace Pokeheim
             _legL = B("left_leg_01", "left_crotch"); _legR = B("right_leg_01", "right_crotch");
             _shinL = B("left_leg_02"); _shinR = B("right_leg_02");
             for (int i = 1; i <= 12; i++) { var b = B($"tail_{i:00}"); if (b != null) _tail.Add(b); }
-            foreach (var kv in by)
+            foreach (var kv in bonesByName)
             {
                 // Wing tips ending in "_end" are skipped. Any wing bone whose name does not start
                 // with "left" is treated as a right wing.
@@ -106,7 +106,7 @@ namespace Pokeheim
                 // Head height above the root, floored at 0.1, scales bob, rest sink and pose
                 // lifts. For example, a head at 2 units gives a rest sink of 0.6.
                 _height = Mathf.Max(0.1f, _head.T.position.y - transform.position.y);
-                var hand = by.TryGetValue("left_hand", out var h) ? h : _foreL?.T;
+                var hand = bonesByName.TryGetValue("left_hand", out var h) ? h : _foreL?.T;
                 // A quadruped is a rig whose hand, or left forearm as a fallback, sits below 30%
                 // of head height. Without a head, _height stays 1 and the rig is treated as biped.
                 _quadruped = hand && hand.position.y - transform.position.y < _height * 0.3f;
@@ -118,7 +118,7 @@ namespace Pokeheim
             Bone B(params string[] names)
             {
                 foreach (var n in names)
-                    if (by.TryGetValue(n, out var t))
+                    if (bonesByName.TryGetValue(n, out var t))
                     {
                         var b = new Bone(t); _all.Add(b); return b;
                     }
@@ -204,12 +204,12 @@ namespace Pokeheim
             {
                 // A footstep fires when the stride sine changes sign, so twice per cycle. It is
                 // rate-limited to one per 0.15 s.
-                if (Mathf.Sign(stride) != _lastStep && Time.time >= _nextStep)
+                if (Mathf.Sign(stride) != _lastStrideSign && Time.time >= _nextStep)
                 {
                     _footStep.OnFoot();
                     _nextStep = Time.time + 0.15f;
                 }
-                _lastStep = Mathf.Sign(stride);
+                _lastStrideSign = Mathf.Sign(stride);
             }
 
             float sin = Mathf.Sin(_phase), cos = Mathf.Cos(_phase);

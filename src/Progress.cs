@@ -58,10 +58,10 @@ namespace Pokeheim
         public static void AddEvs(Mon mon, int[] yield)
         {
             int held = 0; foreach (int e in mon.evs) held += e;
-            for (int i = 0; i < 6 && held < 510; i++)
+            for (int i = 0; i < 6 && held < Stats.MaxEvTotal; i++)
             {
                 // For example, with 508 held, a yield of 3 adds only 2.
-                int gain = Mathf.Min(yield[i], 252 - mon.evs[i], 510 - held);
+                int gain = Mathf.Min(yield[i], Stats.MaxEvPerStat - mon.evs[i], Stats.MaxEvTotal - held);
                 if (gain <= 0) continue;
                 mon.evs[i] += gain;
                 held += gain;
@@ -70,7 +70,7 @@ namespace Pokeheim
 
         public static void Gain(Mon mon, int xp)
         {
-            if (mon.level >= 100 || xp <= 0) return;
+            if (mon.level >= Stats.MaxLevel || xp <= 0) return;
             int cap = Belt.LevelCap;
             // Xp at the cap is discarded and not banked.
             if (mon.level >= cap) { Logger.LogInfo(string.Format("[Pokeheim] {0} at the level cap {1}: {2} XP lost", mon.Def.name, cap, xp)); return; }
@@ -91,7 +91,7 @@ namespace Pokeheim
             // stays at no less than 1.
             float frac = mon.MaxHp > 0 ? mon.hp / mon.MaxHp : 1f;
             int was = mon.level;
-            mon.level = Mathf.Clamp(level, 1, 100);
+            mon.level = Mathf.Clamp(level, 1, Stats.MaxLevel);
             int floor = Stats.XpForLevel(mon.Def.growthRate, mon.level), next = Stats.XpForLevel(mon.Def.growthRate, mon.level + 1);
             // Xp outside the new level's range is reset to its floor, so a level set directly
             // keeps xp and level in step.
@@ -107,7 +107,7 @@ namespace Pokeheim
         static void PlayAt(Mon mon, string[] fx)
         {
             var pc = Party.Instance(mon);
-            var at = pc ? pc.Character.GetCenterPoint() : Player.m_localPlayer ? ((Character)Player.m_localPlayer).GetCenterPoint() : Vector3.zero;
+            var at = pc ? pc.Character.GetCenterPoint() : Player.m_localPlayer ? Player.m_localPlayer.GetCenterPoint() : Vector3.zero;
             Fx.Play(fx, at);
             Fx.Cry(mon.Def, at);
         }
@@ -169,7 +169,7 @@ namespace Pokeheim
         {
             // Registered once the game starts, so every peer can handle a kill sent by whoever
             // owned the creature.
-            ZRoutedRpc.instance?.Register<Vector3, int, string>("Pokeheim_Kill", (_, where, xp, species) =>
+            ZRoutedRpc.instance?.Register<Vector3, int, string>(Progress.KillRpc, (_, where, xp, species) =>
                 Progress.OnKill(where, xp, species));
         }
     }
@@ -294,7 +294,7 @@ namespace Pokeheim
         /// </summary>
         public static float SupportStrength(int bst, int level) =>
             0.25f * (float)Math.Pow(Math.Min(bst / 600f, 1f), 1.5) *
-            (BossMoveShare + 0.6f * Math.Min(level, MaxLevel) / 100f);
+            (0.4f + 0.6f * Math.Min(level, MaxLevel) / 100f);
 
         /// <summary>
         /// Stacks shares so that each one only applies to what the others left: 1 - product(1 - share_i).
@@ -459,7 +459,7 @@ namespace Pokeheim
             Close("catch cap 100%", CatchChance(1, 100, 255, 7, 0, 1, 1, 12), 1, ref c);
             Close("wiggles all pass", CatchWiggles(0.5f, () => 0), 3, ref c);
             Close("wiggles none pass", CatchWiggles(0.5f, () => 0.999f), 0, ref c);
-            var rng = new Queue<float>(new[] { BossMoveShare, BossMoveShare, 0.6f });
+            var rng = new Queue<float>(new[] { 0.4f, 0.4f, 0.6f });
             Close("wiggles 2 of 3", CatchWiggles(0.125f, rng.Dequeue), 2, ref c);
 
             Close("support BST 680 L100", SupportStrength(680, 100), 0.25, ref c);
@@ -493,7 +493,7 @@ namespace Pokeheim
         /// <summary>One row per cycling modifier.</summary>
         public static List<KeyUI> All() =>
             (Modifiers?.GetValue(null) as KeyUI[])?.Where(k => k &&
-                    ((object)k is KeySlider || (object)k is KeyToggle { m_enabledKey: { } key } && key != ""))
+                    (k is KeySlider || k is KeyToggle { m_enabledKey: { } key } && key != ""))
                 .ToList() ?? new List<KeyUI>();
 
         public static string Name(KeyUI k)

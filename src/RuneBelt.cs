@@ -55,10 +55,10 @@ internal static class Belt
             // The runes reuse the Amber prefab; its model is replaced by the tier model, or by one
             // built from the icon if none exists.
             if (!Models.ItemVisual(rune.ItemDrop.gameObject, $"trainer_{t.tier}")) RuneModel.ApplyTrainer(rune.ItemDrop.gameObject, icon);
-            var srhared = rune.ItemDrop.m_itemData.m_shared;
-            srhared.m_itemType = ItemDrop.ItemData.ItemType.Material;
-            srhared.m_maxStackSize = 1;
-            srhared.m_value = 0;
+            var runeShared = rune.ItemDrop.m_itemData.m_shared;
+            runeShared.m_itemType = ItemDrop.ItemData.ItemType.Material;
+            runeShared.m_maxStackSize = 1;
+            runeShared.m_value = 0;
             ItemManager.Instance.AddItem(rune);
         }
         BuildBand();
@@ -76,7 +76,6 @@ internal static class Belt
             Description = "No longer needed: a Runemon holding its Mega Stone can Mega Evolve on its own.",
             Icon = icon,
         });
-        var tint = BandTint;
         foreach (var r in band.ItemDrop.GetComponentsInChildren<Renderer>(true))
             r.sharedMaterials = Array.ConvertAll(r.sharedMaterials, m =>
             {
@@ -85,7 +84,7 @@ internal static class Belt
                 // object using it.
                 var s = new Material(m);
                 // Multiplies per channel, e.g. white (1,1,1) becomes (0.75,0.55,1).
-                s.color *= tint;
+                s.color *= BandTint;
                 return s;
             });
         var shared = band.ItemDrop.m_itemData.m_shared;
@@ -210,8 +209,8 @@ internal static class WearGearPatch
         var wornNow = !Belt.IsWorn(item);
         // Clears the marker on every belt of this prefab, so at most one is ever worn.
         foreach (var i in inventory.GetAllItems())
-            if (i.m_dropPrefab?.name == name) i.m_customData.Remove("ph_worn");
-        if (wornNow) item.m_customData["ph_worn"] = "1";     // wear exactly one: the one you used
+            if (i.m_dropPrefab?.name == name) i.m_customData.Remove(Belt.WornKey);
+        if (wornNow) item.m_customData[Belt.WornKey] = "1";     // wear exactly one: the one you used
         __instance.m_equipEffects.Create(__instance.transform.position, Quaternion.identity, null, 1f, -1, __instance.GetZDOID());
         __instance.Message(MessageHud.MessageType.Center, wornNow
             ? "Rune Belt worn: your sockets and bag are ready." : "Rune Belt taken off: your sockets and bag are locked.");

@@ -79,14 +79,14 @@ internal static class RuneModel
         }
 
         // The same parent Pivot uses, so the disc goes where the held item sits.
-        var face = prefab.transform.Find("attach") ?? prefab.transform;
+        var attach = prefab.transform.Find("attach") ?? prefab.transform;
 
         var go = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
         Object.DestroyImmediate(go.GetComponent<Collider>());
         go.name = "PokeheimRune";
-        go.transform.SetParent(face, false);
+        go.transform.SetParent(attach, false);
         // Cancels the parent's world scale; kept at 0.001 or more so it never divides by zero.
-        var unscale = 1f / Mathf.Max(0.001f, face.lossyScale.x);
+        var unscale = 1f / Mathf.Max(0.001f, attach.lossyScale.x);
         // The cylinder primitive is two units tall, so the Y scale is half the thickness.
         go.transform.localScale = new Vector3(size, thick / 2, size) * unscale;
         go.GetComponent<MeshRenderer>().sharedMaterial = mat;
@@ -213,9 +213,7 @@ internal static class RuneModel
                 var u = ((x + 0.5f) / 128 * 2f) - 1f;
                 var v = ((y + 0.5f) / 128 * 2f) - 1f;
                 var r = Mathf.Sqrt((u * u) + (v * v));
-                // Thick is reused as the outer ring's half width, so changing the disc thickness
-                // also changes this ring.
-                var c = Mathf.Abs(r - 0.55f) < Thick || Mathf.Abs(r - 0.15f) < 0.03f ||
+                var c = Mathf.Abs(r - 0.55f) < 0.035f || Mathf.Abs(r - 0.15f) < 0.03f ||
                           (r > 0.15f && r < 0.55f && Mathf.Abs(Mathf.Abs(v) - 0.045f) < 0.015f) ? mark : r > 0.82f ? rim : body;
                 // Perlin noise darkens each pixel by up to 8%, giving a stone grain.
                 var vein = 1 - (0.08f * Mathf.PerlinNoise(x * 0.15f, y * 0.15f));

@@ -94,7 +94,7 @@ internal static class Cuddle
     public static Vector3 Spot(PokeCreature me, Player player)
     {
         var party = Box.Data.party;
-        var forward = player.transform;
+        var trainer = player.transform;
         var taken = new List<(Vector3 at, float r)>();
         // Members are placed in party order, so each one only checks against those earlier in the
         // box list, and every member computes the same layout.
@@ -104,17 +104,17 @@ internal static class Cuddle
             var dist = 0.5f + r;
             // The party index is clamped, so the fourth member and later all share the right side
             // and rely on the outward step to avoid overlap.
-            var dir = Quaternion.Euler(0, Angles[Mathf.Clamp(party.IndexOf(pc.Mon.uid), 0, 2)], 0) * forward.forward;
-            var at = forward.position + dir * dist;
+            var dir = Quaternion.Euler(0, Angles[Mathf.Clamp(party.IndexOf(pc.Mon.uid), 0, 2)], 0) * trainer.forward;
+            var at = trainer.position + dir * dist;
             // The step stops once dist reaches 8 m, so a crowded side may leave a spot overlapping
             // a neighbour rather than looping forever.
             while (dist < 8f && taken.Any(o => Vector3.ProjectOnPlane(at - o.at, Vector3.up).magnitude < r + o.r + 0.2f))
-                at = forward.position + dir * (dist += 0.25f);
+                at = trainer.position + dir * (dist += 0.25f);
             if (pc == me) return at;
             taken.Add((at, r));
         }
         // A member not found among those out falls back to the player's own position.
-        return forward.position;
+        return trainer.position;
     }
 
     private static readonly Dictionary<Character, float> Reach = new();
@@ -270,12 +270,12 @@ internal static class PartyTargetPatch
         var target = Target(ai);
         if (!player || !target) return;
         var trainer = player.transform.position;
-        var smash = Leash.Reach(pc);
+        var reach = Leash.Reach(pc);
         // The target is dropped if it is farther than Hard plus reach from the trainer, or if the
         // member is already past Soft and the target is still out of its reach.
-        if (Vector3.Distance(target.transform.position, trainer) > Leash.Hard + smash ||
+        if (Vector3.Distance(target.transform.position, trainer) > Leash.Hard + reach ||
             Vector3.Distance(pc.transform.position, trainer) > Leash.Soft &&
-            Vector3.Distance(pc.transform.position, target.transform.position) > smash)
+            Vector3.Distance(pc.transform.position, target.transform.position) > reach)
             Target(ai) = null;
     }
 

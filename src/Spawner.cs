@@ -63,7 +63,7 @@ namespace Pokeheim
             var band = GameData.BandForBiome(region.biome) ?? GameData.Biomes[0];
             // spawnChance reads as a percentage: with a chance of 25, Random.value * 100 exceeds
             // it three times in four and nothing spawns.
-            if (Random.value * FarAway > band.spawnChance)
+            if (Random.value * 100f > band.spawnChance)
             { _why = "chance roll"; return; }
 
             // Water species are asked for only when the player stands in the Ocean biome;
@@ -426,12 +426,12 @@ namespace Pokeheim
             shared.m_useDurability = false; shared.m_maxQuality = 1;
             shared.m_weight = 0.2f;  // a handful, not a spear: light enough for a backpack full
             // Shipped rune model in hand and in flight; without one, in-code parts in the biome's material.
-            var ritem = "rune_" + r.biome;
-            if (Models.HasItemModel(ritem))
+            var model = "rune_" + r.biome;
+            if (Models.HasItemModel(model))
             {
-                var hip = RuneModel.Pivot(item.ItemDrop.gameObject);
-                Models.ItemVisual(item.ItemDrop.gameObject, ritem, hip);
-                Models.ItemModel(projPrefab, ritem, RuneModel.Pivot(projPrefab));
+                var pivot = RuneModel.Pivot(item.ItemDrop.gameObject);
+                Models.ItemVisual(item.ItemDrop.gameObject, model, pivot);
+                Models.ItemModel(projPrefab, model, RuneModel.Pivot(projPrefab));
                 if (r.master)  // the master rune shines, in hand and in flight
                     foreach (var root in new[] { item.ItemDrop.gameObject, projPrefab })
                         foreach (var mr in root.GetComponentsInChildren<MeshRenderer>(true))
@@ -439,9 +439,9 @@ namespace Pokeheim
             }
             else
             {
-                var slim = RuneModel.Material(r.biome, item.ItemDrop.gameObject);
-                RuneModel.Apply(item.ItemDrop.gameObject, slim, 0.2f, 0.035f);
-                RuneModel.Apply(projPrefab, slim, 0.2f, 0.035f);
+                var mat = RuneModel.Material(r.biome, item.ItemDrop.gameObject);
+                RuneModel.Apply(item.ItemDrop.gameObject, mat);
+                RuneModel.Apply(projPrefab, mat);
             }
             var attach = new GameObject("attach_back").transform;  // where it is worn on the back
             attach.SetParent(item.ItemDrop.transform, false);
@@ -459,14 +459,14 @@ namespace Pokeheim
         static void AddBoundRune(RuneDef r)
         {
             var id = GameData.BoundRuneId(r.biome);
-            var boundflat = ItemIcons.Rune(r.biome, true);
+            var boundIcon = ItemIcons.Rune(r.biome, true);
             var item = new Jotunn.Entities.CustomItem(id, "Amber", new Jotunn.Configs.ItemConfig
             {
-                Name = "Bound " + r.name, Icon = boundflat,
+                Name = "Bound " + r.name, Icon = boundIcon,
                 Description = "A Runemon lives in this rune. Place it in a belt socket to bring it along."
             });
             if (!Models.ItemVisual(item.ItemDrop.gameObject, "rune_" + r.biome + "_bound", null))
-                GroundIcon.Add(item.ItemDrop.gameObject, boundflat);
+                GroundIcon.Add(item.ItemDrop.gameObject, boundIcon);
             var shared = item.ItemDrop.m_itemData.m_shared;
             shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
             shared.m_maxStackSize = 1;  // its creature is in this one

@@ -75,10 +75,10 @@ internal static class Special
                 s.Bar = m.bar; s.Share = m.heal;
                 // The move's amount is a fraction on top of normal regen. For example, 0.5 gives a
                 // multiplier of 1.5. A bar other than stamina or eitr boosts health regen.
-                float pct = 1 + m.amount;
-                if (m.bar == "stamina") s.m_staminaRegenMultiplier = pct;
-                else if (m.bar == "eitr") s.m_eitrRegenMultiplier = pct;
-                else s.m_healthRegenMultiplier = pct;
+                float mult = 1 + m.amount;
+                if (m.bar == "stamina") s.m_staminaRegenMultiplier = mult;
+                else if (m.bar == "eitr") s.m_eitrRegenMultiplier = mult;
+                else s.m_healthRegenMultiplier = mult;
                 break;
             case SE_Shield sh:
                 sh.m_absorbDamage = m.absorb;
@@ -816,14 +816,14 @@ internal static class RoarPatch
         if (Special.Roared.Count == 0) return true;
         var character = CharacterOf(__instance);
         if (!character || !Special.Roared.TryGetValue(character, out var roar)) return true;
-        // Item1 is the time the roar ends and Item2 the point to flee from; the entry is dropped
+        // until is the time the roar ends and from the point to flee from; the entry is dropped
         // once the time has passed.
-        if (Time.time > roar.Item1)
+        if (Time.time > roar.until)
         {
             Special.Roared.Remove(character);
             return true;
         }
-        Flee(__instance, dt, roar.Item2);
+        Flee(__instance, dt, roar.from);
         // Setting __result to true tells the caller that the tick was handled.
         __result = true;
         return false;

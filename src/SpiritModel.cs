@@ -22,14 +22,14 @@ internal static class SpiritModel
             renderer.enabled = false;
         }
 
-        var pic = new GameObject("PokeheimSpirit").transform;
-        pic.SetParent(prefab.transform, false);
+        var holder = new GameObject("PokeheimSpirit").transform;
+        holder.SetParent(prefab.transform, false);
         // Cancels the prefab's world scale so the orb and model come out at their own size.
-        pic.localScale = Vector3.one / Mathf.Max(0.001f, prefab.transform.lossyScale.x);
-        pic.localPosition = Vector3.up * Orb / Mathf.Max(0.001f, prefab.transform.lossyScale.y);
+        holder.localScale = Vector3.one / Mathf.Max(0.001f, prefab.transform.lossyScale.x);
+        holder.localPosition = Vector3.up * Orb / Mathf.Max(0.001f, prefab.transform.lossyScale.y);
 
         // A model replaces the sphere; the collider is stretched only then.
-        if (Models.ItemVisual(prefab, model, pic))
+        if (Models.ItemVisual(prefab, model, holder))
         {
             // The collider grows by the hover height to cover the model.
             var hitbox = prefab.GetComponent<BoxCollider>();
@@ -43,7 +43,7 @@ internal static class SpiritModel
         {
             // Body lightened 30% toward white; emission at 1.5 times the colour, so the orb reads
             // as glowing.
-            Sphere(pic, Orb, Mat(art, Color.Lerp(color, Color.white, 0.3f), color * 1.5f));
+            Sphere(holder, Orb, Mat(art, Color.Lerp(color, Color.white, 0.3f), color * 1.5f));
         }
 
         // Stays upright: no tipping over on X or Z.
@@ -54,14 +54,14 @@ internal static class SpiritModel
         }
 
         // A glow in the colour.
-        var light = pic.gameObject.AddComponent<Light>();
+        var light = holder.gameObject.AddComponent<Light>();
         light.type = LightType.Point;
         light.color = color;
         light.range = 1.6f;
         light.intensity = 1.2f;
         light.shadows = LightShadows.None;
 
-        pic.gameObject.AddComponent<SpiritBob>();
+        holder.gameObject.AddComponent<SpiritBob>();
     }
 
     private static GameObject Sphere(Transform parent, float size, Material mat)

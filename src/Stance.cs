@@ -120,19 +120,19 @@ internal static class Stance
 	private static void Try(Mon? mon, MoveDef? move)
 	{
 		var data = Box.Data;
-		var party = mon is not null ? Party.Instance(mon) : null;
+		var pc = mon is not null ? Party.Instance(mon) : null;
 		// Checks run in order, so only the first reason is shown; the cooldown is checked last.
 		var whyNot = mon is null ? "No mythical Runemon in your party."
 			: move is null ? mon.Def.name + " has no stance yet."
 			: mon.fainted ? mon.Def.name + " has fainted."
-			: !party || party.Character.IsDead() ? mon.Def.name + " must be out to use " + move.name + "."
+			: !pc || pc.Character.IsDead() ? mon.Def.name + " must be out to use " + move.name + "."
 			: data is not null && data.stanceLeft > 0 ? move.name + " is ready in " + StatusEffect.GetTimeString(data.stanceLeft) + "."
 			: null;
-		if (data is not null && whyNot is null && party is not null && move is not null)
+		if (data is not null && whyNot is null && pc is not null && move is not null)
 		{
 			// The cooldown starts only when the cast succeeds, so an unknown or unregistered
 			// effect costs nothing.
-			if (Cast(party.Mon.Def.name, move))
+			if (Cast(pc.Mon.Def.name, move))
 			{
 				data.stanceLeft = CooldownOf(move);
 				Box.Save();
@@ -173,7 +173,7 @@ internal static class Stance
 		}
 		var me = Me!;
 		var se = me.GetSEMan();
-		var hash = (EffectName(move)).GetStableHashCode();
+		var hash = EffectName(move).GetStableHashCode();
 		se.AddStatusEffect(hash);
 		// The effect is added before the check, so a hash whose effect is not an SE_Stance fails
 		// only after the attempt.
@@ -243,16 +243,16 @@ internal static class Stance
 		// Only companions' hits that carry damage are moved onto the player.
 		if (redirect != null && PokeCreature.Of(target)?.IsCompanion == true && hit.GetTotalDamage() > 0f)
 		{
-			var argv = Copy(hit);
-			argv.m_point = me!.GetCenterPoint();
+			var redirected = Copy(hit);
+			redirected.m_point = me!.GetCenterPoint();
 			// The copied hit can be neither blocked nor dodged, so the player always takes it.
-			argv.m_blockable = false;
-			argv.m_dodgeable = false;
-			argv.m_damage.Modify(redirect.V);
+			redirected.m_blockable = false;
+			redirected.m_dodgeable = false;
+			redirected.m_damage.Modify(redirect.V);
 			// The companion's hit stays in place but now carries zero damage.
 			hit.m_damage.Modify(0f);
-			Jotunn.Logger.LogInfo($"[Pokeheim] Loyal Bond: {target.GetHoverName()}'s hit redirected to you for {argv.GetTotalDamage():0.0}");
-			me.Damage(argv);
+			Jotunn.Logger.LogInfo($"[Pokeheim] Loyal Bond: {target.GetHoverName()}'s hit redirected to you for {redirected.GetTotalDamage():0.0}");
+			me.Damage(redirected);
 			return; // backstab and Cleave do not apply to a hit this no longer is
 		}
 

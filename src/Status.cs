@@ -138,13 +138,13 @@ namespace Pokeheim
             var dis = Support.Get("sleep", me, out _) || Support.Get("blind", me, out _);
             // Paralysis locks the creature for the first second of every three, counted from the
             // time stored when it was applied.
-            if (!dis && Support.Get("paralyze", me, out var p)) dis = (Time.time - p.Item2) % 3f < 1f;
+            if (!dis && Support.Get("paralyze", me, out var p)) dis = (Time.time - p.v) % 3f < 1f;
             // Skipping the original AI tick with a stopped move direction keeps the creature in
             // place while still reporting a handled update.
             if (dis) { me.SetMoveDir(Vector3.zero); __result = true; return false; }
             // A pull forces the target to the puller as long as the puller is alive; confusion
             // only applies when there is no valid pull.
-            if (Support.Get("pull", me, out var pl) && pl.Item3 && !pl.Item3.IsDead()) PartyTargetPatch.Target(__instance) = pl.Item3;
+            if (Support.Get("pull", me, out var pl) && pl.from && !pl.from.IsDead()) PartyTargetPatch.Target(__instance) = pl.from;
             else if (Support.Get("confuse", me, out _))
             {
                 var cur = PartyTargetPatch.Target(__instance);

@@ -218,7 +218,7 @@ namespace Pokeheim
             var runner = pc.GetComponent<MoveRunner>();
             var t = EnemyTarget(p);
             // Timed control grows with strength, never below 40% of the move's duration.
-            float hold = mv.duration * Mathf.Max(0.4f, val / 0.25f);
+            float hold = mv.duration * Mathf.Max(0.4f, val / Best);
             var aimAt = p.transform.position;
             var follow = p.transform;
             string did;
@@ -245,7 +245,7 @@ namespace Pokeheim
                     var pulled = Hostile(p).Where(c => !c.IsBoss()).ToList();
                     if (pulled.Count == 0) return false;
                     // A taunt pulls enemies onto you, followMe onto the Runemon.
-                    Character from = mv.effect == "taunt" ? (Character)p : pc.Character;
+                    Character from = mv.effect == "taunt" ? p : pc.Character;
                     foreach (var c in pulled) Put("pull", c, hold, 0f, from);
                     // A taunt also gives the player a damage reduction status. followMe gives
                     // none.
@@ -533,7 +533,7 @@ namespace Pokeheim
         private static string Describe(MoveDef mv, string effect, float scale, float x)
         {
             float v = x * scale;
-            float hold = mv.duration * Mathf.Max(0.4f, x / 0.25f);
+            float hold = mv.duration * Mathf.Max(0.4f, x / Best);
             switch (effect)
             {
                 case "sprintStamina": return "sprinting costs " + P(v) + " less stamina";

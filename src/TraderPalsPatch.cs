@@ -17,21 +17,21 @@ static class TraderPalsPatch
         // Matching on both the display name and the object name lets a config entry use either
         // one.
         string n = (__instance.m_name + " " + __instance.gameObject.name).ToLowerInvariant();
-        foreach (var box in GameData.Items.traderPals.Where(p => n.Contains(p.trader)))
+        foreach (var pal in GameData.Items.traderPals.Where(p => n.Contains(p.trader)))
         try
         {
             // Placed relative to the merchant.
-            float[] p = box.pos ?? new float[3];
-            var obj = MasterDecor.Make(box.species, __instance.transform, new Vector3(p[0], p[1], p[2]),
-                Quaternion.Euler(0, box.yaw, 0), box.size);
+            float[] p = pal.pos ?? new float[3];
+            var decor = MasterDecor.Make(pal.species, __instance.transform, new Vector3(p[0], p[1], p[2]),
+                Quaternion.Euler(0, pal.yaw, 0), pal.size);
             // Make may return nothing, so that entry is skipped without a warning.
-            if (!obj) continue;
+            if (!decor) continue;
             // Hovering pals keep their spawn point as home and are never dropped to the ground.
-            if (box.hover) obj.AddComponent<DecorHover>().Home = obj.transform.position;
-            else StandOnFloor(obj.transform); // land it on real ground
-            Jotunn.Logger.LogInfo($"[Pokeheim] {box.species} placed by trader {__instance.gameObject.name} at {obj.transform.position:F0}");
+            if (pal.hover) decor.AddComponent<DecorHover>().Home = decor.transform.position;
+            else StandOnFloor(decor.transform); // land it on real ground
+            Jotunn.Logger.LogInfo($"[Pokeheim] {pal.species} placed by trader {__instance.gameObject.name} at {decor.transform.position:F0}");
         }
-        catch (Exception e) { Jotunn.Logger.LogWarning($"[Pokeheim] {box.species} at {box.trader}: {e.Message}"); }
+        catch (Exception e) { Jotunn.Logger.LogWarning($"[Pokeheim] {pal.species} at {pal.trader}: {e.Message}"); }
     }
 
     // Cast down to the first real landmass under the pokemon and land on it.

@@ -16,16 +16,16 @@ namespace Pokeheim
             if (!boss || !boss.IsBoss() || __result == null) return;
             // Shrine bosses are left out here, as they are in the hit tracking.
             if (PokeCreature.Of(boss) is { IsShrineBoss: true }) return;
-            string boss_name = Utils.GetPrefabName(boss.gameObject);
-            var rune = GameData.Items.trainerRunes.runes.Find(r => r.boss == boss_name);
+            string bossName = Utils.GetPrefabName(boss.gameObject);
+            var rune = GameData.Items.trainerRunes.runes.Find(r => r.boss == bossName);
             // At least one rune drops even when no hitter was recorded, so a boss killed without
             // tracked hits still rewards the killer.
             int hitters = Mathf.Max(1, BossHitPatch.Hitters(boss).Count);
-            Jotunn.Logger.LogInfo($"[Pokeheim] boss died: {boss_name}" + (rune != null ? $", drops {hitters} x {rune.name} with its loot" : ", no Trainer Rune"));
+            Jotunn.Logger.LogInfo($"[Pokeheim] boss died: {bossName}" + (rune != null ? $", drops {hitters} x {rune.name} with its loot" : ", no Trainer Rune"));
             // Only bosses listed in trainerRunes get a rune; the others keep their normal loot.
             var item = rune != null ? ZNetScene.instance.GetPrefab(GameData.TrainerRuneId(rune.tier)) : null;
             if (item)
-                {__result.Add(new KeyValuePair<GameObject, int>(item, hitters));}
+                __result.Add(new KeyValuePair<GameObject, int>(item, hitters));
         }
     }
 

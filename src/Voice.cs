@@ -80,7 +80,7 @@ namespace Pokeheim
                 // whether private or public.
                 foreach (var f in comp.GetType().GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
                 {
-                    if (f.FieldType != typeof(EffectList) || !((list = f.GetValue(comp) as EffectList) != null) || list.m_effectPrefabs == null) continue;
+                    if (f.FieldType != typeof(EffectList) || (list = f.GetValue(comp) as EffectList) == null || list.m_effectPrefabs == null) continue;
                     // Prefabs prefixed PH_ are this mod's own, such as cries and muted copies, so
                     // they are kept.
                     var dead = list.m_effectPrefabs.Where(e => e.m_prefab && SoundOnly(e.m_prefab) && !e.m_prefab.name.StartsWith("PH_")).ToList();
@@ -143,11 +143,11 @@ namespace Pokeheim
             // Stays null until the scene exists, so sounds starting before that are not filtered,
             // and the set is built on the first call after.
             if (_voices != null || !ZNetScene.instance) return _voices;
-            var voice = GameData.Species.Values.Select(d => d.body).Where(b => !string.IsNullOrEmpty(b)).Distinct().ToList();
+            var bodies = GameData.Species.Values.Select(d => d.body).Where(b => !string.IsNullOrEmpty(b)).Distinct().ToList();
             var found = new System.Collections.Generic.HashSet<string>();
             foreach (var go in ZNetScene.instance.m_prefabs.Concat(ZNetScene.instance.m_nonNetViewPrefabs))
-                if (go && go.GetComponentInChildren<ZSFX>(true) && !go.name.StartsWith("PH_") && !go.name.Contains("step") && voice.Any(b => go.name.ToLowerInvariant().Contains(b.ToLowerInvariant()))) found.Add(go.name);
-            foreach (var b in voice)
+                if (go && go.GetComponentInChildren<ZSFX>(true) && !go.name.StartsWith("PH_") && !go.name.Contains("step") && bodies.Any(b => go.name.ToLowerInvariant().Contains(b.ToLowerInvariant()))) found.Add(go.name);
+            foreach (var b in bodies)
             {
                 var pref = ZNetScene.instance.GetPrefab(b);
                 if (!pref) continue;
@@ -184,14 +184,14 @@ namespace Pokeheim
                 var d = (c.transform.position - pos).sqrMagnitude;
                 if (d < best) { best = d; nearest = c; }
             }
-            var mon = PokeCreature.Of(nearest)?.Mon?.Def;
-            if (mon == null) return;
+            var def = PokeCreature.Of(nearest)?.Mon?.Def;
+            if (def == null) return;
             if (!names.Contains(root))
             {
-                if (Logged.Add("near " + root + mon.id)) Jotunn.Logger.LogInfo($"[Pokeheim] vanilla sound {root} (clip {__instance.m_audioClips?.FirstOrDefault()?.name}) started at {mon.id}");
+                if (Logged.Add("near " + root + def.id)) Jotunn.Logger.LogInfo($"[Pokeheim] vanilla sound {root} (clip {__instance.m_audioClips?.FirstOrDefault()?.name}) started at {def.id}");
                 return;
             }
-            if (Logged.Add(root + mon.id)) Jotunn.Logger.LogInfo($"[Pokeheim] blocked vanilla sound {root} at {mon.id}");
+            if (Logged.Add(root + def.id)) Jotunn.Logger.LogInfo($"[Pokeheim] blocked vanilla sound {root} at {def.id}");
             var go = __instance.transform.root.gameObject;
             // A root that has a network view is left alive and only its emitter is turned off.
             if (go.GetComponent<ZNetView>())
@@ -267,20 +267,20 @@ namespace Pokeheim
         {
             // Only roots starting with PH_cry_ are scaled.
             if (!sfx.transform.root.name.StartsWith("PH_cry_")) return 1;
-            PokeCreature p = null;
+            PokeCreature nearest = null;
             var best = 3f * 3f;
             foreach (var c in Character.GetAllCharacters())
             {
                 var d = (c.transform.position - sfx.transform.position).sqrMagnitude;
                 if (c.IsPlayer() || !(d < best)) continue;
-                var h = PokeCreature.Of(c);
-                if (h?.Mon?.Def == null) continue;
+                var pc = PokeCreature.Of(c);
+                if (pc?.Mon?.Def == null) continue;
                 best = d;
-                p = h;
+                nearest = pc;
             }
             // A cry with no Pokeheim creature within 3 m uses the party volume; either setting is
             // clamped to 0–1.
-            return Mathf.Clamp01((p != null && p.IsWild ? Pokeheim.WildVolume : Pokeheim.PartyVolume).Value);
+            return Mathf.Clamp01((nearest != null && nearest.IsWild ? Pokeheim.WildVolume : Pokeheim.PartyVolume).Value);
         }
 
         /// <summary>
