@@ -816,7 +816,7 @@ internal static class RoarPatch
         if (Special.Roared.Count == 0) return true;
         var character = CharacterOf(__instance);
         if (!character || !Special.Roared.TryGetValue(character, out var roar)) return true;
-        // until is the time the roar ends and from the point to flee from; the entry is dropped
+        // roar.until is when the roar ends and roar.from the point to flee from; the entry is dropped
         // once the time has passed.
         if (Time.time > roar.until)
         {
