@@ -672,17 +672,12 @@ internal static class BirdFlightAIPatch
 [HarmonyPatch(typeof(Character), nameof(Character.Damage))]
 internal static class BirdFlightMeleePatch
 {
-    /// <summary>
-    /// This custom hit type marks damage from moves, which counts as able to reach airborne birds.
-    /// </summary>
-    private const HitData.HitType MoveHit = MoveRunner.MoveHit;
-
     // non-ranged hits from an attacker miss airborne birds
     private static bool Prefix(Character __instance, HitData hit)
     {
         // Ranged hits, move hits and hits with no attacker, such as environmental damage, still
         // land. Only attacker-driven melee hits are dropped.
-        if (hit.m_ranged || hit.m_hitType == MoveHit || !hit.GetAttacker() ||
+        if (hit.m_ranged || hit.m_hitType == MoveRunner.MoveHit || !hit.GetAttacker() ||
             !BirdFlight.IsAirborne(__instance)) return true;
         Logger.LogInfo(
             $"[Pokeheim] melee hit on airborne {CreatureFactory.SpeciesOf(__instance.gameObject)} missed");

@@ -179,7 +179,7 @@ namespace Pokeheim
             // Back on, or it has gone and Speed compensation would make every Runemon move in slow motion.
             ItemDrop.ItemData belt = inv.AddItem("PH_Belt", 1, 1, 0, p.GetPlayerID(), p.GetPlayerName(), true, false);
             // The flag marks the belt as worn for the code that reads "ph_worn".
-            if (belt != null) belt.m_customData["ph_worn"] = "1";
+            if (belt != null) belt.m_customData[Belt.WornKey] = "1";
             // The tier's sacrifice comes first in the group's items.
             LegendaryTierDef legendaryTier = Legendary.Tier(tier.tier);
             // This changes the kit loaded for this run only. Load reads the file afresh each time,

@@ -389,7 +389,7 @@ internal static class Commands
         new Terminal.ConsoleCommand("ph_master", "Runemons: spawn The Master in front of you", args =>
         {
             var p = Player.m_localPlayer;
-            var prefab = ZNetScene.instance.GetPrefab("PH_Master");
+            var prefab = ZNetScene.instance.GetPrefab(Master.PrefabName);
             if (!p || !prefab) { args.Context.AddString("no player or no PH_Master"); return; }
             var pos = p.transform.position + p.transform.forward * 4f;
             UnityEngine.Object.Instantiate(prefab, pos, Quaternion.LookRotation(-p.transform.forward));

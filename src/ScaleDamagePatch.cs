@@ -9,12 +9,6 @@ namespace Pokeheim
     [HarmonyPatch(typeof(Character), "RPC_Damage")]
     internal static class ScaleDamagePatch
     {
-        /// <summary>
-        /// Hits with this type already carry battle-computed damage, so stat and type scaling is
-        /// skipped for them.
-        /// </summary>
-        private const HitData.HitType MoveHitType = MoveRunner.MoveHit;
-
         /// <summary>Hits without an attacker that a boss can still cause: burning, freezing,
         /// poison and self damage.</summary>
         private static bool IsTick(HitData.HitType t) =>
@@ -28,7 +22,9 @@ namespace Pokeheim
             Character attacker = hit.GetAttacker();
             // Attack side: the attacker's attack stat and type effectiveness; a wild mythical hits harder.
             PokeCreature pa = PokeCreature.Of(attacker);
-            if (pa?.Mon?.Def != null && hit.m_hitType != MoveHitType)
+            // Move hits already carry battle-computed damage, so stat and type scaling is skipped
+            // for them.
+            if (pa?.Mon?.Def != null && hit.m_hitType != MoveRunner.MoveHit)
             {
                 // Stat(1) over the reference scales by attack, e.g. attack 150 against reference
                 // 100 gives 1.5x.
@@ -47,7 +43,7 @@ namespace Pokeheim
                 pa.ProvokedUntil = Time.time + PokeCreature.ProvokedSeconds;
 
             PokeCreature p = PokeCreature.Of(__instance);
-            if (p?.Mon?.Def != null && hit.m_hitType != MoveHitType)
+            if (p?.Mon?.Def != null && hit.m_hitType != MoveRunner.MoveHit)
             {
                 // Physical damage is divided by Stat(2) and elemental by Stat(4), e.g. reference
                 // 100 with defense 200 halves it.
